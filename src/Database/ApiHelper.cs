@@ -41,7 +41,7 @@ namespace SQLServer2MongoDb.Database
                     ConvertHeaders(headers, tokenUrl, userName, password),
                     token,
                     10000);
-                if (result.Result != Api.RESULT.SUCCESS || result.Data == null)
+                if (result.Result != RESULT_ENUM.RS_OK || result.Data == null)
                 {
                     if (result.Data != null)
                     {
@@ -172,7 +172,7 @@ namespace SQLServer2MongoDb.Database
                     ConvertHeaders(headers, tokenUrl, userName, password),
                     token,
                     3600000);
-                if (result.Result != Api.RESULT.SUCCESS || result.Data == null)
+                if (result.Result != RESULT_ENUM.RS_OK || result.Data == null)
                 {
                     if (result.Data != null)
                     {
@@ -241,7 +241,7 @@ namespace SQLServer2MongoDb.Database
                   null,
                   30000);
 
-            if (result.Result != Api.RESULT.SUCCESS || result.Data == null)
+            if (result.Result != RESULT_ENUM.RS_OK || result.Data == null)
             {
                 if (result.Data != null)
                 {

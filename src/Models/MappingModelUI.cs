@@ -250,13 +250,13 @@ namespace SQLServer2MongoDb.Models
                 return mergeColumns;
             }
             else
-            if(_query.IsUpdateMode && MappingColumnInfos.Count > 0 && _sqlConnectionInfo.ServerType == (int)ConnectionType.CsvFile && _lastMongoConnectionInfo.DatabaseName == _sqlConnectionInfo.DatabaseName)
+            if(_query.IsUpdateMode && MappingColumnInfos.Count > 0 && _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.CSV && _lastMongoConnectionInfo.DatabaseName == _sqlConnectionInfo.DatabaseName)
             {
                 //it mean data file export from mongodb and no need to change mapping columns
                 return MappingColumnInfos;
             }
             else 
-            if (_query.IsUpdateMode && MappingColumnInfos.Count > 0 && _sqlConnectionInfo.ServerType == (int)ConnectionType.ExternalApi)
+            if (_query.IsUpdateMode && MappingColumnInfos.Count > 0 && _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.API)
             {
                 //it mean no change api url
                 return MappingColumnInfos;
@@ -305,33 +305,33 @@ namespace SQLServer2MongoDb.Models
             {
                 // Set before the switch so the UI reflects the source kind even if the read
                 // throws.
-                IsApiServerType = _sqlConnectionInfo.ServerType == (int)ConnectionType.ExternalApi;
+                IsApiServerType = _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.API;
 
                 switch (_sqlConnectionInfo.ServerType)
                 {
-                    case (int)ConnectionType.SQLServer:
+                    case (int)ServerTypeEnum.SQLServer:
                         string queryColumn =
                         $@"SELECT *
                     FROM INFORMATION_SCHEMA.COLUMNS
                     WHERE TABLE_NAME = '{EscapeSqlLiteral(_sqlConnectionInfo.NaturalTableName)}' AND TABLE_CATALOG = '{EscapeSqlLiteral(_sqlConnectionInfo.DatabaseName)}'
                     ORDER BY ORDINAL_POSITION";
                         return SQLServerHelper.GetDataTable(_sqlConnectionInfo, queryColumn);
-                    case (int)ConnectionType.OracleServer:
+                    case (int)ServerTypeEnum.Oracle:
                         string queryColumn2 =
                         $@"select * from dba_tab_columns WHERE TABLE_NAME = '{EscapeSqlLiteral(_sqlConnectionInfo.NaturalTableName)}' AND OWNER = '{EscapeSqlLiteral(_sqlConnectionInfo.DatabaseName.ToUpper())}'";
                         return OracleServerHelper.GetDataTable(_sqlConnectionInfo, queryColumn2);
-                    case (int)ConnectionType.ExcelFile:
+                    case (int)ServerTypeEnum.Excel:
                         // For headerless files TotalColumn gives the column count; -1 is passed
                         // when the file has a header.
                         return ExcelHelper.ReadColumns(_sqlConnectionInfo.DatabaseName, _sqlConnectionInfo.NaturalTableName, _sqlConnectionInfo.FileEncoding, _sqlConnectionInfo.StartRowIndex, _sqlConnectionInfo.NoFileHeader ? _sqlConnectionInfo.TotalColumn : -1, true);
-                    case (int)ConnectionType.CsvFile:
+                    case (int)ServerTypeEnum.CSV:
                         if(_query.IsUpdateMode && _lastMongoConnectionInfo.DatabaseName == _sqlConnectionInfo.DatabaseName)
                         {
                             //it mean data file export from mongodb and no need to change mapping columns
                             return null;
                         }
                         return CSVHelper.ReadColumns(_sqlConnectionInfo.DatabaseName, _sqlConnectionInfo.NaturalTableName, _sqlConnectionInfo.FileEncoding, _sqlConnectionInfo.Delimiter, _sqlConnectionInfo.StartRowIndex, _sqlConnectionInfo.NoFileHeader ? _sqlConnectionInfo.TotalColumn : -1, true);
-                    case (int)ConnectionType.ExternalApi:
+                    case (int)ServerTypeEnum.API:
                         if(_query.IsUpdateMode)
                         {
                             //it mean no change api url

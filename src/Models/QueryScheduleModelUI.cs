@@ -97,7 +97,7 @@ namespace SQLServer2MongoDb.Models
         /// </summary>
         public void CalcNextProcessTime(DateTime dateTime)
         {
-            if (this.OccursFrequencyType == OccursFrequencyTypeEnum.OccursOnce)
+            if (this.OccursFrequencyType == OccursFrequencyTypeEnum.OccursOnceAt)
             {
                 switch (this.FrequencyType)
                 {

@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel.DataAnnotations;
 using Newtonsoft.Json;
 using SQLServer2MongoDb.Base;
-using SQLServer2MongoDb.Constants;
+using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Database;
 using SQLServer2MongoDb.ViewModels;
 using SQLServer2MongoDb.Util;
@@ -77,11 +77,11 @@ namespace SQLServer2MongoDb.Models
             set
             {
                 _serverType = value;
-                IsApiServerType = value == (int)SQLConnectionType.Api;
+                IsApiServerType = value == (int)ServerTypeEnum.API;
                 // File sync mode needs IsFolderSync and a CSV or Excel type together; IsFolderSync
                 // recomputes the same expression, so whichever of the two is set last still yields
                 // the right flag.
-                IsFileServerType = IsFolderSync && (value == (int)SQLConnectionType.CSVFile || value == (int)SQLConnectionType.ExcelFile);
+                IsFileServerType = IsFolderSync && (value == (int)ServerTypeEnum.CSV || value == (int)ServerTypeEnum.Excel);
 
                 OnPropertyChanged("ServerType");
                 // Changing the type always drops a live connection before the type-specific
@@ -127,7 +127,7 @@ namespace SQLServer2MongoDb.Models
 
                 // The API URL doubles as the table name shown in the UI; the value is only
                 // rewritten while the type is API.
-                if (_serverType == (int)SQLConnectionType.Api)
+                if (_serverType == (int)ServerTypeEnum.API)
                 {
                     TableName = FormatApiUrl(value);
                 }
@@ -268,7 +268,7 @@ namespace SQLServer2MongoDb.Models
             {
                 _isFolderSync = value;
                 OnPropertyChanged("IsFolderSync");
-                this.IsFileServerType = this.IsFolderSync && (this.ServerType == (int)SQLConnectionType.CSVFile || this.ServerType == (int)SQLConnectionType.ExcelFile);
+                this.IsFileServerType = this.IsFolderSync && (this.ServerType == (int)ServerTypeEnum.CSV || this.ServerType == (int)ServerTypeEnum.Excel);
             }
         }
 
@@ -511,14 +511,14 @@ namespace SQLServer2MongoDb.Models
             }
             switch (_serverType)
             {
-                case (int)SQLConnectionType.SQLServer:
+                case (int)ServerTypeEnum.SQLServer:
                     EnableTestConnectButton = !string.IsNullOrWhiteSpace(ServerName) && !string.IsNullOrWhiteSpace(DatabaseName);
                     break;
-                case (int)SQLConnectionType.Oracle:
+                case (int)ServerTypeEnum.Oracle:
                     EnableTestConnectButton = !string.IsNullOrWhiteSpace(ServerName) && !string.IsNullOrWhiteSpace(DatabaseName) && !string.IsNullOrWhiteSpace(ServiceName);
                     break;
-                case (int)SQLConnectionType.ExcelFile:
-                case (int)SQLConnectionType.CSVFile:
+                case (int)ServerTypeEnum.Excel:
+                case (int)ServerTypeEnum.CSV:
                     EnableTestConnectButton = !string.IsNullOrWhiteSpace(DatabaseName);
                     break;
                 default:
@@ -536,20 +536,20 @@ namespace SQLServer2MongoDb.Models
         {
             get
             {
-                if (_serverType == (int)SQLConnectionType.SQLServer)
+                if (_serverType == (int)ServerTypeEnum.SQLServer)
                 {
                     return !string.IsNullOrWhiteSpace(ServerName) && !string.IsNullOrWhiteSpace(DatabaseName) && IsConnected && !string.IsNullOrWhiteSpace(TableName);
                 }
-                else if (_serverType == (int)SQLConnectionType.Oracle)
+                else if (_serverType == (int)ServerTypeEnum.Oracle)
                 {
                     return !string.IsNullOrWhiteSpace(ServerName) && !string.IsNullOrWhiteSpace(DatabaseName) && IsConnected && !string.IsNullOrWhiteSpace(TableName) && !string.IsNullOrWhiteSpace(ServiceName);
                 }
-                if (_serverType == (int)SQLConnectionType.ExcelFile || _serverType == (int)SQLConnectionType.CSVFile)
+                if (_serverType == (int)ServerTypeEnum.Excel || _serverType == (int)ServerTypeEnum.CSV)
                 {
                     return !string.IsNullOrWhiteSpace(DatabaseName) && IsConnected && !string.IsNullOrWhiteSpace(TableName) && (!NoFileHeader || (NoFileHeader && TotalColumn > 0))
                             && (!IsFolderSync || (IsFolderSync && SyncFolderLevel > 0));
                 }
-                if (_serverType == (int)SQLConnectionType.Api)
+                if (_serverType == (int)ServerTypeEnum.API)
                 {
                     return !string.IsNullOrWhiteSpace(ServerName) && Util.Util.IsUrl(ServerName);
                 }
@@ -564,19 +564,19 @@ namespace SQLServer2MongoDb.Models
         /// </summary>
         public bool IsEqual(SQLConnectionModelUI src)
         {
-            if (this.ServerType == (int)SQLConnectionType.Oracle)
+            if (this.ServerType == (int)ServerTypeEnum.Oracle)
             {
                 return this.TableName == src.TableName && this.ServiceName == src.ServiceName
                    && this.ServerName == src.ServerName && this.ServerType == src.ServerType;
             }
-            else if (this.ServerType == (int)SQLConnectionType.Api)
+            else if (this.ServerType == (int)ServerTypeEnum.API)
             {
                 if (this.ApiGetTokenAddress != src.ApiGetTokenAddress || this.ServiceName != src.ServiceName)
                 {
                     return false;
                 }
             }
-            if (this.ServerType != (int)SQLConnectionType.Api && this.TableName != src.TableName)
+            if (this.ServerType != (int)ServerTypeEnum.API && this.TableName != src.TableName)
             {
                 return false;
             }
@@ -599,19 +599,19 @@ namespace SQLServer2MongoDb.Models
         /// </summary>
         public bool IsEqual2(SQLConnectionModelUI src)
         {
-            if (this.ServerType == (int)SQLConnectionType.Oracle)
+            if (this.ServerType == (int)ServerTypeEnum.Oracle)
             {
                 return this.TableName == src.TableName && this.ServiceName == src.ServiceName
                    && this.ServerName == src.ServerName && this.ServerType == src.ServerType;
             }
-            else if (this.ServerType == (int)SQLConnectionType.Api)
+            else if (this.ServerType == (int)ServerTypeEnum.API)
             {
                 if (this.ApiGetTokenAddress != src.ApiGetTokenAddress || this.ServiceName != src.ServiceName)
                 {
                     return false;
                 }
             }
-            if (this.ServerType != (int)SQLConnectionType.Api && this.TableName != src.TableName)
+            if (this.ServerType != (int)ServerTypeEnum.API && this.TableName != src.TableName)
             {
                 return false;
             }
@@ -706,14 +706,14 @@ namespace SQLServer2MongoDb.Models
         {
             switch (src.ServerType)
             {
-                case (int)SQLConnectionType.SQLServer:
+                case (int)ServerTypeEnum.SQLServer:
                     this.DatabaseName = src.DatabaseName;
                     this.ServerName = src.ServerName;
                     this.Authentication = src.Authentication;
                     this.UserName = src.UserName;
                     this.PassWord = src.PassWord; 
                     break;
-                case (int)SQLConnectionType.Oracle:
+                case (int)ServerTypeEnum.Oracle:
                     this.DatabaseName = src.DatabaseName;
                     this.ServerName = src.ServerName;
                     this.ServiceName = src.ServiceName;
@@ -730,7 +730,7 @@ namespace SQLServer2MongoDb.Models
         /// </summary>
         public bool IsChange(SQLConnectionModelUI src)
         {
-            if (src.ServerType == (int)SQLConnectionType.Api)
+            if (src.ServerType == (int)ServerTypeEnum.API)
             {
                 if (src.ApiGetTokenAddress != this.ApiGetTokenAddress || src.ServiceName != this.ServiceName)
                 {
@@ -738,7 +738,7 @@ namespace SQLServer2MongoDb.Models
                 }
             }
             if (src.DatabaseName == this.DatabaseName && (
-                src.TableName == this.TableName || src.ServerType == (int)SQLConnectionType.Api)
+                src.TableName == this.TableName || src.ServerType == (int)ServerTypeEnum.API)
                 && src.UserName == this.UserName && src.PassWord == this.PassWord && src.Authentication == this.Authentication
                 && src.ServerName == this.ServerName && src.ServiceName == this.ServiceName
                 && src.IsTable == this.IsTable && src.ServerType == this.ServerType
@@ -759,7 +759,7 @@ namespace SQLServer2MongoDb.Models
 
         public string GetSyntaxColumnName(string clName)
         {
-            if (_serverType == (int)SQLConnectionType.SQLServer)
+            if (_serverType == (int)ServerTypeEnum.SQLServer)
             {
                 // SQL Server identifiers are bracketed, and a closing bracket inside the name is
                 // doubled: a]b becomes [a]b]]]. Other server types get the name unchanged.
@@ -770,7 +770,7 @@ namespace SQLServer2MongoDb.Models
 
         public string GetSyntaxColumnName(string clName, string tbName)
         {
-            if (_serverType == (int)SQLConnectionType.SQLServer)
+            if (_serverType == (int)ServerTypeEnum.SQLServer)
             {
                 // Only the column part is escaped; the table prefix is used exactly as given.
                 return tbName + ".[" + clName?.Replace("]", "]]") + "]";
@@ -786,7 +786,7 @@ namespace SQLServer2MongoDb.Models
         /// </summary>
         public void ClearEmptyCustomApiHeader()
         {
-            if (ServerType == (int)SQLConnectionType.Api)
+            if (ServerType == (int)ServerTypeEnum.API)
             {
                 if (CustomApiHeaderList != null)
                 {
@@ -809,7 +809,7 @@ namespace SQLServer2MongoDb.Models
         private string FormatApiUrl(string value)
         {
             // Non-API types always get an empty string here.
-            if (ServerType != (int)SQLConnectionType.Api)
+            if (ServerType != (int)ServerTypeEnum.API)
             {
                 return String.Empty;
             }
@@ -826,11 +826,11 @@ namespace SQLServer2MongoDb.Models
         private void LoadServerTypeList()
         {
             ServerTypeList = new ObservableCollection<ComboboxItem<int>>();
-            ServerTypeList.Add(ComboboxItem<int>.Make((int)SQLConnectionType.SQLServer, "SQL Server"));
-            ServerTypeList.Add(ComboboxItem<int>.Make((int)SQLConnectionType.Oracle, "Oracle"));
-            ServerTypeList.Add(ComboboxItem<int>.Make((int)SQLConnectionType.ExcelFile, "Excel File"));
-            ServerTypeList.Add(ComboboxItem<int>.Make((int)SQLConnectionType.CSVFile, "CSV File"));
-            ServerTypeList.Add(ComboboxItem<int>.Make((int)SQLConnectionType.Api, "API"));
+            ServerTypeList.Add(ComboboxItem<int>.Make((int)ServerTypeEnum.SQLServer, "SQL Server"));
+            ServerTypeList.Add(ComboboxItem<int>.Make((int)ServerTypeEnum.Oracle, "Oracle"));
+            ServerTypeList.Add(ComboboxItem<int>.Make((int)ServerTypeEnum.Excel, "Excel File"));
+            ServerTypeList.Add(ComboboxItem<int>.Make((int)ServerTypeEnum.CSV, "CSV File"));
+            ServerTypeList.Add(ComboboxItem<int>.Make((int)ServerTypeEnum.API, "API"));
         }
 
         private void HandleWhenServerNameComboboxSelectedIndexChange(SQLConnectionModelUI subQuery)
@@ -841,7 +841,7 @@ namespace SQLServer2MongoDb.Models
             UserName = subQuery.UserName;
             PassWord = subQuery.PassWord;
             
-            if (subQuery.ServerType == (int)SQLConnectionType.Oracle)
+            if (subQuery.ServerType == (int)ServerTypeEnum.Oracle)
             {
                 ServiceName = subQuery.ServiceName;
             }
@@ -909,7 +909,7 @@ namespace SQLServer2MongoDb.Models
         /// </summary>
         private void UpdateCustomApiHeader()
         {
-            if (ServerType != (int)SQLConnectionType.Api)
+            if (ServerType != (int)ServerTypeEnum.API)
             {
                 return;
             }
@@ -951,7 +951,7 @@ namespace SQLServer2MongoDb.Models
             IsTestConnecting = false;
             ErrorMsg = string.Empty;
             
-            if (ServerType == (int)SQLConnectionType.ExcelFile)
+            if (ServerType == (int)ServerTypeEnum.Excel)
             {
                 SQLTableAndViewModel root = SQLTableAndViewModel.MakeRoot("Sheet");
                 SQLTableAndViewModel child = SQLTableAndViewModel.MakeChild(
@@ -966,7 +966,7 @@ namespace SQLServer2MongoDb.Models
                 root.Children.Add(child);
                 TableAndViewList.Add(root);
             }
-            else if (ServerType == (int)SQLConnectionType.CSVFile)
+            else if (ServerType == (int)ServerTypeEnum.CSV)
             {
                 SQLTableAndViewModel root = SQLTableAndViewModel.MakeRoot("File");
                 SQLTableAndViewModel child = SQLTableAndViewModel.MakeChild(
@@ -1030,7 +1030,7 @@ namespace SQLServer2MongoDb.Models
                 // an entry from an earlier connection selected.
                 TableName = string.Empty;
                 TableAndViewList.Clear();
-                if (_serverType == (int)SQLConnectionType.SQLServer)
+                if (_serverType == (int)ServerTypeEnum.SQLServer)
                 {
                     TestConnectDbResult result = await SQLServerHelper.TestConnection(this);
                     if (result.ErrorMsg == null)
@@ -1048,7 +1048,7 @@ namespace SQLServer2MongoDb.Models
                         ErrorMsg = result.ErrorMsg;
                     }
                 }
-                else if (_serverType == (int)SQLConnectionType.Oracle)
+                else if (_serverType == (int)ServerTypeEnum.Oracle)
                 {
                     TestConnectDbResult result = await OracleServerHelper.TestConnection(this);
                     if (result.ErrorMsg == null)
@@ -1066,7 +1066,7 @@ namespace SQLServer2MongoDb.Models
                         ErrorMsg = result.ErrorMsg;
                     }
                 }
-                else if (_serverType == (int)SQLConnectionType.ExcelFile)
+                else if (_serverType == (int)ServerTypeEnum.Excel)
                 {
                     TestConnectDbResult result = await ExcelHelper.GetSheetsAsync(DatabaseName, FileEncoding, true);
                     if (result.ErrorMsg == null)
@@ -1087,7 +1087,7 @@ namespace SQLServer2MongoDb.Models
                         ErrorMsg = result.ErrorMsg;
                     }
                 }
-                else if (_serverType == (int)SQLConnectionType.CSVFile)
+                else if (_serverType == (int)ServerTypeEnum.CSV)
                 {
                     TestConnectDbResult result = await CSVHelper.GetSheetsAsync(DatabaseName, FileEncoding, true);
                     if (result.ErrorMsg == null)
@@ -1207,8 +1207,8 @@ namespace SQLServer2MongoDb.Models
         {
             switch (_serverType)
             {
-                case (int)SQLConnectionType.SQLServer:
-                case (int)SQLConnectionType.Api:
+                case (int)ServerTypeEnum.SQLServer:
+                case (int)ServerTypeEnum.API:
                     IsVisibileOracleConnectInfo = false;
                     IsFolderSync = false;
                     SortFileBy = 0;
@@ -1220,7 +1220,7 @@ namespace SQLServer2MongoDb.Models
                     SyncFolderLevel = 1;
                     EqualsFileName = false;
                     break;
-                case (int)SQLConnectionType.Oracle:
+                case (int)ServerTypeEnum.Oracle:
                     IsVisibileOracleConnectInfo = true;
                     IsFolderSync = false;
                     SortFileBy = 0;
@@ -1237,7 +1237,7 @@ namespace SQLServer2MongoDb.Models
             }
             // Server fields are cleared only when DatabaseName is not exactly empty, so a null
             // DatabaseName also triggers the clearing.
-            if (this._serverType == (int)SQLConnectionType.ExcelFile || this._serverType == (int)SQLConnectionType.CSVFile || this._serverType == (int)SQLConnectionType.Api)
+            if (this._serverType == (int)ServerTypeEnum.Excel || this._serverType == (int)ServerTypeEnum.CSV || this._serverType == (int)ServerTypeEnum.API)
             {
                 // Uses != "" on purpose; see the note above about a null DatabaseName.
                 if (DatabaseName != "")
@@ -1248,7 +1248,7 @@ namespace SQLServer2MongoDb.Models
                     PassWord = "";
                 }
             } 
-            if (this._serverType == (int)SQLConnectionType.Api)
+            if (this._serverType == (int)ServerTypeEnum.API)
             {
                 // API sources count as connected at once, and ServiceName and DatabaseName are
                 // emptied; IsEqual and IsChange compare ServiceName for API, so stale values would
@@ -1269,7 +1269,7 @@ namespace SQLServer2MongoDb.Models
         {
             switch (ServerType)
             {
-                case (int)SQLConnectionType.ExcelFile:
+                case (int)ServerTypeEnum.Excel:
                     System.Windows.Forms.OpenFileDialog dialogExcel = new System.Windows.Forms.OpenFileDialog();
                     dialogExcel.Filter = "Excel (*.xlsx;*.xls)|*.xlsx;*.xls";
                     if (dialogExcel.ShowDialog() == System.Windows.Forms.DialogResult.OK)
@@ -1277,7 +1277,7 @@ namespace SQLServer2MongoDb.Models
                         DatabaseName = dialogExcel.FileName;
                     }
                     break;
-                case (int)SQLConnectionType.CSVFile:
+                case (int)ServerTypeEnum.CSV:
                     System.Windows.Forms.OpenFileDialog dialogCSV = new System.Windows.Forms.OpenFileDialog();
                     dialogCSV.Filter = "CSV (*.csv)|*.csv;*.txt";
                     if (dialogCSV.ShowDialog() == System.Windows.Forms.DialogResult.OK)

@@ -2,14 +2,9 @@ using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
 using SQLServer2MongoDb.Base;
-using SQLServer2MongoDb.Constants;
-using SQLServer2MongoDb.Controls;
-using SQLServer2MongoDb.Controls.Log;
+using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Database;
-using SQLServer2MongoDb.Managements;
 using SQLServer2MongoDb.Models;
-using SQLServer2MongoDb.Rx.Observers;
-using SQLServer2MongoDb.Rx.Util;
 using SQLServer2MongoDb.Settings;
 using SQLServer2MongoDb.Util;
 using SQLServer2MongoDb.ViewModels;
@@ -48,7 +43,7 @@ namespace SQLServer2MongoDb.Services
                 var query = Global.LayoutViewModel.FindQueryById(e.Query.Id);
                 // Only Default jobs with scheduling turned on start by themselves; any other job
                 // runs only when asked.
-                if (query != null && query.Query.QueryType == QueryType.Default && query.Query.Schedule.Enable)
+                if (query != null && query.Query.QueryType == QueryTypeEnum.Main && query.Query.Schedule.Enable)
                 {
                     AutoRun(query, false);
                 }
@@ -69,7 +64,7 @@ namespace SQLServer2MongoDb.Services
         {
             foreach (var query in queries)
             {
-                if (query.Query.QueryType == QueryType.Default && query.Query.Schedule.Enable)
+                if (query.Query.QueryType == QueryTypeEnum.Main && query.Query.Schedule.Enable)
                 {
                     AutoRun(query, false);
                 }
@@ -211,11 +206,11 @@ namespace SQLServer2MongoDb.Services
             }
             // Turning the schedule on or off here starts or stops automatic runs; jobs that are
             // not Default are left alone.
-            if (query.Query.QueryType == QueryType.Default && query.Query.Schedule.Enable)
+            if (query.Query.QueryType == QueryTypeEnum.Main && query.Query.Schedule.Enable)
             {
                 AutoRun(query, isChangeSchedule);
             }
-            else if (query.Query.QueryType == QueryType.Default && !query.Query.Schedule.Enable)
+            else if (query.Query.QueryType == QueryTypeEnum.Main && !query.Query.Schedule.Enable)
             {
                 this.StopAutoRun(query);
             }

@@ -12,7 +12,7 @@ using MongoDB.Driver.Core;
 using System.Threading;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Database;
-using static SQLServer2MongoDb.Base.Enum;
+using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.ViewModels;
 using Newtonsoft.Json;
 using SQLServer2MongoDb.Base;
@@ -116,7 +116,7 @@ namespace SQLServer2MongoDb.Services
                                         // sources compare them as objects. sqlValues[key] throws
                                         // if a row lacks the column, and that exception is logged
                                         // for this document only.
-                                        if (_query.SQLConnectionInfo.ServerType == (int)EnumServerType.Excel || _query.SQLConnectionInfo.ServerType == (int)EnumServerType.CSVFile)
+                                        if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Excel || _query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.CSV)
                                         {
                                             if (Util.Util.IsEqualString(sqlValues[mongoValue.Key], mongoValue.Value) == true)
                                             {
@@ -244,11 +244,11 @@ namespace SQLServer2MongoDb.Services
 
         private List<Dictionary<string, object>> GetDeleteSQLDataValue(Dictionary<string, object> selectColumns)
         {
-            if (_query.SQLConnectionInfo.ServerType == (int)EnumServerType.Excel)
+            if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Excel)
             {
                 return ParseCSVExcelDeleteData(ReadExcelFileData(true), selectColumns);
             }
-            else if (_query.SQLConnectionInfo.ServerType == (int)EnumServerType.CSVFile)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.CSV)
             {
                 return ParseCSVExcelDeleteData(ReadCSVFileData(true), selectColumns);
             }
@@ -265,19 +265,19 @@ namespace SQLServer2MongoDb.Services
 
             List<Dictionary<string, object>> sqlData = null;
             // Any server type other than SQL Server, Excel or CSV is read through Oracle.
-            if (_query.SQLConnectionInfo.ServerType == (int)EnumServerType.SQLServer)
+            if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer)
             {
                 sqlData = SQLServerHelper.GetData<Dictionary<string, object>>(_query.SQLConnectionInfo, sql, new Func<SqlDataReader, Dictionary<string, object>>(da =>
                 {
                     return ParseDeleteSQLDataValue(da, selectColumns);
-                }));
+                }), -1);
             }
             else
             {
                 sqlData = OracleServerHelper.GetData<Dictionary<string, object>>(_query.SQLConnectionInfo, sql, new Func<OracleDataReader, Dictionary<string, object>>(da =>
                 {
                     return ParseDeleteOracleDataValue(da, selectColumns);
-                }));
+                }), -1);
             }
             return sqlData;
         }
@@ -425,7 +425,7 @@ namespace SQLServer2MongoDb.Services
                     // FindQueryById is not null-checked here, unlike in the reset path.
                     // Sub-queries of the SQLServer query type are not marked as syncing and are
                     // not descended into.
-                    if (st.Query.QueryType != EnumQueryType.SQLServer)
+                    if (st.Query.QueryType != QueryTypeEnum.Main)
                     {
                         st.IsSyncing = isSyncing;
                         foreach (var item in st.MappingInfo.MappingColumnInfos)
@@ -455,8 +455,8 @@ namespace SQLServer2MongoDb.Services
                     return SaveStatusEnum.InsertError;
                 }
                 // An empty found document is treated the same as no match, which means an insert.
-                result = foundData == null || foundData.ElementCount == 0 ? SaveStatusEnum.Inserted : SaveStatusEnum.Updated;
-                if (result == SaveStatusEnum.Inserted)
+                result = foundData == null || foundData.ElementCount == 0 ? SaveStatusEnum.Insert : SaveStatusEnum.Update;
+                if (result == SaveStatusEnum.Insert)
                 {
                     ExecuteRowAfter(row);
                     bool insertResult = InsertToMongo(row, dbCollection);
@@ -481,7 +481,7 @@ namespace SQLServer2MongoDb.Services
                 }
                 // The last order value advances only after a successful save, and only for
                 // SQLServer queries that have an order column.
-                if (_query.Query.QueryType == EnumQueryType.SQLServer && _query.InsertAndUpdateInfo.IsNoneOrderColumn == false)
+                if (_query.Query.QueryType == QueryTypeEnum.Main && _query.InsertAndUpdateInfo.IsNoneOrderColumn == false)
                 {
                     _query.LastOrderValue = row.GetSQLColumnValue(this._query.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName);
                 }
@@ -498,7 +498,7 @@ namespace SQLServer2MongoDb.Services
                 }
                 // An exception after the insert or update decision is mapped to the matching error
                 // status.
-                return result == SaveStatusEnum.Inserted ? SaveStatusEnum.InsertError : SaveStatusEnum.UpdateError;
+                return result == SaveStatusEnum.Insert ? SaveStatusEnum.InsertError : SaveStatusEnum.UpdateError;
             }
         }
 

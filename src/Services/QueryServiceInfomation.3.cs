@@ -11,12 +11,10 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using static SQLServer2MongoDb.Services.AppData;
+using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Util;
 using SQLServer2MongoDb.Database;
-using SQLServer2MongoDb.Custom;
 using ICSharpCode.AvalonEdit.Document;
-using SQLServer2MongoDb.Preferences;
 using System.IO.Compression;
 
 namespace SQLServer2MongoDb.Services
@@ -186,15 +184,15 @@ namespace SQLServer2MongoDb.Services
             {
                 return new List<RowInfo>();
             }
-            if (_query.SQLConnectionInfo.ServerType == (int) EnmuConstant.SQLOrExcelOrCSVOrAPI.Excel)
+            if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Excel)
             {
                 return ReadExcelFileData(false);
             }
-            else if (_query.SQLConnectionInfo.ServerType == (int)EnmuConstant.SQLOrExcelOrCSVOrAPI.CSV)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.CSV)
             {
                 return ReadCSVFileData(false);
             }
-            else if(_query.SQLConnectionInfo.ServerType == (int)EnmuConstant.SQLOrExcelOrCSVOrAPI.API)
+            else if(_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.API)
             {
                 return GetAPIData();
             }

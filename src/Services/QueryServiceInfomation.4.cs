@@ -1,11 +1,9 @@
 using Newtonsoft.Json;
-using SQLServer2MongoDb.Core;
+using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Database;
 using SQLServer2MongoDb.Models;
-using SQLServer2MongoDb.Models.Compares;
 using SQLServer2MongoDb.Settings;
 using SQLServer2MongoDb.Util;
-using SQLServer2MongoDb.Util.ProgramProcessor;
 using SQLServer2MongoDb.ViewModels;
 using System;
 using System.Collections.Generic;
@@ -277,7 +275,7 @@ namespace SQLServer2MongoDb.Services
 
             // Only SQL Server and Oracle are queried. Any other server type leaves the list null,
             // so the method returns null.
-            if (_query.SQLConnectionInfo.ServerType == DataServerType.MSSql)
+            if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer)
             {
                 listSqlRowData = SQLServerHelper.GetData<RowInfo>(_query.SQLConnectionInfo, sql,
                             (reader) =>
@@ -286,7 +284,7 @@ namespace SQLServer2MongoDb.Services
 
                             }, limitedData, parameters);
             }
-            else if (_query.SQLConnectionInfo.ServerType == DataServerType.Oracle)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle)
             {
                 listSqlRowData = OracleServerHelper.GetData<RowInfo>(_query.SQLConnectionInfo, sql,
                                         (reader) =>
@@ -503,7 +501,7 @@ namespace SQLServer2MongoDb.Services
                 columnData.IsUpdateChecked = current.IsChecked ? current.IsUpdateChecked : false;
                 columnData.IsUpdateIfNullChecked = current.IsChecked ? current.IsUpdateIfNullChecked : false;
                 // Without an active content converter the comparison defaults to Equal.
-                columnData.CompareValueType = (current.IsChecked && current.HasContentConverter && current.ConverterFunction != null ? current.ConverterFunction.SelectedCompareValue : RewriteDataRowAll.CompareValueTypeEnum.Equal);
+                columnData.CompareValueType = (current.IsChecked && current.HasContentConverter && current.ConverterFunction != null ? current.ConverterFunction.SelectedCompareValue : 0);
                 columnData.HasCheckInsertFunc = columnData.IsInsertChecked && current.CheckInsertFunction != null && current.CheckInsertFunction.IsValid;
                 columnData.HasCheckUpdateFunc = columnData.IsUpdateChecked && current.CheckUpdateFunction != null && current.CheckUpdateFunction.IsValid;
 
@@ -740,7 +738,7 @@ namespace SQLServer2MongoDb.Services
                 columnData.IsInsertNotNullChecked = current.IsChecked ? current.IsInsertNotNullChecked : false;
                 columnData.IsUpdateChecked = current.IsChecked ? current.IsUpdateChecked : false;
                 columnData.IsUpdateIfNullChecked = current.IsChecked ? current.IsUpdateIfNullChecked : false;
-                columnData.CompareValueType = (current.IsChecked && current.HasContentConverter && current.ConverterFunction != null ? current.ConverterFunction.SelectedCompareValue : RewriteDataRowAll.CompareValueTypeEnum.Equal);
+                columnData.CompareValueType = (current.IsChecked && current.HasContentConverter && current.ConverterFunction != null ? current.ConverterFunction.SelectedCompareValue : 0);
                 columnData.HasCheckInsertFunc = columnData.IsInsertChecked && current.CheckInsertFunction != null && current.CheckInsertFunction.IsValid;
                 columnData.HasCheckUpdateFunc = columnData.IsUpdateChecked && current.CheckUpdateFunction != null && current.CheckUpdateFunction.IsValid;
 

@@ -129,10 +129,10 @@ namespace SQLServer2MongoDb.Services
                     // result was saved as an insert or an update.
                     rowInfo.LastSubQueryMongoData = columnInfo.SubQueryMongoData;
 
-                    return CSharpScriptEngine.ExcuteQueryConverter(typeof(CSharpScriptEngine), _mongoDbCollection, _query, columnInfo, null, null, rowInfo.SQLServerRowData, columnInfo.SubQueryMongoData);
+                    return CSharpScriptEngine.ExcuteQueryConverter(_mongoDbCollection, _query, columnInfo, null, null, rowInfo.SQLServerRowData, columnInfo.SubQueryMongoData);
                 }
 
-                return CSharpScriptEngine.ExcuteQueryConverter(typeof(CSharpScriptEngine), _mongoDbCollection, _query, columnInfo, null, null, rowInfo.SQLServerRowData);
+                return CSharpScriptEngine.ExcuteQueryConverter(_mongoDbCollection, _query, columnInfo, null, null, rowInfo.SQLServerRowData);
             }
 
             return columnInfo.SQLDataValue;
@@ -223,10 +223,10 @@ namespace SQLServer2MongoDb.Services
 
                     rowInfo.LastSubQueryMongoData = columnInfo.SubQueryMongoData;
 
-                    return CSharpScriptEngine.ExcuteQueryConverter(typeof(CSharpScriptEngine), _mongoDbCollection, _query, columnInfo, columnData, cacheColumnData, rowInfo.SQLServerRowData, columnInfo.SubQueryMongoData);
+                    return CSharpScriptEngine.ExcuteQueryConverter(_mongoDbCollection, _query, columnInfo, columnData, cacheColumnData, rowInfo.SQLServerRowData, columnInfo.SubQueryMongoData);
                 }
 
-                return CSharpScriptEngine.ExcuteQueryConverter(typeof(CSharpScriptEngine), _mongoDbCollection, _query, columnInfo, columnData, cacheColumnData, rowInfo.SQLServerRowData);
+                return CSharpScriptEngine.ExcuteQueryConverter(_mongoDbCollection, _query, columnInfo, columnData, cacheColumnData, rowInfo.SQLServerRowData);
             }
 
             return null;

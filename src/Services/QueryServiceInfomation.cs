@@ -9,13 +9,10 @@ using Newtonsoft.Json;
 using System.IO;
 using System.Data.SqlClient;
 using SQLServer2MongoDb.Database;
-using SQLServer2MongoDb.Scripts;
 using MongoDB.Bson;
-using static TableColumnMapToMongo.Util.ReplacementHelper;
 using SQLServer2MongoDb.Models;
-using SQLServer2MongoDb.Models.DataIntegrity;
 using SQLServer2MongoDb.Settings;
-using static SQLServer2MongoDb.Base.Enum;
+using SQLServer2MongoDb.Base.Enum;
 
 namespace SQLServer2MongoDb.Services
 {
@@ -106,7 +103,7 @@ namespace SQLServer2MongoDb.Services
 
         public void AutoRun(bool update)
         {
-            if (_query.Query.QueryType != QueryTypeEnum.Sql || !_query.Query.Schedule.Enable)
+            if (_query.Query.QueryType != QueryTypeEnum.Main || !_query.Query.Schedule.Enable)
             {
                 return;
             }

@@ -75,8 +75,8 @@ namespace SQLServer2MongoDb.Settings
                         // path instead of a server name.
                         switch (query.SQLConnectionInfo.ServerType)
                         {
-                            case (int)SQLServer2MongoDb.Constants.ServerType.CsvFile:
-                            case (int)SQLServer2MongoDb.Constants.ServerType.CoreFile:
+                            case (int)SQLServer2MongoDb.Base.Enum.ServerTypeEnum.CSV:
+                            case (int)SQLServer2MongoDb.Base.Enum.ServerTypeEnum.Excel:
                                 {
                                     if(String.IsNullOrEmpty(query.SQLConnectionInfo.DatabaseName))
                                     {

@@ -1,7 +1,7 @@
 namespace SQLServer2MongoDb.Util
 {
     using Base;
-    using Base.Enums;
+    using Base.Enum;
     using SQLServer2MongoDb.Models;
     using System;
 

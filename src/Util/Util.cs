@@ -16,7 +16,7 @@ namespace SQLServer2MongoDb.Util
         /// <summary>
         /// Chuyển đổi text thành text viết thường không dấu
         /// </summary>
-        public static string ToUnsignedLowerText(string text)
+        public static string ToUnsignedLowerText(this string text)
         {
             if (string.IsNullOrWhiteSpace(text))
             {
@@ -46,7 +46,7 @@ namespace SQLServer2MongoDb.Util
         /// Parses through ToString, so null, empty text and values outside the int range all give
         /// the default.
         /// </summary>
-        public static int ParseInt(object value, int defaultValue = -1)
+        public static int ParseInt(this object value, int defaultValue = -1)
         {
             if (value == null)
             {
@@ -69,7 +69,7 @@ namespace SQLServer2MongoDb.Util
         /// <summary>
         /// Deep clone object
         /// </summary>
-        public static T DeepClone<T>(object obj)
+        public static T DeepClone<T>(this T obj)
         {
             // Goes through JSON, so only what Json.NET serializes is copied, and T needs a
             // constructor it can use.

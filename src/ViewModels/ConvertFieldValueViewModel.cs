@@ -730,7 +730,7 @@ namespace SQLServer2MongoDb.ViewModels
                     // Connections of server type Other show the raw TableName; all others show
                     // NaturalTableName.
                     this.SubQueries.Add(ComboboxItem<Guid>.Make(item.Query.Id,
-                        $"{item.Query.Name} [{(item.SQLConnectionInfo.ServerType == SQLServerTypeEnum.Other ? item.SQLConnectionInfo.TableName : item.SQLConnectionInfo.NaturalTableName)}]"));
+                        $"{item.Query.Name} [{(item.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.API ? item.SQLConnectionInfo.TableName : item.SQLConnectionInfo.NaturalTableName)}]"));
                 }
             }
 

@@ -1,6 +1,5 @@
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Base.Enum;
-using SQLServer2MongoDb.Exceptions;
 using SQLServer2MongoDb.Helpers;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Services;
@@ -138,9 +137,9 @@ namespace SQLServer2MongoDb.ViewModels
 
             foreach (var item in _queryTabs)
             {
-                if(item.Query.QueryType != QueryTypeEnum.MainQuery && SubQueryHasUse(item.Query.Id)) continue;
+                if(item.Query.QueryType != QueryTypeEnum.Main && SubQueryHasUse(item.Query.Id)) continue;
 
-                if (item.Query.QueryType == QueryTypeEnum.MainQuery)
+                if (item.Query.QueryType == QueryTypeEnum.Main)
                 {
                     // Refreshes the main query's own sub-query tabs from the full list, so edits
                     // to sub-queries show up there.
@@ -191,7 +190,7 @@ namespace SQLServer2MongoDb.ViewModels
 
             foreach (var query in _queryTabs)
             {
-                if (query.Query.QueryType == QueryTypeEnum.MainQuery)
+                if (query.Query.QueryType == QueryTypeEnum.Main)
                 {
                     queries.Add(ComboboxItem<Guid>.Make(query.Query.Id, query.Query.DisplayName));
                 }

@@ -21,7 +21,7 @@ namespace SQLServer2MongoDb.Windows
 
             foreach(var query in config.QuerySetting.QueryList)
             {
-                if (query.Query.QueryType == Entities.QueryType.MainQuery)
+                if (query.Query.QueryType == Base.Enum.QueryTypeEnum.Main)
                     _queries.Add(new ConfigQuery(query, 0, null));
             }
 

@@ -131,7 +131,7 @@ namespace SQLServer2MongoDb.Windows
                     queryVm.LastOrderValue = null;
                     queryVm.Query.Schedule.NextProcessTime = null;
 
-                    if (queryVm.Query.QueryType == global::SQLServer2MongoDb.Base.Enum.QueryTypeEnum.QueryAtStartUp)
+                    if (queryVm.Query.QueryType == global::SQLServer2MongoDb.Base.Enum.QueryTypeEnum.Main && queryVm.Query.Schedule.Enable)
                     {
                         totalQueryAutoStart++;
                     }

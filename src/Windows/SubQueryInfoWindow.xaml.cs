@@ -1,5 +1,4 @@
 using SQLServer2MongoDb.Base;
-using SQLServer2MongoDb.Controls;
 using SQLServer2MongoDb.ViewModels;
 using System.Windows;
 using System.Windows.Controls;

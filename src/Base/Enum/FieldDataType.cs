@@ -37,6 +37,7 @@ namespace SQLServer2MongoDb.Base.Enum
         DoubleArray,
         DateTimeArray,
         BooleanArray,
-        BsonValue
+        BsonValue,
+        None
     }
 }
