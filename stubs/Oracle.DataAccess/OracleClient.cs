@@ -1,0 +1,124 @@
+// Stand-in for Oracle.DataAccess.Client (ODP.NET): no Oracle client or server can be had in this
+// build, so these classes only carry the calls the program makes. Opening a connection, reading or
+// filling throws an OracleException naming this stand-in; nothing here ever returns data.
+using System;
+using System.Collections.Generic;
+using System.Data;
+
+namespace Oracle.DataAccess.Client
+{
+    public class OracleException : Exception
+    {
+        internal OracleException()
+            : base("Oracle client not available: this build uses the Oracle.DataAccess stand-in in stubs/, which cannot connect to an Oracle server.")
+        {
+        }
+    }
+
+    public class OracleConnection : IDisposable
+    {
+        public OracleConnection(string connectionString)
+        {
+        }
+
+        public void Open()
+        {
+            throw new OracleException();
+        }
+
+        public void Close()
+        {
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class OracleParameter
+    {
+        public OracleParameter(string parameterName, object value)
+        {
+            ParameterName = parameterName;
+            Value = value;
+        }
+
+        public string ParameterName { get; }
+
+        public object Value { get; }
+    }
+
+    public class OracleParameterCollection
+    {
+        private readonly List<OracleParameter> _parameters = new List<OracleParameter>();
+
+        public OracleParameter Add(OracleParameter parameter)
+        {
+            _parameters.Add(parameter);
+            return parameter;
+        }
+
+        public OracleParameter Add(string parameterName, object value)
+        {
+            return Add(new OracleParameter(parameterName, value));
+        }
+    }
+
+    public class OracleCommand : IDisposable
+    {
+        public OracleCommand(string commandText, OracleConnection connection)
+        {
+        }
+
+        /// <summary>In seconds.</summary>
+        public int CommandTimeout { get; set; }
+
+        public OracleParameterCollection Parameters { get; } = new OracleParameterCollection();
+
+        public OracleDataReader ExecuteReader()
+        {
+            throw new OracleException();
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class OracleDataReader : IDisposable
+    {
+        private OracleDataReader()
+        {
+        }
+
+        public object this[string name]
+        {
+            get { throw new OracleException(); }
+        }
+
+        public bool Read()
+        {
+            throw new OracleException();
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class OracleDataAdapter : IDisposable
+    {
+        public OracleDataAdapter(OracleCommand selectCommand)
+        {
+        }
+
+        public int Fill(DataTable dataTable)
+        {
+            throw new OracleException();
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+}
