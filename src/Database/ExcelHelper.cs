@@ -420,7 +420,7 @@ namespace SQLServer2MongoDb.Database
         /// shrinks across calls; the header is found when it becomes empty. A name matches only
         /// after normalization, e.g. "Số Lượng" becomes "so luong".
         /// </summary>
-        private static bool ContainsRequiredColumns(DataRow row, List<string> requiredColumns, Action<string> onBeforeReadRow)
+        internal static bool ContainsRequiredColumns(DataRow row, List<string> requiredColumns, Action<string> onBeforeReadRow)
         {
             foreach (var columnValue in row.ItemArray)
             {
@@ -570,7 +570,7 @@ namespace SQLServer2MongoDb.Database
         /// bound to the first cell that matches by exact name, prefix or substring; later matches
         /// for the same key are ignored.
         /// </summary>
-        private static Dictionary<int, int> ParseSupportColumnsIndex(DataRow row, Dictionary<int, ColumnImportInfo> supportColumns, int totalColumn = -1)
+        internal static Dictionary<int, int> ParseSupportColumnsIndex(DataRow row, Dictionary<int, ColumnImportInfo> supportColumns, int totalColumn = -1)
         {
             var result = new Dictionary<int, int>();
             var columnIndex = -1;
