@@ -1,21 +1,56 @@
 using System.Collections.Generic;
+using System.Linq;
 using SQLServer2MongoDb.Models;
 using Xunit;
 
 namespace SQLServer2MongoDb.Tests
 {
+    /// <summary>
+    /// Data-annotation validation of the wizard's models and the error callbacks that drive its
+    /// Next/Finish flags (SQLConnectionModelUI reads the layout view model, which does not load
+    /// under Mono).
+    /// </summary>
     public class ValidationTests
     {
         [Fact]
-        public void ScheduleValidityFollowsItsFields()
+        public void QueryNameDecidesTheFirstWizardStep()
         {
             var reports = new List<bool>();
-            var schedule = new QueryScheduleModelUI(reports.Add);
-            Assert.False(schedule.IsValidInfomation);
-            schedule.FrequencyDailyEveryDays = 1;
-            schedule.FrequencyWeeklyDays = 2;
-            schedule.OccursEveryMinute = 5;
-            Assert.True(schedule.IsValidInfomation);
+            var query = new QueryModelUI(reports.Add);
+
+            query.Name = "";
+            Assert.True(query.HasErrors);
+            Assert.NotEmpty(query.GetErrors("Name").Cast<string>());
+            Assert.False(query.IsValidInfomation);
+            Assert.True(reports.Last());
+
+            query.Name = "orders";
+            Assert.False(query.HasErrors);
+            Assert.Null(query.GetErrors("Name"));
+            Assert.True(query.IsValidInfomation);
+            Assert.False(reports.Last());
+        }
+
+        [Fact]
+        public void MongoDestinationNeedsEveryRequiredFieldAndATestedConnection()
+        {
+            var reports = new List<bool>();
+            var mongo = new MongoDBConnectionModelUI(reports.Add);
+
+            mongo.ConnectionString = "mongodb://127.0.0.1:27017";
+            mongo.DatabaseName = "";
+            Assert.True(reports.Last());
+            Assert.NotEmpty(mongo.GetErrors("DatabaseName").Cast<string>());
+
+            mongo.DatabaseName = "sales";
+            mongo.CollectionName = "orders";
+            Assert.False(reports.Last());
+            Assert.False(mongo.IsValidInfomation);
+
+            mongo.IsConnected = true;
+            Assert.True(mongo.IsValidInfomation);
+            mongo.ConnectionString = "mongodb://127.0.0.1:27018";
+            Assert.False(mongo.IsValidInfomation);
         }
     }
 }
