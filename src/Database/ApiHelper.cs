@@ -512,12 +512,21 @@ namespace SQLServer2MongoDb.Database
         {
             if (isShowMsgBox)
             {
-                MessageBox.Show(msg, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                ShowMessageBox(msg);
             }
             else
             {
                 throw new Exception(msg);
             }
+        }
+
+        /// <summary>
+        /// Kept apart, as in CSVHelper, so that WPF is loaded only when a box is shown and the
+        /// thrown errors of background reads need no UI.
+        /// </summary>
+        private static void ShowMessageBox(string msg)
+        {
+            MessageBox.Show(msg, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
         #endregion

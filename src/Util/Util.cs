@@ -39,7 +39,9 @@ namespace SQLServer2MongoDb.Util
             // hand.
             sb = sb.Replace('đ', 'd');
 
-            return sb.ToString().Normalize(NormalizationForm.FormD);
+            // Line breaks go as in ExcelHelper.ToUnsignedLowerText, which the file readers compare
+            // header cells with, so a column named by a wrapped header cell is found again.
+            return sb.ToString().Normalize(NormalizationForm.FormD).Replace("\n", "");
         }
 
         /// <summary>
