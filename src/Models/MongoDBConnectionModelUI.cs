@@ -26,7 +26,9 @@ namespace SQLServer2MongoDb.Models
         }
 
         #region Private variables
-        private string _connectionString;
+        // Defaults like SQLConnectionModelUI's; Finish needs a connection string even for a Data
+        // query, whose wizard ends before the MongoDB page.
+        private string _connectionString = "mongodb://localhost:27017";
         private string _databaseName;
         private string _userName;
         private string _passWord;
