@@ -139,8 +139,8 @@ namespace SQLServer2MongoDb.Database
         }
 
         /// <summary>
-        /// Counterpart of ExcelHelper.ReadExcel, with the same header search, required and
-        /// supported columns, line count and early stop; every field is a string and a short row
+        /// Counterpart of ExcelHelper.ReadExcel, through its row loop (header search, required and
+        /// supported columns, line count and early stop); every field is a string and a short row
         /// has DBNull in its missing fields.
         /// </summary>
         public static List<T> ReadData<T>(string filePath, string tableName, int fileEncoding, int delimiter, Dictionary<string, string> requiredColumns,
@@ -164,42 +164,11 @@ namespace SQLServer2MongoDb.Database
                 {
                     table.Columns.Add("F" + (c + 1), typeof(string));
                 }
-
-                int i = 0;
-                int checkStartRowIndex = 0;
                 foreach (var record in records)
                 {
-                    if (startRowIndex != -1)
-                    {
-                        if (++checkStartRowIndex < startRowIndex) continue;
-                    }
-                    var row = table.NewRow();
-                    row.ItemArray = record;
-                    if (!processInfo.IsFoundFirstRow && totalColumn == -1 && requiredColumns != null)
-                    {
-                        if (ExcelHelper.ContainsRequiredColumns(row, requiredColumnsList, onBeforeReadRow))
-                        {
-                            processInfo.IsFoundFirstRow = true;
-                            processInfo.SupportColumnsIndex = ExcelHelper.ParseSupportColumnsIndex(row, supportColumns);
-                            processInfo.SupportColumnsInfo = supportColumns;
-                        }
-                        continue;
-                    }
-                    else if (!processInfo.IsFoundFirstRow && totalColumn != -1 && requiredColumns != null)
-                    {
-                        processInfo.IsFoundFirstRow = true;
-                        processInfo.SupportColumnsIndex = ExcelHelper.ParseSupportColumnsIndex(row, supportColumns, totalColumn);
-                        processInfo.SupportColumnsInfo = supportColumns;
-                        requiredColumnsList.Clear();
-                    }
-                    processInfo.Line = i++;
-                    var model = func(row, processInfo);
-                    if (model != null)
-                    {
-                        result.Add(model);
-                    }
-                    if (processInfo.IsBreak) break;
+                    table.Rows.Add(record);
                 }
+                ExcelHelper.ReadRows(table, requiredColumns, requiredColumnsList, supportColumns, func, startRowIndex, totalColumn, onBeforeReadRow, processInfo, result);
             }
             catch (Exception ex)
             {

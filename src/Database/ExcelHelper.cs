@@ -420,7 +420,7 @@ namespace SQLServer2MongoDb.Database
         /// shrinks across calls; the header is found when it becomes empty. A name matches only
         /// after normalization, e.g. "Số Lượng" becomes "so luong".
         /// </summary>
-        internal static bool ContainsRequiredColumns(DataRow row, List<string> requiredColumns, Action<string> onBeforeReadRow)
+        private static bool ContainsRequiredColumns(DataRow row, List<string> requiredColumns, Action<string> onBeforeReadRow)
         {
             foreach (var columnValue in row.ItemArray)
             {
@@ -570,7 +570,7 @@ namespace SQLServer2MongoDb.Database
         /// bound to the first cell that matches by exact name, prefix or substring; later matches
         /// for the same key are ignored.
         /// </summary>
-        internal static Dictionary<int, int> ParseSupportColumnsIndex(DataRow row, Dictionary<int, ColumnImportInfo> supportColumns, int totalColumn = -1)
+        private static Dictionary<int, int> ParseSupportColumnsIndex(DataRow row, Dictionary<int, ColumnImportInfo> supportColumns, int totalColumn = -1)
         {
             var result = new Dictionary<int, int>();
             var columnIndex = -1;
@@ -683,50 +683,7 @@ namespace SQLServer2MongoDb.Database
                         }
                         if (dt.Rows.Count > 0)
                         {
-                            int i = 0;
-                            int checkStartRowIndex = 0;
-                            foreach (DataRow row in dt.Rows)
-                            {
-                                // startRowIndex is one-based: with startRowIndex = 3 the first two
-                                // rows are skipped, because the counter is incremented before the
-                                // comparison. A value of -1 disables skipping.
-                                if (startRowIndex != -1)
-                                {
-                                    if (++checkStartRowIndex < startRowIndex) continue;
-                                }
-                                // Until a row containing every required column name is found, each
-                                // scanned row is consumed as a candidate header and never passed
-                                // to func. If no row matches, no items are produced and the
-                                // leftover required names are reported below.
-                                if (!processInfo.IsFoundFirstRow && totalColumn == -1 && requiredColumns != null)
-                                {
-                                    if (ContainsRequiredColumns(row, requiredColumnsList, onBeforeReadRow))
-                                    {
-                                        processInfo.IsFoundFirstRow = true;
-                                        processInfo.SupportColumnsIndex = ParseSupportColumnsIndex(row, supportColumns);
-                                        processInfo.SupportColumnsInfo = supportColumns;
-                                    }
-                                    continue;
-                                }
-                                else if (!processInfo.IsFoundFirstRow && totalColumn != -1 && requiredColumns != null)
-                                {
-                                    processInfo.IsFoundFirstRow = true;
-                                    processInfo.SupportColumnsIndex = ParseSupportColumnsIndex(row, supportColumns, totalColumn);
-                                    processInfo.SupportColumnsInfo = supportColumns;
-                                    requiredColumnsList.Clear();
-                                }
-                                // Line counts only rows handed to func, starting at 0, so it
-                                // excludes skipped rows and the header row.
-                                processInfo.Line = i++;
-                                var model = func(row, processInfo);
-                                if (model != null)
-                                {
-                                    result.Add(model);
-                                }
-                                // func can stop the read early by setting IsBreak; the row it just
-                                // returned has already been added.
-                                if (processInfo.IsBreak) break;
-                            }
+                            ReadRows(dt, requiredColumns, requiredColumnsList, supportColumns, func, startRowIndex, totalColumn, onBeforeReadRow, processInfo, result);
                         }
                     }
                     excelConn.Close();
@@ -756,6 +713,60 @@ namespace SQLServer2MongoDb.Database
                 RemoveExcelTempPath(tempFilePath);
             }
             return result;
+        }
+
+        /// <summary>
+        /// The row loop of ReadExcel, shared with CSVHelper.ReadData: the rows of dt go to func
+        /// from the header on, and what func returns is added to result.
+        /// </summary>
+        internal static void ReadRows<T>(DataTable dt, Dictionary<string, string> requiredColumns, List<string> requiredColumnsList,
+            Dictionary<int, ColumnImportInfo> supportColumns, Func_DataRowToItem<T> func, int startRowIndex, int totalColumn, Action<string> onBeforeReadRow,
+            ReadExcelProcessInfo processInfo, List<T> result)
+        {
+            int i = 0;
+            int checkStartRowIndex = 0;
+            foreach (DataRow row in dt.Rows)
+            {
+                // startRowIndex is one-based: with startRowIndex = 3 the first two
+                // rows are skipped, because the counter is incremented before the
+                // comparison. A value of -1 disables skipping.
+                if (startRowIndex != -1)
+                {
+                    if (++checkStartRowIndex < startRowIndex) continue;
+                }
+                // Until a row containing every required column name is found, each
+                // scanned row is consumed as a candidate header and never passed
+                // to func. If no row matches, no items are produced and the
+                // leftover required names are reported by the caller.
+                if (!processInfo.IsFoundFirstRow && totalColumn == -1 && requiredColumns != null)
+                {
+                    if (ContainsRequiredColumns(row, requiredColumnsList, onBeforeReadRow))
+                    {
+                        processInfo.IsFoundFirstRow = true;
+                        processInfo.SupportColumnsIndex = ParseSupportColumnsIndex(row, supportColumns);
+                        processInfo.SupportColumnsInfo = supportColumns;
+                    }
+                    continue;
+                }
+                else if (!processInfo.IsFoundFirstRow && totalColumn != -1 && requiredColumns != null)
+                {
+                    processInfo.IsFoundFirstRow = true;
+                    processInfo.SupportColumnsIndex = ParseSupportColumnsIndex(row, supportColumns, totalColumn);
+                    processInfo.SupportColumnsInfo = supportColumns;
+                    requiredColumnsList.Clear();
+                }
+                // Line counts only rows handed to func, starting at 0, so it
+                // excludes skipped rows and the header row.
+                processInfo.Line = i++;
+                var model = func(row, processInfo);
+                if (model != null)
+                {
+                    result.Add(model);
+                }
+                // func can stop the read early by setting IsBreak; the row it just
+                // returned has already been added.
+                if (processInfo.IsBreak) break;
+            }
         }
 
         public delegate void Func_DataToObjectArray<T>(T item, object[] output);
