@@ -154,7 +154,7 @@ namespace SQLServer2MongoDb.Database
                 FileName = Path.GetFileName(path),
                 SheetName = tableName,
             };
-            var requiredColumnsList = requiredColumns == null ? new List<string>() : requiredColumns.Keys.ToList();
+            var requiredColumnsList = ExcelHelper.ConvertRequiredColumnsToList(requiredColumns);
             try
             {
                 var records = ReadRecords(path, fileEncoding, delimiter);

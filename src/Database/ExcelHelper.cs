@@ -637,7 +637,7 @@ namespace SQLServer2MongoDb.Database
             return result;
         }
 
-        private static List<string> ConvertRequiredColumnsToList(Dictionary<string, string> requiredColumns)
+        internal static List<string> ConvertRequiredColumnsToList(Dictionary<string, string> requiredColumns)
         {
             var result = new List<string>();
             if (requiredColumns == null) return result;
