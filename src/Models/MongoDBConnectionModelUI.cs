@@ -210,14 +210,9 @@ namespace SQLServer2MongoDb.Models
         /// </summary>
         public MongoDBConnectionModelUI Clone()
         {
-            return new MongoDBConnectionModelUI(null)
-            {
-                ConnectionString = this.ConnectionString,
-                DatabaseName = this.DatabaseName,
-                UserName = this.UserName,
-                PassWord = this.PassWord,
-                CollectionName = this.CollectionName
-            };
+            var clone = new MongoDBConnectionModelUI(null);
+            clone.CopyFrom(this);
+            return clone;
         }
 
         public void CopyFrom(MongoDBConnectionModelUI src)
