@@ -7,13 +7,10 @@ namespace SQLServer2MongoDb.Database
     /// </summary>
     public class MongoDb
     {
-        private MongoClient _client;
-
         public IMongoDatabase db { get; private set; }
 
         public MongoDb(MongoClient client, string databaseName)
         {
-            _client = client;
             db = client.GetDatabase(databaseName);
         }
 
@@ -30,7 +27,6 @@ namespace SQLServer2MongoDb.Database
         public void Close()
         {
             db = null;
-            _client = null;
         }
     }
 }
