@@ -56,7 +56,7 @@ namespace Xceed.Wpf.Toolkit
             remove { RemoveHandler(CancelEvent, value); }
         }
 
-        /// <summary>Raised by the Finish button; the wizard does nothing more, whether or not a handler sets Cancel.</summary>
+        /// <summary>Raised by the Finish button; the wizard does nothing more.</summary>
         public event CancelRoutedEventHandler Finish
         {
             add { AddHandler(FinishEvent, value); }
@@ -136,7 +136,6 @@ namespace Xceed.Wpf.Toolkit
             _nextButton.IsEnabled = page != null && !isLast && page.CanSelectNextPage;
             _finishButton.Visibility = page != null && (isLast || page.CanFinish) ? Visibility.Visible : Visibility.Collapsed;
             _finishButton.IsEnabled = page != null && page.CanFinish;
-            _cancelButton.IsEnabled = page == null || page.CanCancel;
         }
     }
 }

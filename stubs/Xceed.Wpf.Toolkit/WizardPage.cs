@@ -21,8 +21,6 @@ namespace Xceed.Wpf.Toolkit
         /// <summary>Enables Finish on this page and shows it beside Next; the last page always shows Finish.</summary>
         public static readonly DependencyProperty CanFinishProperty = RegisterFlag("CanFinish", false);
 
-        public static readonly DependencyProperty CanCancelProperty = RegisterFlag("CanCancel", true);
-
         public static readonly RoutedEvent EnterEvent = EventManager.RegisterRoutedEvent(
             "Enter", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(WizardPage));
 
@@ -64,12 +62,6 @@ namespace Xceed.Wpf.Toolkit
         {
             get { return (bool)GetValue(CanFinishProperty); }
             set { SetValue(CanFinishProperty, value); }
-        }
-
-        public bool CanCancel
-        {
-            get { return (bool)GetValue(CanCancelProperty); }
-            set { SetValue(CanCancelProperty, value); }
         }
 
         public event RoutedEventHandler Enter

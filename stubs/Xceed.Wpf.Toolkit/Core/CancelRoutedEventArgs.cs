@@ -1,5 +1,5 @@
-// Stand-in for Xceed.Wpf.Toolkit.Core's CancelRoutedEventArgs: routed event data a handler can
-// cancel, used by the Wizard's Finish event.
+// Stand-in for Xceed.Wpf.Toolkit.Core's CancelRoutedEventArgs: the routed event data of the
+// Wizard's Finish event.
 using System.Windows;
 
 namespace Xceed.Wpf.Toolkit.Core
@@ -12,8 +12,6 @@ namespace Xceed.Wpf.Toolkit.Core
             : base(routedEvent, source)
         {
         }
-
-        public bool Cancel { get; set; }
 
         protected override void InvokeEventHandler(System.Delegate genericHandler, object genericTarget)
         {
