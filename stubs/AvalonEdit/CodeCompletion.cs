@@ -9,7 +9,6 @@ using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
 
@@ -17,17 +16,8 @@ namespace ICSharpCode.AvalonEdit.CodeCompletion
 {
     public interface ICompletionData
     {
-        ImageSource Image { get; }
-
-        /// <summary>The text the item stands for.</summary>
-        string Text { get; }
-
         /// <summary>What the list shows for the item.</summary>
         object Content { get; }
-
-        object Description { get; }
-
-        double Priority { get; }
 
         /// <summary>Puts the item into the document in place of completionSegment.</summary>
         void Complete(TextArea textArea, ISegment completionSegment, EventArgs insertionRequestEventArgs);
