@@ -2,7 +2,6 @@
 // build, so these classes only carry the calls the program makes. Opening a connection, reading or
 // filling throws an OracleException naming this stand-in; nothing here ever returns data.
 using System;
-using System.Collections.Generic;
 using System.Data;
 
 namespace Oracle.DataAccess.Client
@@ -35,32 +34,22 @@ namespace Oracle.DataAccess.Client
         }
     }
 
+    /// <summary>Nothing is ever executed, so the parameters are not kept.</summary>
     public class OracleParameter
     {
         public OracleParameter(string parameterName, object value)
         {
-            ParameterName = parameterName;
-            Value = value;
         }
-
-        public string ParameterName { get; }
-
-        public object Value { get; }
     }
 
     public class OracleParameterCollection
     {
-        private readonly List<OracleParameter> _parameters = new List<OracleParameter>();
-
-        public OracleParameter Add(OracleParameter parameter)
+        public void Add(OracleParameter parameter)
         {
-            _parameters.Add(parameter);
-            return parameter;
         }
 
-        public OracleParameter Add(string parameterName, object value)
+        public void Add(string parameterName, object value)
         {
-            return Add(new OracleParameter(parameterName, value));
         }
     }
 
