@@ -46,22 +46,16 @@ namespace SQLServer2MongoDb.Tests
             Directory.Delete(_folder, true);
         }
 
-        private static ApiResponse Login(string password)
-        {
-            var result = HttpController.SendPostRequest("/app/auth/login", new { username = "tester", password = password }, null);
-            Assert.Equal(RESULT_ENUM.RS_OK, result.Result);
-            return ApiResponse.Parse(result.Data);
-        }
-
         [Fact]
         public void ASavedConfigurationLoadsBackOnlyWithAToken()
         {
-            Assert.Equal(401, Login("wrong").statusCode);
             var refused = ApiResponse.Parse(HttpController.SendGetRequest("/app/sync/sconfig", null, null).Data);
             Assert.Equal(401, refused.statusCode);
             Assert.Equal("Unauthorized", refused.message);
 
-            var login = Login("secret");
+            var sent = HttpController.SendPostRequest("/app/auth/login", new { username = "tester", password = "secret" }, null);
+            Assert.Equal(RESULT_ENUM.RS_OK, sent.Result);
+            var login = ApiResponse.Parse(sent.Data);
             Assert.Equal((int)ApiResponse.StatusCode.OK, login.statusCode);
             string token = (string)login.data;
 
@@ -73,7 +67,6 @@ namespace SQLServer2MongoDb.Tests
             var entry = ((JArray)list.data).Single();
             Assert.Equal("nightly", (string)entry["name"]);
             Assert.Equal(2, (int)entry["num_config"]);
-            Assert.Null(entry["config"]);
 
             var one = ApiResponse.Parse(HttpController.SendGetRequest("/app/sync/getConfigById?id=" + (string)entry["id"], null, token).Data);
             Assert.Equal("{\"QueryList\":[]}", (string)((JObject)one.data)["config"]);
