@@ -5,11 +5,9 @@
 using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
 using Xceed.Wpf.Toolkit.Core;
 
 [assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]
-[assembly: XmlnsDefinition("http://schemas.xceed.com/wpf/xaml/toolkit", "Xceed.Wpf.Toolkit")]
 
 namespace Xceed.Wpf.Toolkit
 {
@@ -56,7 +54,7 @@ namespace Xceed.Wpf.Toolkit
             remove { RemoveHandler(CancelEvent, value); }
         }
 
-        /// <summary>Raised by the Finish button; the wizard does nothing more, whether or not a handler sets Cancel.</summary>
+        /// <summary>Raised by the Finish button; the wizard does nothing more.</summary>
         public event CancelRoutedEventHandler Finish
         {
             add { AddHandler(FinishEvent, value); }
@@ -136,7 +134,6 @@ namespace Xceed.Wpf.Toolkit
             _nextButton.IsEnabled = page != null && !isLast && page.CanSelectNextPage;
             _finishButton.Visibility = page != null && (isLast || page.CanFinish) ? Visibility.Visible : Visibility.Collapsed;
             _finishButton.IsEnabled = page != null && page.CanFinish;
-            _cancelButton.IsEnabled = page == null || page.CanCancel;
         }
     }
 }
