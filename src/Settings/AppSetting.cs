@@ -326,6 +326,7 @@ namespace SQLServer2MongoDb.Settings
                 difQuery.SQLConnectionInfo = _query.SQLConnectionInfo;
                 difQuery.InsertAndUpdateInfo = _query.InsertAndUpdateInfo;
                 difQuery.Query = _query.Query;
+                difQuery.LastOrderValue = _query.LastOrderValue;
                 this.Save();
             }
         }

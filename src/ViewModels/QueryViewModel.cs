@@ -26,7 +26,6 @@ namespace SQLServer2MongoDb.ViewModels
         [JsonIgnore]
         public string CurrentPage { get; set; } = "InfoPage";
 
-        [JsonIgnore]
         public object LastOrderValue {get; set; }
 
         QueryModelUI _query;
