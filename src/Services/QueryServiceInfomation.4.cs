@@ -367,9 +367,9 @@ namespace SQLServer2MongoDb.Services
 
                 foreach (var current in _syncingFiles)
                 {
-                    // Starting at true means the finally block records the file as synced whether
-                    // it returned rows, returned none or threw.
-                    bool needToSaveFilesSync = true;
+                    // Starting at false means the finally block records a file only when it
+                    // yielded no rows. A file with rows is recorded by Run once they are synced.
+                    bool needToSaveFilesSync = false;
                     try
                     {
                         if (_query.SQLConnectionInfo.FilesSynced == null)

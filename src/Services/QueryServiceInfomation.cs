@@ -272,8 +272,8 @@ namespace SQLServer2MongoDb.Services
                 columnNames = null;
 
                 // A SQL query runs a single pass and breaks at the bottom of the loop. A folder
-                // sync repeats, one file per pass, until GetDataNotYetSync returns null or there
-                // are no insert or update columns.
+                // sync repeats, one file per pass, until GetDataNotYetSync returns null, there
+                // are no insert or update columns, or the query is stopped.
                 while (true)
                 {
                     var syncData = GetDataNotYetSync();
@@ -456,8 +456,9 @@ namespace SQLServer2MongoDb.Services
                             if (_query.SQLConnectionInfo.IsFolderSync)
                             {
                                 // The file is recorded as synced and saved right away, so a later
-                                // failure does not re-read it.
-                                if (_syncingFilePath != null)
+                                // failure does not re-read it. A file cut short by Stop still has
+                                // rows left and is read again next time.
+                                if (_syncingFilePath != null && syncData.Count == 0)
                                 {
                                     if (_query.SQLConnectionInfo.FilesSynced == null)
                                     {
@@ -533,7 +534,7 @@ namespace SQLServer2MongoDb.Services
                             }
                         }
                     }
-                    if (!_query.SQLConnectionInfo.IsFolderSync)
+                    if (!_query.SQLConnectionInfo.IsFolderSync || !_isRunning)
                     {
                         break;
                     }
