@@ -15,21 +15,18 @@ namespace SQLServer2MongoDb.Models
         public List<string> ContainsColumnNames { get; } = new List<string>();
 
         /// <summary>
-        /// Each argument fills the list of the same position. Empty names are left out, because
-        /// every header starts with and contains the empty string.
+        /// Every name given is an equal-match name: a prefix or substring match would bind a
+        /// column such as Id to an earlier header cell such as CategoryId. Empty names are left
+        /// out.
         /// </summary>
-        public ColumnImportInfo(string equalsName, string startWithName, string containsName)
+        public ColumnImportInfo(params string[] equalsNames)
         {
-            AddName(EqualsColumnNames, equalsName);
-            AddName(StartWithColumnNames, startWithName);
-            AddName(ContainsColumnNames, containsName);
-        }
-
-        private static void AddName(List<string> names, string name)
-        {
-            if (!string.IsNullOrEmpty(name))
+            foreach (var name in equalsNames)
             {
-                names.Add(name);
+                if (!string.IsNullOrEmpty(name))
+                {
+                    EqualsColumnNames.Add(name);
+                }
             }
         }
     }
@@ -39,8 +36,8 @@ namespace SQLServer2MongoDb.Models
     /// </summary>
     public class DateColumnImportInfo : ColumnImportInfo
     {
-        public DateColumnImportInfo(string equalsName, string startWithName, string containsName)
-            : base(equalsName, startWithName, containsName)
+        public DateColumnImportInfo(params string[] equalsNames)
+            : base(equalsNames)
         {
         }
 

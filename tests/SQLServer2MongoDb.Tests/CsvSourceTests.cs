@@ -147,6 +147,11 @@ namespace SQLServer2MongoDb.Tests
 
             var error = Assert.Throws<Exception>(() => Read(path, "t.csv", new[] { "Mã số", "Phòng" }, new[] { "Mã số" }));
             Assert.Equal("t.csv: Not found required column Phòng", error.Message);
+
+            // A column binds only to the header cell of its own name, not to an earlier one that
+            // starts with or contains it.
+            var similar = Write("s.csv", "CategoryId,Id,UserName,Name\n7,1,ann,Ann\n");
+            Assert.Equal(new[] { "Line:0", "1", "Ann" }, Read(similar, "s.csv", new[] { "Id" }, new[] { "Id", "Name" }).Single());
         }
 
         [Fact]
