@@ -669,7 +669,8 @@ namespace SQLServer2MongoDb.Models
 
         /// <summary>
         /// ServerType is copied first because its setter clears file and server fields; copying it
-        /// later would wipe the values set before it. CustomApiHeaderList is not copied.
+        /// later would wipe the values set before it. CustomApiHeaderList is a shared reference,
+        /// as in Clone.
         /// </summary>
         public void CopyFrom(SQLConnectionModelUI src)
         {
@@ -696,6 +697,7 @@ namespace SQLServer2MongoDb.Models
             this.SyncFolderLevel = src.SyncFolderLevel;
             this.EqualsFileName = src.EqualsFileName;
             this.ApiGetTokenAddress = src.ApiGetTokenAddress;
+            this.CustomApiHeaderList = src.CustomApiHeaderList;
         }
 
         /// <summary>
