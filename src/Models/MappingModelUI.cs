@@ -123,16 +123,7 @@ namespace SQLServer2MongoDb.Models
             SQLTableName = _sqlConnectionInfo.TableName;
             MongoCollectionName = _mongoConnectionInfo.CollectionName;
 
-            // The first call has no previous snapshot, so the current settings become the baseline
-            // and the change check below compares equal.
-            if (_lastSqlConnectionInfo == null)
-            {
-                _lastSqlConnectionInfo = _sqlConnectionInfo.Clone();
-            }
-            if (_lastMongoConnectionInfo == null)
-            {
-                _lastMongoConnectionInfo = _mongoConnectionInfo.Clone();
-            }
+            TakeFirstSnapshots();
 
             // Skip the reload when a mapping exists, neither connection changed since the last
             // load, and neither update mode nor a forced reload is requested.
@@ -165,8 +156,29 @@ namespace SQLServer2MongoDb.Models
             ErrorValueChanged(true);
         }
 
+        /// <summary>
+        /// The first call has no previous snapshot, so the current settings become the baseline
+        /// and the change checks compare equal.
+        /// </summary>
+        private void TakeFirstSnapshots()
+        {
+            if (_lastSqlConnectionInfo == null)
+            {
+                _lastSqlConnectionInfo = _sqlConnectionInfo.Clone();
+            }
+            if (_lastMongoConnectionInfo == null)
+            {
+                _lastMongoConnectionInfo = _mongoConnectionInfo.Clone();
+            }
+        }
+
+        /// <summary>
+        /// Finish of a Data query, which never visits the mapping page, so the snapshots may not
+        /// exist yet.
+        /// </summary>
         public Task LoadSQLTableColumnInfos()
         {
+            TakeFirstSnapshots();
             return Task.Factory.StartNew(async () =>
             {
                 MappingColumnInfos = LoadSQLTableColumnInfosProc();
