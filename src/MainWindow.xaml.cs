@@ -307,7 +307,7 @@ namespace SQLServer2MongoDb
 
         private void TabItem_Drag(object sender, MouseEventArgs e)
         {
-            TabItem item = e.Source as TabItem;
+            TabItem item = sender as TabItem;
             if (item == null)
             {
                 return;
@@ -327,7 +327,7 @@ namespace SQLServer2MongoDb
         /// </summary>
         private void TabItem_Drop(object sender, DragEventArgs e)
         {
-            TabItem target = e.Source as TabItem;
+            TabItem target = sender as TabItem;
             TabItem src = e.Data.GetData(typeof(TabItem)) as TabItem;
             if (target == null || src == null)
             {
