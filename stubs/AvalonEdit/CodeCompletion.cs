@@ -5,7 +5,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -55,16 +54,6 @@ namespace ICSharpCode.AvalonEdit.CodeCompletion
             if (item != null)
             {
                 item.Complete(textArea, segment, e);
-            }
-        }
-
-        /// <summary>The first item is selected as soon as there is one.</summary>
-        protected override void OnItemsChanged(NotifyCollectionChangedEventArgs e)
-        {
-            base.OnItemsChanged(e);
-            if (SelectedIndex < 0 && Items.Count > 0)
-            {
-                SelectedIndex = 0;
             }
         }
     }
