@@ -34,8 +34,8 @@ namespace SQLServer2MongoDb.ViewModels
         private bool _isConnectedOracle;
         private string _oracleErrorMessage = "";
 
-        private int _selectedSqlServerConnectionIndex;
-        private int _selectedOracleServerConnectionIndex;
+        private int _selectedSqlServerConnectionIndex = -1;
+        private int _selectedOracleServerConnectionIndex = -1;
 
         private ObservableCollection<string> _sqlServerNameList = new ObservableCollection<string>();
         private ObservableCollection<string> _oracleServerNameList = new ObservableCollection<string>();

@@ -1,6 +1,7 @@
 using System.IO;
 using Newtonsoft.Json.Linq;
 using SQLServer2MongoDb.Settings;
+using SQLServer2MongoDb.ViewModels;
 using Xunit;
 
 namespace SQLServer2MongoDb.Tests
@@ -66,6 +67,23 @@ namespace SQLServer2MongoDb.Tests
 
             Assert.Equal("Default", Assert.Single(setting.SettingData.SqlServers).SqlServerConnectionName);
             Assert.False(setting.SettingData.RunApiServer);
+        }
+
+        [Fact]
+        public void TheSettingsDialogKeepsTheDefaultConnectionNames()
+        {
+            Directory.CreateDirectory(_appData.SettingsFolder);
+            File.Delete(SettingsFile);
+            GeneralSetting.Instance.SettingData = new GeneralSetting().SettingData;
+
+            var dialog = new SettingViewModel { OnCloseClick = () => { } };
+            Assert.Equal("Default", dialog.Setting.SqlServerConnectionName);
+            Assert.Equal("Default", dialog.Setting.OracleServerConnectionName);
+            dialog.OnSave.Execute(null);
+
+            var reopened = new SettingViewModel();
+            Assert.Equal("Default", Assert.Single(reopened.SqlServerNameList));
+            Assert.Equal("Default", Assert.Single(reopened.OracleServerNameList));
         }
     }
 }
