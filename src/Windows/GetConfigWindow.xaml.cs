@@ -54,14 +54,15 @@ namespace SQLServer2MongoDb.Windows
         }
 
         /// <summary>
-        /// The close request does not return early, so the view model is still created and loading
-        /// still starts after Close.
+        /// A declined login closes the window here, before the view model is created or loading
+        /// starts.
         /// </summary>
         private void GetConfigWindow_Loaded(object sender, RoutedEventArgs e)
         {
             if (this._isNeedClose)
             {
                 this.Close();
+                return;
             }
             this._viewModel = new GetConfigViewModel();
             this.DataContext = this._viewModel;
