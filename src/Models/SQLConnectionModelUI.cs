@@ -936,6 +936,10 @@ namespace SQLServer2MongoDb.Models
         #region Update UI
         public void UpdateWhenEnterPage() {
             UpdateCustomApiHeader();
+            if (_onErrorValueChanged != null)
+            {
+                _onErrorValueChanged(false);
+            }
         }
 
         public void ShowUpdateTable()
