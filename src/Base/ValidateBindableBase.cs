@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
+using Newtonsoft.Json;
 
 namespace SQLServer2MongoDb.Base
 {
@@ -17,6 +18,7 @@ namespace SQLServer2MongoDb.Base
 
         public event EventHandler<DataErrorsChangedEventArgs> ErrorsChanged;
 
+        [JsonIgnore]
         public bool HasErrors => _errors.Count > 0;
 
         public IEnumerable GetErrors(string propertyName)
