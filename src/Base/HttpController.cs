@@ -3,8 +3,6 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -42,14 +40,10 @@ namespace SQLServer2MongoDb.Base
         #region Configuration service
 
         /// <summary>
-        /// GET on the configuration service; data, when given, is added to the query string.
+        /// GET on the configuration service; every caller passes data as null.
         /// </summary>
         public static FQResult SendGetRequest(string path, object data, string token)
         {
-            if (data != null)
-            {
-                path += (path.Contains("?") ? "&" : "?") + ToUrlEncoded(data);
-            }
             return SendToConfigService(path, "GET", null, token);
         }
 
@@ -68,10 +62,6 @@ namespace SQLServer2MongoDb.Base
         private static FQResult SendToConfigService(string path, string method, object data, string token)
         {
             string baseAddress = ConfigurationManager.AppSettings[ConfigServiceAddressKey];
-            if (string.IsNullOrWhiteSpace(baseAddress))
-            {
-                return new FQResult { Result = RESULT_ENUM.RS_EXCEPTION, Data = ConfigServiceAddressKey + " is not set in the application settings" };
-            }
             string url = baseAddress.Trim().TrimEnd('/') + "/" + path.TrimStart('/');
             return Send(url, method, HTTP_CONTENT_TYPE.JSON, HTTP_CONTENT_ENCODING.UTF8, data, null, token, ConfigServiceTimeout, false);
         }
@@ -83,7 +73,7 @@ namespace SQLServer2MongoDb.Base
         /// <summary>
         /// Sends body as JSON, multipart form data or a url-encoded form: a string body is sent as
         /// it is (for form data it is split into fields, from a JSON object or from
-        /// "a=1&amp;b=2"), any other object is serialised. No body goes with GET or HEAD. A token is
+        /// "a=1&amp;b=2"; a url-encoded body is a string), any other object is serialised. No body goes with GET or HEAD. A token is
         /// sent as "Authorization: Bearer". Timeout is in milliseconds; 0 or less waits without
         /// limit. A failure gives the reason in Data: the status with the response text, the time
         /// limit, or the error of the connection.
@@ -147,7 +137,7 @@ namespace SQLServer2MongoDb.Base
                             string status = (int)response.StatusCode + " " + response.ReasonPhrase;
                             return new FQResult
                             {
-                                Result = response.StatusCode == HttpStatusCode.Unauthorized ? RESULT_ENUM.RS_FAILED_NOT_LOGIN : RESULT_ENUM.RS_FAIL,
+                                Result = RESULT_ENUM.RS_FAIL,
                                 Data = string.IsNullOrWhiteSpace(text) ? status : (isStatusInReason ? status + ": " + text : text)
                             };
                         }
@@ -185,15 +175,10 @@ namespace SQLServer2MongoDb.Base
                     }
                     return multipart;
                 case HTTP_CONTENT_TYPE.FORM_URLENCODED:
-                    return new StringContent(body as string ?? ToUrlEncoded(body), textEncoding, "application/x-www-form-urlencoded");
+                    return new StringContent((string)body, textEncoding, "application/x-www-form-urlencoded");
                 default:
                     return new StringContent(body as string ?? JsonConvert.SerializeObject(body), textEncoding, "application/json");
             }
-        }
-
-        private static string ToUrlEncoded(object data)
-        {
-            return string.Join("&", ToFields(data).Select(x => Uri.EscapeDataString(x.Key) + "=" + Uri.EscapeDataString(x.Value)));
         }
 
         /// <summary>
@@ -227,29 +212,12 @@ namespace SQLServer2MongoDb.Base
         }
 
         /// <summary>
-        /// Decodes with the charset the server names, else with the request's encoding; a byte
-        /// order mark wins over both.
+        /// Decodes with the request's encoding.
         /// </summary>
-        private static string ReadText(HttpResponseMessage response, Encoding defaultEncoding)
+        private static string ReadText(HttpResponseMessage response, Encoding encoding)
         {
             byte[] bytes = response.Content == null ? new byte[0] : response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
-            Encoding encoding = defaultEncoding;
-            string charset = response.Content?.Headers.ContentType?.CharSet;
-            if (!string.IsNullOrWhiteSpace(charset))
-            {
-                try
-                {
-                    encoding = Encoding.GetEncoding(charset.Trim('"'));
-                }
-                catch (ArgumentException)
-                {
-                    encoding = defaultEncoding;
-                }
-            }
-            using (var reader = new StreamReader(new MemoryStream(bytes), encoding, true))
-            {
-                return reader.ReadToEnd();
-            }
+            return encoding.GetString(bytes);
         }
 
         private static Encoding GetEncoding(HTTP_CONTENT_ENCODING encoding)
