@@ -93,10 +93,6 @@ namespace SQLServer2MongoDb.Windows
         /// </summary>
         private void HandleRepairSource()
         {
-            if (_owner == null)
-            {
-                return;
-            }
             int serverType = Query.SQLConnectionInfo.ServerType;
             string serverName = Query.SQLConnectionInfo.ServerName;
             string dbName = Query.SQLConnectionInfo.DatabaseName;
@@ -115,10 +111,6 @@ namespace SQLServer2MongoDb.Windows
         /// </summary>
         private void HandleRepairDest()
         {
-            if (_owner == null)
-            {
-                return;
-            }
             string connectionString = Query.MongoDBConnectionInfo.ConnectionString;
             string dbName = Query.MongoDBConnectionInfo.DatabaseName;
             string username = Query.MongoDBConnectionInfo.UserName;

@@ -61,11 +61,6 @@ namespace SQLServer2MongoDb.Windows
             {
                 return;
             }
-            if (res == null)
-            {
-                this.txtMessage.Text = "The config service did not answer.";
-                return;
-            }
             ApiResponse apiRes = ApiResponse.Parse(res);
             if (apiRes.statusCode != (int)ApiResponse.StatusCode.OK || apiRes.data == null)
             {

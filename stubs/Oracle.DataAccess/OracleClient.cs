@@ -76,10 +76,6 @@ namespace Oracle.DataAccess.Client
 
     public class OracleDataReader : IDisposable
     {
-        private OracleDataReader()
-        {
-        }
-
         public object this[string name]
         {
             get { throw new OracleException(); }
