@@ -41,7 +41,7 @@ namespace SQLServer2MongoDb.Services
             Thread t = new Thread(() => {
                 Thread.Sleep(1000);
                 var query = Global.LayoutViewModel.FindQueryById(e.Query.Id);
-                // Only Default jobs with scheduling turned on start by themselves; any other job
+                // Only main jobs with scheduling turned on start by themselves; any other job
                 // runs only when asked.
                 if (query != null && query.Query.QueryType == QueryTypeEnum.Main && query.Query.Schedule.Enable)
                 {
@@ -205,7 +205,7 @@ namespace SQLServer2MongoDb.Services
                 CSharpScriptEngine.ClearQueryConverter(query);
             }
             // Turning the schedule on or off here starts or stops automatic runs; jobs that are
-            // not Default are left alone.
+            // not main are left alone.
             if (query.Query.QueryType == QueryTypeEnum.Main && query.Query.Schedule.Enable)
             {
                 AutoRun(query, isChangeSchedule);

@@ -423,7 +423,7 @@ namespace SQLServer2MongoDb.Services
                 {
                     QueryViewModel st = Global.LayoutViewModel.FindQueryById(column.ConverterFunction.SubQueryId);
                     // FindQueryById is not null-checked here, unlike in the reset path.
-                    // Sub-queries of the SQLServer query type are not marked as syncing and are
+                    // Sub-queries of the main query type are not marked as syncing and are
                     // not descended into.
                     if (st.Query.QueryType != QueryTypeEnum.Main)
                     {
@@ -480,7 +480,7 @@ namespace SQLServer2MongoDb.Services
                     }
                 }
                 // The last order value advances only after a successful save, and only for
-                // SQLServer queries that have an order column.
+                // main queries that have an order column.
                 if (_query.Query.QueryType == QueryTypeEnum.Main && _query.InsertAndUpdateInfo.IsNoneOrderColumn == false)
                 {
                     _query.LastOrderValue = row.GetSQLColumnValue(this._query.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName);
