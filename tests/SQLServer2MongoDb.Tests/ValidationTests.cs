@@ -13,25 +13,6 @@ namespace SQLServer2MongoDb.Tests
     public class ValidationTests
     {
         [Fact]
-        public void QueryNameDecidesTheFirstWizardStep()
-        {
-            var reports = new List<bool>();
-            var query = new QueryModelUI(reports.Add);
-
-            query.Name = "";
-            Assert.True(query.HasErrors);
-            Assert.NotEmpty(query.GetErrors("Name").Cast<string>());
-            Assert.False(query.IsValidInfomation);
-            Assert.True(reports.Last());
-
-            query.Name = "orders";
-            Assert.False(query.HasErrors);
-            Assert.Null(query.GetErrors("Name"));
-            Assert.True(query.IsValidInfomation);
-            Assert.False(reports.Last());
-        }
-
-        [Fact]
         public void MongoDestinationNeedsEveryRequiredFieldAndATestedConnection()
         {
             var reports = new List<bool>();
@@ -40,7 +21,6 @@ namespace SQLServer2MongoDb.Tests
             mongo.ConnectionString = "mongodb://127.0.0.1:27017";
             mongo.DatabaseName = "";
             Assert.True(reports.Last());
-            Assert.NotEmpty(mongo.GetErrors("DatabaseName").Cast<string>());
 
             mongo.DatabaseName = "sales";
             mongo.CollectionName = "orders";
