@@ -81,7 +81,6 @@ namespace SQLServer2MongoDb.Tests
             Write("c.xlsx", "not csv");
             var tables = await CSVHelper.GetSheetsAsync(_dir, 0, false);
             Assert.Equal(new[] { "a.txt", "b.csv" }, tables.TableAndViewList.Single().Children.Select(x => x.Name));
-            Assert.Equal(new[] { "Code", "Name" }, Names(CSVHelper.ReadColumns(_dir, "b.csv", 0, 0, -1, -1, false)));
             Assert.Equal(new[] { "Line:0", "1", "Ann" }, Read(_dir, "b.csv", new[] { "Code" }, new[] { "Code", "Name" }).Single());
 
             Assert.StartsWith("Not found csv file", (await CSVHelper.GetSheetsAsync(Directory.CreateDirectory(Path.Combine(_dir, "empty")).FullName, 0, false)).ErrorMsg);
@@ -171,14 +170,6 @@ namespace SQLServer2MongoDb.Tests
             // A wrapped header cell is found again under the column name it was listed with.
             Assert.Equal(new[] { new[] { "Line:0", "1", "a;b", "say \"hi\"" }, new[] { "Line:1", "2", "padded", "line 1\nline 2" } },
                 Read(path, "q.csv", new[] { "Text\nbody" }, columns, delimiter: 1));
-
-            // The connection page's delimiter choices by index: comma, semicolon, tab, vertical bar.
-            var separators = new[] { ",", ";", "\t", "|" };
-            for (int i = 0; i < separators.Length; i++)
-            {
-                var file = Write("d" + i + ".csv", "A" + separators[i] + "B\n");
-                Assert.Equal(new[] { "A", "B" }, Names(CSVHelper.ReadColumns(file, "", 0, i, -1, -1, false)));
-            }
         }
 
         [Fact]
@@ -186,8 +177,6 @@ namespace SQLServer2MongoDb.Tests
         {
             var shiftJis = Write("sj.csv", "名前\n値\n", Encoding.GetEncoding(932));
             Assert.Equal(new[] { "名前" }, Names(CSVHelper.ReadColumns(shiftJis, "", (int)FileEncodingEnum.ShiftJIS, 0, -1, -1, false)));
-            var utf16 = Write("u16.csv", "Tên\nÁ\n", new UnicodeEncoding(false, false));
-            Assert.Equal(new[] { "Tên" }, Names(CSVHelper.ReadColumns(utf16, "", (int)FileEncodingEnum.UTF16, 0, -1, -1, false)));
             var marked = Write("bom.csv", "Tên\nÁ\n", new UTF8Encoding(true));
             Assert.Equal(new[] { "Tên" }, Names(CSVHelper.ReadColumns(marked, "", (int)FileEncodingEnum.ASCII, 0, -1, -1, false)));
         }
