@@ -1,7 +1,8 @@
 // Stand-in for AvalonEdit's code completion: CompletionWindow is a small borderless window under
-// the caret listing CompletionList.CompletionData. While it is open, Up/Down move the selection,
-// Enter/Tab or a double click insert the selected item, Escape closes it; it also closes when the
-// caret moves before the place it opened at or the editor loses focus.
+// the caret listing CompletionList.CompletionData, none selected. While it is open, Up/Down move the
+// selection, Enter/Tab or a double click insert the selected item (with none, Enter/Tab close it and
+// reach the editor), Escape closes it; it also closes when the caret moves before the place it
+// opened at or the editor loses focus.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -122,6 +123,11 @@ namespace ICSharpCode.AvalonEdit.CodeCompletion
                     break;
                 case Key.Enter:
                 case Key.Tab:
+                    if (CompletionList.SelectedItem == null)
+                    {
+                        Close();
+                        return;
+                    }
                     CompletionList.RequestInsertion(e);
                     break;
                 default:
