@@ -220,9 +220,9 @@ namespace SQLServer2MongoDb.ViewModels
         [JsonIgnore]
         public Action OnYesClick { get; set; }
         /// <summary>
-        /// Wizard finish: checks the source, MongoDB and mapping steps, clears settings that don't
-        /// belong to the chosen source type, then saves or adds and raises the matching static
-        /// event. It stops at the first failed check with a message box, and nothing is saved.
+        /// Wizard finish: checks the source, MongoDB, schedule and mapping steps, clears settings
+        /// that don't belong to the chosen source type, then saves or adds and raises the matching
+        /// static event. It stops at the first failed check with a message box, and nothing is saved.
         /// </summary>
         public async void Finish()
         {
@@ -271,6 +271,13 @@ namespace SQLServer2MongoDb.ViewModels
             if (string.IsNullOrEmpty(MongoDBConnectionInfo.ConnectionString))
             {
                 System.Windows.Forms.MessageBox.Show("Please select mongodb connection string!");
+                return;
+            }
+
+            //check step 6
+            if (Query.Schedule.Enable && !Query.Schedule.IsValidInfomation)
+            {
+                System.Windows.Forms.MessageBox.Show("Please fill in the schedule!");
                 return;
             }
 

@@ -32,6 +32,16 @@ namespace SQLServer2MongoDb.Tests
         }
 
         [Fact]
+        public void AScheduleThatIsOnlyTickedRunsDailyAtMidnight()
+        {
+            var schedule = new QueryScheduleModelUI(null) { Enable = true };
+            Assert.True(schedule.IsValidInfomation);
+            Assert.True(schedule.IsMatch(Sunday));
+            schedule.CalcNextProcessTime(Sunday);
+            Assert.Equal(Sunday.Date.AddDays(1), schedule.NextProcessTime);
+        }
+
+        [Fact]
         public void RepeatingRunsStayInsideTheDailyWindow()
         {
             var schedule = new QueryScheduleModelUI(null)

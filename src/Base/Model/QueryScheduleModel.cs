@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using SQLServer2MongoDb.Base.Enum;
 
 namespace SQLServer2MongoDb.Base.Model
@@ -10,14 +11,16 @@ namespace SQLServer2MongoDb.Base.Model
     {
         private bool _enable;
         private FrequencyTypeEnum _frequencyType;
-        private int? _frequencyDailyEveryDays;
-        private int? _frequencyWeeklyDays;
-        private int? _frequencyMonthlyDays;
+        // A schedule that is only ticked runs daily: every day, every weekday and month, once
+        // at 00:00, or every 60 minutes through the whole day.
+        private int? _frequencyDailyEveryDays = 1;
+        private int? _frequencyWeeklyDays = System.Enum.GetValues(typeof(FrequencyWeeklyEnum)).Cast<int>().Sum();
+        private int? _frequencyMonthlyDays = System.Enum.GetValues(typeof(FrequencyMonthlyEnum)).Cast<int>().Sum();
         private OccursFrequencyTypeEnum _occursFrequencyType;
-        private DateTime? _occursOnceAt;
-        private int? _occursEveryMinute;
-        private DateTime? _occursEveryStartingTime;
-        private DateTime? _occursEveryEndingTime;
+        private DateTime? _occursOnceAt = DateTime.Today;
+        private int? _occursEveryMinute = 60;
+        private DateTime? _occursEveryStartingTime = DateTime.Today;
+        private DateTime? _occursEveryEndingTime = DateTime.Today.AddDays(1).AddSeconds(-1);
 
         public bool Enable
         {
