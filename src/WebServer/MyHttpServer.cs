@@ -100,6 +100,9 @@ namespace SQLServer2MongoDb.WebServer
                 return FQHttpResponse.MethodNotAllowed();
             }
 
+            var validToken = ValidToken(context);
+            if (validToken != null) return validToken;
+
             var queryName = context.Request.QueryString["name"];
             if (string.IsNullOrEmpty(queryName))
             {
@@ -218,7 +221,7 @@ namespace SQLServer2MongoDb.WebServer
             token = token.Substring(7);
             lock (_lock)
             {
-                if (_tokens.ContainsKey(token))
+                if (_tokens.TryGetValue(token, out var createDate) && (DateTime.Now - createDate).TotalHours <= _tokenExpiredHour)
                 {
                     return null;
                 }
@@ -273,7 +276,7 @@ namespace SQLServer2MongoDb.WebServer
                 }
                 if (!string.IsNullOrWhiteSpace(requestBody))
                 {
-                    if (context.Request.ContentType.ToLower() == "application/json")
+                    if ((context.Request.ContentType ?? "").Split(';')[0].Trim().ToLower() == "application/json")
                     {
                         dictQueryString = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(requestBody);
                     }

@@ -1,9 +1,10 @@
 using System;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using SQLServer2MongoDb.Settings;
 using SQLServer2MongoDb.WebServer;
@@ -41,9 +42,8 @@ namespace SQLServer2MongoDb.Tests
 
         private HttpResponseMessage Post(string path, string json, string token = null)
         {
-            // The server reads a body only when Content-Type is exactly application/json.
-            var request = new HttpRequestMessage(HttpMethod.Post, _address + path) { Content = new ByteArrayContent(Encoding.UTF8.GetBytes(json)) };
-            request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+            // Sent as HttpClient sends JSON: Content-Type application/json with a charset.
+            var request = new HttpRequestMessage(HttpMethod.Post, _address + path) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
             if (token != null)
             {
                 request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token);
@@ -78,7 +78,7 @@ namespace SQLServer2MongoDb.Tests
         }
 
         [Fact]
-        public void ExecRefusesMissingAndUnknownTokens()
+        public void ExecRefusesMissingUnknownAndExpiredTokens()
         {
             var body = "{\"query\":\"select 1\",\"type\":\"sql\"}";
             Assert.Equal(HttpStatusCode.Unauthorized, Post("/api/exec", body).StatusCode);
@@ -86,6 +86,11 @@ namespace SQLServer2MongoDb.Tests
             var unknown = Post("/api/exec", body, "ey0000000000000000000000000000");
             Assert.Equal(HttpStatusCode.Unauthorized, unknown.StatusCode);
             Assert.Equal("Token mismatch", (string)Body(unknown)["message"]);
+
+            var token = Login();
+            var tokens = (System.Collections.Generic.Dictionary<string, DateTime>)typeof(Route).GetField("_tokens", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            tokens[token] = DateTime.Now.AddHours(-13);
+            Assert.Equal(HttpStatusCode.Unauthorized, Post("/api/exec", body, token).StatusCode);
         }
 
         [Fact]
@@ -108,6 +113,44 @@ namespace SQLServer2MongoDb.Tests
             var response = _client.GetAsync(_address + "/").Result;
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.StartsWith("Welcome to", response.Content.ReadAsStringAsync().Result);
+        }
+
+        private class ImageServer : SimpleHttpServer
+        {
+            protected override FQHttpResponse ProcessRequest(HttpListenerContext context)
+            {
+                return FQHttpResponse.ImageJPG(new byte[] { 1, 2, 3 }, new DateTime(2026, 1, 2, 3, 4, 5));
+            }
+        }
+
+        [Fact]
+        public void AResponseWithABodyKeepsItsLastModifiedHeader()
+        {
+            var server = new ImageServer();
+            server.Start(MyHttpServer.Instance.Port + 1);
+            try
+            {
+                var response = _client.GetAsync("http://127.0.0.1:" + server.Port + "/").Result;
+                Assert.Equal(new byte[] { 1, 2, 3 }, response.Content.ReadAsByteArrayAsync().Result);
+                Assert.Equal(new DateTime(2026, 1, 2, 3, 4, 5), response.Content.Headers.LastModified.Value.DateTime);
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void TheServerStartsOnceItsPortIsFreed()
+        {
+            MyHttpServer.Instance.Stop();
+            var occupier = new TcpListener(IPAddress.Any, MyHttpServer.Instance.Port);
+            occupier.Start();
+            MyHttpServer.Instance.Start(MyHttpServer.Instance.Port);
+            occupier.Stop();
+
+            Thread.Sleep(6000);
+            Assert.Equal(HttpStatusCode.OK, _client.GetAsync(_address + "/").Result.StatusCode);
         }
     }
 }
