@@ -52,10 +52,12 @@ namespace SQLServer2MongoDb.WebServer
         {
             _port = port;
             Stop();
+            isStop = false;
             StartWebServer();
         }
 
         private bool isStop = true;
+        private Thread _retryThread;
         private bool StartWebServer()
         {
             try
@@ -75,9 +77,10 @@ namespace SQLServer2MongoDb.WebServer
             }
             catch (Exception ex)
             {
-                if (!isStop)
+                // one retry thread at a time: a failed try inside it keeps its own loop going
+                if (!isStop && (_retryThread == null || !_retryThread.IsAlive))
                 {
-                    var tmpThread = new Thread(() =>
+                    _retryThread = new Thread(() =>
                     {
                         while (!isStop)
                         {
@@ -89,7 +92,7 @@ namespace SQLServer2MongoDb.WebServer
                         }
                     })
                     { IsBackground = true };
-                    tmpThread.Start();
+                    _retryThread.Start();
                 }
             }
             return false;
@@ -199,6 +202,17 @@ namespace SQLServer2MongoDb.WebServer
                     context.Response.StatusDescription = response.StatusDesc == null ? response.StatusCode.ToString() : response.StatusDesc;
                     context.Response.ContentEncoding = Encoding.UTF8;
 
+                    if (response.LastModifier != null)
+                    {
+                        context.Response.AddHeader("Date", DateTime.Now.ToString("r"));
+                        context.Response.AddHeader("Last-Modified", response.LastModifier);
+                    }
+
+                    if (response.AcceptRanges != null)
+                    {
+                        context.Response.AddHeader("Accept-Ranges", response.AcceptRanges);
+                    }
+
                     if (response.Data != null && response.Data.Length > 0)
                     {
                         try
@@ -238,17 +252,6 @@ namespace SQLServer2MongoDb.WebServer
                         {
                             context.Response.StatusCode = 400;
                         }
-                    }
-
-                    if (response.LastModifier != null)
-                    {
-                        context.Response.AddHeader("Date", DateTime.Now.ToString("r"));
-                        context.Response.AddHeader("Last-Modified", response.LastModifier);
-                    }
-
-                    if (response.AcceptRanges != null)
-                    {
-                        context.Response.AddHeader("Accept-Ranges", response.AcceptRanges);
                     }
                 }
                 else
