@@ -195,10 +195,13 @@ namespace SQLServer2MongoDb.Database
             using (OracleConnection conn = new OracleConnection(connString))
             {
                 conn.Open();
+                // /api/exec only reads: whatever the statement changes is rolled back
+                using (var tran = conn.BeginTransaction())
                 using (var cmd = new OracleCommand(query, conn))
                 {
                     OracleDataAdapter adap = new OracleDataAdapter(cmd);
                     adap.Fill(tableList);
+                    tran.Rollback();
                     var list = new List<Dictionary<string, object>>();
                     foreach (DataRow item in tableList.Rows)
                     {

@@ -196,10 +196,13 @@ namespace SQLServer2MongoDb.Database
                 var connString = GetSqlConnectionString(setting, connectionName);
                 conn = new SqlConnection(connString);
                 conn.Open();
-                using (var cmd = new SqlCommand(query, conn))
+                // /api/exec only reads: whatever the statement changes is rolled back
+                using (var tran = conn.BeginTransaction())
+                using (var cmd = new SqlCommand(query, conn, tran))
                 {
                     SqlDataAdapter adap = new SqlDataAdapter(cmd);
                     adap.Fill(tableList);
+                    tran.Rollback();
                     var list = new List<Dictionary<string, object>>();
                     foreach (DataRow item in tableList.Rows)
                     {

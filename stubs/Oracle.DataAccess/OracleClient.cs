@@ -1,6 +1,7 @@
 // Stand-in for Oracle.DataAccess.Client (ODP.NET): no Oracle client or server can be had in this
-// build, so these classes only carry the calls the program makes. Opening a connection, reading or
-// filling throws an OracleException naming this stand-in; nothing here ever returns data.
+// build, so these classes only carry the calls the program makes. Opening a connection, starting a
+// transaction, reading or filling throws an OracleException naming this stand-in; nothing here ever
+// returns data.
 using System;
 using System.Data;
 
@@ -25,7 +26,23 @@ namespace Oracle.DataAccess.Client
             throw new OracleException();
         }
 
+        public OracleTransaction BeginTransaction()
+        {
+            throw new OracleException();
+        }
+
         public void Close()
+        {
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class OracleTransaction : IDisposable
+    {
+        public void Rollback()
         {
         }
 
