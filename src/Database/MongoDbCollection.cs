@@ -274,12 +274,11 @@ namespace SQLServer2MongoDb.Database
                     {
                         if (tempKey.StartsWith("or__12_"))
                         {
-                            // The or-term is joined with | to everything built so far. The &= on
-                            // the next line then binds to the whole result, giving (previous OR
-                            // Gte) AND Lte, not previous OR (Gte AND Lte). Conditions are applied
-                            // in the dictionary's enumeration order.
-                            filter = filter | filterBuilder.Gte<DateTime>(key, ((DateTime)item.Value).Date);
-                            filter &= filterBuilder.Lte<DateTime>(key, ((DateTime)item.Value).Date.AddDays(1).AddSeconds(-1));
+                            // The whole day range is one or-term joined with | to everything built
+                            // so far, giving previous OR (Gte AND Lte). Conditions are applied in
+                            // the dictionary's enumeration order.
+                            filter = filter | (filterBuilder.Gte<DateTime>(key, ((DateTime)item.Value).Date)
+                                & filterBuilder.Lte<DateTime>(key, ((DateTime)item.Value).Date.AddDays(1).AddSeconds(-1)));
                         }
                         else
                         {
@@ -372,8 +371,8 @@ namespace SQLServer2MongoDb.Database
                     {
                         if (tempKey.StartsWith("or__12_"))
                         {
-                            filter = filter | filterBuilder.Gte<DateTime>(key, ((DateTime)item.Value).Date);
-                            filter &= filterBuilder.Lte<DateTime>(key, ((DateTime)item.Value).Date.AddDays(1).AddSeconds(-1));
+                            filter = filter | (filterBuilder.Gte<DateTime>(key, ((DateTime)item.Value).Date)
+                                & filterBuilder.Lte<DateTime>(key, ((DateTime)item.Value).Date.AddDays(1).AddSeconds(-1)));
                         }
                         else
                         {
