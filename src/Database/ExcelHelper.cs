@@ -818,10 +818,10 @@ namespace SQLServer2MongoDb.Database
                                 object[] foundRow = null;
                                 if (startRowIndex == -1)
                                 {
-                                    // Rows are grouped by cell count, adding the last row first,
-                                    // so each group's list runs from the bottom of the sheet up.
+                                    // Rows are grouped by cell count, adding the first row first,
+                                    // so each group's list runs from the top of the sheet down.
                                     var groupRowByColumnCount = new Dictionary<int, List<object[]>>();
-                                    for (var i = dt.Rows.Count - 1; i >= 0; i--)
+                                    for (var i = 0; i < dt.Rows.Count; i++)
                                     {
                                         var row = dt.Rows[i];
                                         if (!groupRowByColumnCount.ContainsKey(row.ItemArray.Length))
