@@ -474,8 +474,9 @@ namespace SQLServer2MongoDb.Database
                 var startFormatDateIndex = indexOfDateFormat.IndexOf('(');
                 if (startFormatDateIndex == -1) return;
                 // The closing parenthesis is searched from at least four characters past the
-                // opening one, so a very short text in parentheses is not taken as a format.
-                var endFormatDateIndex = indexOfDateFormat.IndexOf(')', startFormatDateIndex + 4);
+                // opening one, or from the end of a shorter header, so a very short text in
+                // parentheses is not taken as a format.
+                var endFormatDateIndex = indexOfDateFormat.IndexOf(')', Math.Min(startFormatDateIndex + 4, indexOfDateFormat.Length));
                 if (endFormatDateIndex == -1) return;
                 var dateFomart = indexOfDateFormat.Substring(startFormatDateIndex + 1, endFormatDateIndex - startFormatDateIndex - 1).Trim();
 

@@ -151,6 +151,14 @@ namespace SQLServer2MongoDb.Tests
             // starts with or contains it.
             var similar = Write("s.csv", "CategoryId,Id,UserName,Name\n7,1,ann,Ann\n");
             Assert.Equal(new[] { "Line:0", "1", "Ann" }, Read(similar, "s.csv", new[] { "Id" }, new[] { "Id", "Name" }).Single());
+
+            // A date header whose note in parentheses is too short for a format is read as is.
+            var dated = Write("b.csv", "Id,Born (x)\n1,2020\n");
+            var born = new DateColumnImportInfo("born (x)");
+            var values = CSVHelper.ReadData(dated, "b.csv", 0, 0, new Dictionary<string, string> { { "id", "Id" } }, new Dictionary<int, ColumnImportInfo> { { 1, born } },
+                (row, info) => row[info.SupportColumnsIndex[1]], -1, -1, null, false);
+            Assert.Equal(new object[] { "2020" }, values);
+            Assert.Null(born.DateFormat);
         }
 
         [Fact]
