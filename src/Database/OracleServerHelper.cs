@@ -322,6 +322,7 @@ namespace SQLServer2MongoDb.Database
                 using (var cmd = new OracleCommand(query, conn))
                 {
                     cmd.CommandTimeout = 7200;
+                    cmd.BindByName = true;
                     if (data != null && data.Count > 0)
                     {
                         foreach (var item in data)

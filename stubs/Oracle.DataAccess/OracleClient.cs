@@ -62,6 +62,9 @@ namespace Oracle.DataAccess.Client
         /// <summary>In seconds.</summary>
         public int CommandTimeout { get; set; }
 
+        /// <summary>False, the default, binds parameters by position.</summary>
+        public bool BindByName { get; set; }
+
         public OracleParameterCollection Parameters { get; } = new OracleParameterCollection();
 
         public OracleDataReader ExecuteReader()
