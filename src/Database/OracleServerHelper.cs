@@ -338,10 +338,10 @@ namespace SQLServer2MongoDb.Database
                         {
                             if (hasLimit)
                             {
-                                // The test runs before the increment, so the break comes only when
-                                // count was already above limit. With limit 2, rows 1, 2 and 3 are
-                                // added and the fourth read ends the loop, giving limit + 1 rows.
-                                if (count++ > limit)
+                                // The test runs before the increment, so the break comes once
+                                // count has reached limit. With limit 2, rows 1 and 2 are added
+                                // and the third read ends the loop, giving limit rows.
+                                if (count++ >= limit)
                                 {
                                     break;
                                 }

@@ -229,8 +229,8 @@ namespace SQLServer2MongoDb.Database
 
 
         /// <summary>
-        /// The limit off-by-one here matches the Oracle helper: a positive limit yields up to limit
-        /// + 1 rows. Keys must include the "@" prefix used in the query.
+        /// The limit here matches the Oracle helper: a positive limit yields up to limit rows. Keys
+        /// must include the "@" prefix used in the query.
         /// </summary>
         public static List<T> GetData<T>(SQLConnectionModelUI sqlServerConnectionInfo, string query, Func<SqlDataReader, T> format, int limit, Dictionary<string, object> data = null)
         {
@@ -259,7 +259,7 @@ namespace SQLServer2MongoDb.Database
                         {
                             if (hasLimit)
                             {
-                                if (count++ > limit)
+                                if (count++ >= limit)
                                 {
                                     break;
                                 }
