@@ -333,14 +333,13 @@ namespace SQLServer2MongoDb.Database
         {
             try
             {
-                // The offset is parsed into a DateTime and converted to client local time, so "%K"
-                // yields the client's offset, not the server's.
+                // The value is parsed as a DateTimeOffset and kept in its own offset, so "%K"
+                // yields the server's offset, e.g. "+07:00".
                 var dataTable = GetDataTable(sqlServerConnectionInfo, " SELECT SYSDATETIMEOFFSET()");
-                DateTime sqlDateTimeOffset;
-                if (dataTable.Rows.Count > 0 && DateTime.TryParse(dataTable.Rows[0][0].ToString(), out sqlDateTimeOffset))
+                DateTimeOffset sqlDateTimeOffset;
+                if (dataTable.Rows.Count > 0 && DateTimeOffset.TryParse(dataTable.Rows[0][0].ToString(), out sqlDateTimeOffset))
                 {
-                    var now = sqlDateTimeOffset.ToLocalTime();
-                    return now.ToString("%K");
+                    return sqlDateTimeOffset.ToString("%K");
                 }
             }
             catch
