@@ -352,9 +352,8 @@ namespace SQLServer2MongoDb.Database
         }
 
         /// <summary>
-        /// Years below 1000 are treated as placeholder dates and give null. Otherwise the value is
-        /// converted to the server zone and then to UTC, and the result depends on the input's
-        /// Kind.
+        /// Years below 1000 are treated as placeholder dates and give null. Otherwise the value, as
+        /// read from the database with no Kind, is taken as server zone time and converted to UTC.
         /// </summary>
         public static DateTime? ConvertToUnitTimeNull(DateTime time, SQLConnectionModelUI sqlServerConnectionInfo)
         {
@@ -368,8 +367,7 @@ namespace SQLServer2MongoDb.Database
             {
                 return null;
             }
-            var t = TimeZoneInfo.ConvertTime(time, sqlServerConnectionInfo.SQLServerTimeZone);
-            return t.ToUniversalTime();
+            return TimeZoneInfo.ConvertTimeToUtc(time, sqlServerConnectionInfo.SQLServerTimeZone);
         }
 
         public static DateTime ConvertToUnitTime(DateTime time, SQLConnectionModelUI sqlServerConnectionInfo)
@@ -378,8 +376,7 @@ namespace SQLServer2MongoDb.Database
             {
                 throw new Exception("SQL server time zone is null");
             }
-            var t = TimeZoneInfo.ConvertTime(time, sqlServerConnectionInfo.SQLServerTimeZone);
-            return t.ToUniversalTime();
+            return TimeZoneInfo.ConvertTimeToUtc(time, sqlServerConnectionInfo.SQLServerTimeZone);
         }
 
         /// <summary>
