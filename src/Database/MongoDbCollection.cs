@@ -102,12 +102,12 @@ namespace SQLServer2MongoDb.Database
             var temp = "{";
             foreach (var item in selectFields)
             {
-                // Builds a projection string such as "{'a': 1, 'b': 1}". Substring removes the
-                // trailing ", ". With an empty list the string is just "{", so Substring(0, -1)
-                // throws ArgumentOutOfRangeException.
+                // Builds a projection string such as "{'a': 1, 'b': 1}". TrimEnd removes the
+                // trailing ", ". With an empty list the projection is "{}", which selects every
+                // field.
                 temp += string.Format("'{0}': 1, ", item);
             }
-            temp = temp.Substring(0, temp.Length - 2);
+            temp = temp.TrimEnd(',', ' ');
             var findFileter = new FindOptions<T>()
             {
                 Projection = temp + "}"

@@ -47,13 +47,17 @@ namespace SQLServer2MongoDb.Tests
         }
 
         [Fact]
-        public void KeyLookupKeepsAnOrDateKeyToItsOwnDay()
+        public void FindsSendTheFilterAndProjectionTheyAreGiven()
         {
+            // An OR date key matches either the earlier keys or its own whole day.
             var day = new DateTime(2020, 3, 5, 14, 30, 0, DateTimeKind.Utc);
             var parms = new Dictionary<string, object> { { "code", "A1" }, { "cv__14_or__12_born", day } };
             var expected = "{ \"$or\" : [{ \"code\" : \"A1\" }, { \"born\" : { \"$gte\" : ISODate(\"2020-03-05T00:00:00Z\"), \"$lte\" : ISODate(\"2020-03-05T23:59:59Z\") } }] }";
             Assert.Equal(expected, Find(c => c.FindOne(parms)));
             Assert.Equal(expected, Find(c => c.FindAll(parms)));
+
+            // With no fields to select every field is returned.
+            Assert.Equal("{ }", Find(c => c.Find(new Dictionary<string, object>(), new List<string>()), 1));
         }
     }
 }
