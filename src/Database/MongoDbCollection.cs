@@ -291,8 +291,8 @@ namespace SQLServer2MongoDb.Database
                     {
                         if (tempKey.StartsWith("or__12_"))
                         {
-                            filter = filter | filterBuilder.Gte<TimeSpan>(key, ((DateTime)item.Value).TimeOfDay);
-                            filter &= filterBuilder.Lte<TimeSpan>(key, new TimeSpan(23, 59, 59));
+                            filter = filter | (filterBuilder.Gte<TimeSpan>(key, ((DateTime)item.Value).TimeOfDay)
+                                & filterBuilder.Lte<TimeSpan>(key, new TimeSpan(23, 59, 59)));
                         }
                         else
                         {
@@ -385,8 +385,8 @@ namespace SQLServer2MongoDb.Database
                     {
                         if (tempKey.StartsWith("or__12_"))
                         {
-                            filter = filter | filterBuilder.Gte<TimeSpan>(key, ((DateTime)item.Value).TimeOfDay);
-                            filter &= filterBuilder.Lte<TimeSpan>(key, new TimeSpan(23, 59, 59));
+                            filter = filter | (filterBuilder.Gte<TimeSpan>(key, ((DateTime)item.Value).TimeOfDay)
+                                & filterBuilder.Lte<TimeSpan>(key, new TimeSpan(23, 59, 59)));
                         }
                         else
                         {
