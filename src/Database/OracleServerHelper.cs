@@ -444,9 +444,9 @@ namespace SQLServer2MongoDb.Database
             var strTimeZone = GetOracleServerTimeZoneString(sqlServerConnectionInfo);
             foreach (var item in TimeZoneInfo.GetSystemTimeZones())
             {
-                // For offsets such as -03:30, Minutes is negative, so this builds "-03:-30" and
-                // that zone never matches.
-                var baseTimeZone = $"{(item.BaseUtcOffset.Hours < 0 ? "-" : "+" )}{Math.Abs(item.BaseUtcOffset.Hours).ToString().PadLeft(2, '0')}:{item.BaseUtcOffset.Minutes.ToString().PadLeft(2, '0')}";
+                // For offsets such as -03:30, Minutes is negative too, so both parts are written
+                // without their sign, giving "-03:30".
+                var baseTimeZone = $"{(item.BaseUtcOffset.Hours < 0 ? "-" : "+" )}{Math.Abs(item.BaseUtcOffset.Hours).ToString().PadLeft(2, '0')}:{Math.Abs(item.BaseUtcOffset.Minutes).ToString().PadLeft(2, '0')}";
                 if (baseTimeZone == strTimeZone)
                 {
                     return item;

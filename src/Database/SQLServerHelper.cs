@@ -320,7 +320,7 @@ namespace SQLServer2MongoDb.Database
             var strTimeZone = GetSQLServerTimeZoneString(sqlServerConnectionInfo);
             foreach (var item in TimeZoneInfo.GetSystemTimeZones())
             {
-                var baseTimeZone = $"{(item.BaseUtcOffset.Hours < 0 ? "-" : "+" )}{Math.Abs(item.BaseUtcOffset.Hours).ToString().PadLeft(2, '0')}:{item.BaseUtcOffset.Minutes.ToString().PadLeft(2, '0')}";
+                var baseTimeZone = $"{(item.BaseUtcOffset.Hours < 0 ? "-" : "+" )}{Math.Abs(item.BaseUtcOffset.Hours).ToString().PadLeft(2, '0')}:{Math.Abs(item.BaseUtcOffset.Minutes).ToString().PadLeft(2, '0')}";
                 if (baseTimeZone == strTimeZone)
                 {
                     return item;
