@@ -128,18 +128,18 @@ namespace SQLServer2MongoDb.Database
         {
             if (!isShowMsgBox)
             {
-                throw new Exception(FormatFileName(fileName) + ": " + string.Format(msg, list));
+                throw new Exception(FormatFileName(fileName) + ": " + (list.Length == 0 ? msg : string.Format(msg, list)));
             }
-            MessageBox.Show(FormatFileName(fileName) + ": " + string.Format(msg, list));
+            MessageBox.Show(FormatFileName(fileName) + ": " + (list.Length == 0 ? msg : string.Format(msg, list)));
         }
 
         private static void ShowErrorMessage(bool isShowMsgBox, string fileName, string msg, params object[] list)
         {
             if (!isShowMsgBox)
             {
-                throw new Exception(FormatFileName(fileName) + ": " + string.Format(msg, list));
+                throw new Exception(FormatFileName(fileName) + ": " + (list.Length == 0 ? msg : string.Format(msg, list)));
             }
-            MessageBox.Show(FormatFileName(fileName) + ": " + string.Format(msg, list), "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+            MessageBox.Show(FormatFileName(fileName) + ": " + (list.Length == 0 ? msg : string.Format(msg, list)), "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
         }
 
         /// <summary>
