@@ -226,6 +226,7 @@ namespace SQLServer2MongoDb.Database
                 {
                     // The CommandTimeout is in seconds, so 7200 is two hours.
                     cmd.CommandTimeout = 7200;
+                    cmd.BindByName = true;
                     using (OracleDataAdapter adap = new OracleDataAdapter(cmd))
                     {
                         if (data != null && data.Count > 0)
@@ -259,6 +260,7 @@ namespace SQLServer2MongoDb.Database
                 using (var cmd = new OracleCommand(query, conn))
                 {
                     cmd.CommandTimeout = 7200;
+                    cmd.BindByName = true;
                     using (OracleDataAdapter adap = new OracleDataAdapter(cmd))
                     {
                         if (data != null && data.Count > 0)
