@@ -128,18 +128,18 @@ namespace SQLServer2MongoDb.Database
         {
             if (!isShowMsgBox)
             {
-                throw new Exception(FormatFileName(fileName) + ": " + string.Format(msg, list));
+                throw new Exception(FormatFileName(fileName) + ": " + (list.Length == 0 ? msg : string.Format(msg, list)));
             }
-            MessageBox.Show(FormatFileName(fileName) + ": " + string.Format(msg, list));
+            MessageBox.Show(FormatFileName(fileName) + ": " + (list.Length == 0 ? msg : string.Format(msg, list)));
         }
 
         private static void ShowErrorMessage(bool isShowMsgBox, string fileName, string msg, params object[] list)
         {
             if (!isShowMsgBox)
             {
-                throw new Exception(FormatFileName(fileName) + ": " + string.Format(msg, list));
+                throw new Exception(FormatFileName(fileName) + ": " + (list.Length == 0 ? msg : string.Format(msg, list)));
             }
-            MessageBox.Show(FormatFileName(fileName) + ": " + string.Format(msg, list), "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+            MessageBox.Show(FormatFileName(fileName) + ": " + (list.Length == 0 ? msg : string.Format(msg, list)), "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
         }
 
         /// <summary>
@@ -474,8 +474,9 @@ namespace SQLServer2MongoDb.Database
                 var startFormatDateIndex = indexOfDateFormat.IndexOf('(');
                 if (startFormatDateIndex == -1) return;
                 // The closing parenthesis is searched from at least four characters past the
-                // opening one, so a very short text in parentheses is not taken as a format.
-                var endFormatDateIndex = indexOfDateFormat.IndexOf(')', startFormatDateIndex + 4);
+                // opening one, or from the end of a shorter header, so a very short text in
+                // parentheses is not taken as a format.
+                var endFormatDateIndex = indexOfDateFormat.IndexOf(')', Math.Min(startFormatDateIndex + 4, indexOfDateFormat.Length));
                 if (endFormatDateIndex == -1) return;
                 var dateFomart = indexOfDateFormat.Substring(startFormatDateIndex + 1, endFormatDateIndex - startFormatDateIndex - 1).Trim();
 
@@ -818,10 +819,10 @@ namespace SQLServer2MongoDb.Database
                                 object[] foundRow = null;
                                 if (startRowIndex == -1)
                                 {
-                                    // Rows are grouped by cell count, adding the last row first,
-                                    // so each group's list runs from the bottom of the sheet up.
+                                    // Rows are grouped by cell count, adding the first row first,
+                                    // so each group's list runs from the top of the sheet down.
                                     var groupRowByColumnCount = new Dictionary<int, List<object[]>>();
-                                    for (var i = dt.Rows.Count - 1; i >= 0; i--)
+                                    for (var i = 0; i < dt.Rows.Count; i++)
                                     {
                                         var row = dt.Rows[i];
                                         if (!groupRowByColumnCount.ContainsKey(row.ItemArray.Length))

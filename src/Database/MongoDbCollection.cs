@@ -102,12 +102,12 @@ namespace SQLServer2MongoDb.Database
             var temp = "{";
             foreach (var item in selectFields)
             {
-                // Builds a projection string such as "{'a': 1, 'b': 1}". Substring removes the
-                // trailing ", ". With an empty list the string is just "{", so Substring(0, -1)
-                // throws ArgumentOutOfRangeException.
+                // Builds a projection string such as "{'a': 1, 'b': 1}". TrimEnd removes the
+                // trailing ", ". With an empty list the projection is "{}", which selects every
+                // field.
                 temp += string.Format("'{0}': 1, ", item);
             }
-            temp = temp.Substring(0, temp.Length - 2);
+            temp = temp.TrimEnd(',', ' ');
             var findFileter = new FindOptions<T>()
             {
                 Projection = temp + "}"
@@ -274,12 +274,11 @@ namespace SQLServer2MongoDb.Database
                     {
                         if (tempKey.StartsWith("or__12_"))
                         {
-                            // The or-term is joined with | to everything built so far. The &= on
-                            // the next line then binds to the whole result, giving (previous OR
-                            // Gte) AND Lte, not previous OR (Gte AND Lte). Conditions are applied
-                            // in the dictionary's enumeration order.
-                            filter = filter | filterBuilder.Gte<DateTime>(key, ((DateTime)item.Value).Date);
-                            filter &= filterBuilder.Lte<DateTime>(key, ((DateTime)item.Value).Date.AddDays(1).AddSeconds(-1));
+                            // The whole day range is one or-term joined with | to everything built
+                            // so far, giving previous OR (Gte AND Lte). Conditions are applied in
+                            // the dictionary's enumeration order.
+                            filter = filter | (filterBuilder.Gte<DateTime>(key, ((DateTime)item.Value).Date)
+                                & filterBuilder.Lte<DateTime>(key, ((DateTime)item.Value).Date.AddDays(1).AddSeconds(-1)));
                         }
                         else
                         {
@@ -292,8 +291,8 @@ namespace SQLServer2MongoDb.Database
                     {
                         if (tempKey.StartsWith("or__12_"))
                         {
-                            filter = filter | filterBuilder.Gte<TimeSpan>(key, ((DateTime)item.Value).TimeOfDay);
-                            filter &= filterBuilder.Lte<TimeSpan>(key, new TimeSpan(23, 59, 59));
+                            filter = filter | (filterBuilder.Gte<TimeSpan>(key, ((DateTime)item.Value).TimeOfDay)
+                                & filterBuilder.Lte<TimeSpan>(key, new TimeSpan(23, 59, 59)));
                         }
                         else
                         {
@@ -372,8 +371,8 @@ namespace SQLServer2MongoDb.Database
                     {
                         if (tempKey.StartsWith("or__12_"))
                         {
-                            filter = filter | filterBuilder.Gte<DateTime>(key, ((DateTime)item.Value).Date);
-                            filter &= filterBuilder.Lte<DateTime>(key, ((DateTime)item.Value).Date.AddDays(1).AddSeconds(-1));
+                            filter = filter | (filterBuilder.Gte<DateTime>(key, ((DateTime)item.Value).Date)
+                                & filterBuilder.Lte<DateTime>(key, ((DateTime)item.Value).Date.AddDays(1).AddSeconds(-1)));
                         }
                         else
                         {
@@ -386,8 +385,8 @@ namespace SQLServer2MongoDb.Database
                     {
                         if (tempKey.StartsWith("or__12_"))
                         {
-                            filter = filter | filterBuilder.Gte<TimeSpan>(key, ((DateTime)item.Value).TimeOfDay);
-                            filter &= filterBuilder.Lte<TimeSpan>(key, new TimeSpan(23, 59, 59));
+                            filter = filter | (filterBuilder.Gte<TimeSpan>(key, ((DateTime)item.Value).TimeOfDay)
+                                & filterBuilder.Lte<TimeSpan>(key, new TimeSpan(23, 59, 59)));
                         }
                         else
                         {

@@ -229,6 +229,7 @@ namespace SQLServer2MongoDb.Database
                 {
                     // The CommandTimeout is in seconds, so 7200 is two hours.
                     cmd.CommandTimeout = 7200;
+                    cmd.BindByName = true;
                     using (OracleDataAdapter adap = new OracleDataAdapter(cmd))
                     {
                         if (data != null && data.Count > 0)
@@ -262,6 +263,7 @@ namespace SQLServer2MongoDb.Database
                 using (var cmd = new OracleCommand(query, conn))
                 {
                     cmd.CommandTimeout = 7200;
+                    cmd.BindByName = true;
                     using (OracleDataAdapter adap = new OracleDataAdapter(cmd))
                     {
                         if (data != null && data.Count > 0)
@@ -325,6 +327,7 @@ namespace SQLServer2MongoDb.Database
                 using (var cmd = new OracleCommand(query, conn))
                 {
                     cmd.CommandTimeout = 7200;
+                    cmd.BindByName = true;
                     if (data != null && data.Count > 0)
                     {
                         foreach (var item in data)
@@ -340,10 +343,10 @@ namespace SQLServer2MongoDb.Database
                         {
                             if (hasLimit)
                             {
-                                // The test runs before the increment, so the break comes only when
-                                // count was already above limit. With limit 2, rows 1, 2 and 3 are
-                                // added and the fourth read ends the loop, giving limit + 1 rows.
-                                if (count++ > limit)
+                                // The test runs before the increment, so the break comes once
+                                // count has reached limit. With limit 2, rows 1 and 2 are added
+                                // and the third read ends the loop, giving limit rows.
+                                if (count++ >= limit)
                                 {
                                     break;
                                 }
@@ -446,9 +449,9 @@ namespace SQLServer2MongoDb.Database
             var strTimeZone = GetOracleServerTimeZoneString(sqlServerConnectionInfo);
             foreach (var item in TimeZoneInfo.GetSystemTimeZones())
             {
-                // For offsets such as -03:30, Minutes is negative, so this builds "-03:-30" and
-                // that zone never matches.
-                var baseTimeZone = $"{(item.BaseUtcOffset.Hours < 0 ? "-" : "+" )}{Math.Abs(item.BaseUtcOffset.Hours).ToString().PadLeft(2, '0')}:{item.BaseUtcOffset.Minutes.ToString().PadLeft(2, '0')}";
+                // For offsets such as -03:30, Minutes is negative too, so both parts are written
+                // without their sign, giving "-03:30".
+                var baseTimeZone = $"{(item.BaseUtcOffset.Hours < 0 ? "-" : "+" )}{Math.Abs(item.BaseUtcOffset.Hours).ToString().PadLeft(2, '0')}:{Math.Abs(item.BaseUtcOffset.Minutes).ToString().PadLeft(2, '0')}";
                 if (baseTimeZone == strTimeZone)
                 {
                     return item;

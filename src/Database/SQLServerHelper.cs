@@ -232,8 +232,8 @@ namespace SQLServer2MongoDb.Database
 
 
         /// <summary>
-        /// The limit off-by-one here matches the Oracle helper: a positive limit yields up to limit
-        /// + 1 rows. Keys must include the "@" prefix used in the query.
+        /// The limit here matches the Oracle helper: a positive limit yields up to limit rows. Keys
+        /// must include the "@" prefix used in the query.
         /// </summary>
         public static List<T> GetData<T>(SQLConnectionModelUI sqlServerConnectionInfo, string query, Func<SqlDataReader, T> format, int limit, Dictionary<string, object> data = null)
         {
@@ -262,7 +262,7 @@ namespace SQLServer2MongoDb.Database
                         {
                             if (hasLimit)
                             {
-                                if (count++ > limit)
+                                if (count++ >= limit)
                                 {
                                     break;
                                 }
@@ -323,7 +323,7 @@ namespace SQLServer2MongoDb.Database
             var strTimeZone = GetSQLServerTimeZoneString(sqlServerConnectionInfo);
             foreach (var item in TimeZoneInfo.GetSystemTimeZones())
             {
-                var baseTimeZone = $"{(item.BaseUtcOffset.Hours < 0 ? "-" : "+" )}{Math.Abs(item.BaseUtcOffset.Hours).ToString().PadLeft(2, '0')}:{item.BaseUtcOffset.Minutes.ToString().PadLeft(2, '0')}";
+                var baseTimeZone = $"{(item.BaseUtcOffset.Hours < 0 ? "-" : "+" )}{Math.Abs(item.BaseUtcOffset.Hours).ToString().PadLeft(2, '0')}:{Math.Abs(item.BaseUtcOffset.Minutes).ToString().PadLeft(2, '0')}";
                 if (baseTimeZone == strTimeZone)
                 {
                     return item;
@@ -336,14 +336,13 @@ namespace SQLServer2MongoDb.Database
         {
             try
             {
-                // The offset is parsed into a DateTime and converted to client local time, so "%K"
-                // yields the client's offset, not the server's.
+                // The value is parsed as a DateTimeOffset and kept in its own offset, so "%K"
+                // yields the server's offset, e.g. "+07:00".
                 var dataTable = GetDataTable(sqlServerConnectionInfo, " SELECT SYSDATETIMEOFFSET()");
-                DateTime sqlDateTimeOffset;
-                if (dataTable.Rows.Count > 0 && DateTime.TryParse(dataTable.Rows[0][0].ToString(), out sqlDateTimeOffset))
+                DateTimeOffset sqlDateTimeOffset;
+                if (dataTable.Rows.Count > 0 && DateTimeOffset.TryParse(dataTable.Rows[0][0].ToString(), out sqlDateTimeOffset))
                 {
-                    var now = sqlDateTimeOffset.ToLocalTime();
-                    return now.ToString("%K");
+                    return sqlDateTimeOffset.ToString("%K");
                 }
             }
             catch
@@ -356,9 +355,8 @@ namespace SQLServer2MongoDb.Database
         }
 
         /// <summary>
-        /// Years below 1000 are treated as placeholder dates and give null. Otherwise the value is
-        /// converted to the server zone and then to UTC, and the result depends on the input's
-        /// Kind.
+        /// Years below 1000 are treated as placeholder dates and give null. Otherwise the value, as
+        /// read from the database with no Kind, is taken as server zone time and converted to UTC.
         /// </summary>
         public static DateTime? ConvertToUnitTimeNull(DateTime time, SQLConnectionModelUI sqlServerConnectionInfo)
         {
@@ -372,8 +370,7 @@ namespace SQLServer2MongoDb.Database
             {
                 return null;
             }
-            var t = TimeZoneInfo.ConvertTime(time, sqlServerConnectionInfo.SQLServerTimeZone);
-            return t.ToUniversalTime();
+            return TimeZoneInfo.ConvertTimeToUtc(time, sqlServerConnectionInfo.SQLServerTimeZone);
         }
 
         public static DateTime ConvertToUnitTime(DateTime time, SQLConnectionModelUI sqlServerConnectionInfo)
@@ -382,8 +379,7 @@ namespace SQLServer2MongoDb.Database
             {
                 throw new Exception("SQL server time zone is null");
             }
-            var t = TimeZoneInfo.ConvertTime(time, sqlServerConnectionInfo.SQLServerTimeZone);
-            return t.ToUniversalTime();
+            return TimeZoneInfo.ConvertTimeToUtc(time, sqlServerConnectionInfo.SQLServerTimeZone);
         }
 
         /// <summary>
