@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using SQLServer2MongoDb.Models;
 using Newtonsoft.Json;
 using System.IO;
@@ -41,10 +42,11 @@ namespace SQLServer2MongoDb.Settings
                     SettingData = new SettingModel();
                 }
 
-                // Older files may have only the single flat SQL fields; these become one server
-                // entry named "Default". If SqlServers itself is null, the Add call throws.
+                // Older files may have only the single flat SQL fields (or a null list); these
+                // become one server entry named "Default".
                 if(SettingData.SqlServers == null || SettingData.SqlServers.Count == 0)
                 {
+                    SettingData.SqlServers = SettingData.SqlServers ?? new List<SQLServerSettingInfoModel>();
                     SettingData.SqlServers.Add(new SQLServerSettingInfoModel()
                     {
                         SqlServerConnectionName = "Default",

@@ -39,6 +39,17 @@ namespace SQLServer2MongoDb.Tests
         }
 
         [Fact]
+        public void ANullServerListBecomesTheDefaultEntry()
+        {
+            Directory.CreateDirectory(_appData.SettingsFolder);
+            File.WriteAllText(SettingsFile, "{\"SQLServerName\":\"db1\",\"SqlServers\":null}");
+
+            var setting = new GeneralSetting();
+
+            Assert.Equal("db1", Assert.Single(setting.SettingData.SqlServers).SQLServerName);
+        }
+
+        [Fact]
         public void SavedSettingsLoadBack()
         {
             Directory.CreateDirectory(_appData.SettingsFolder);
