@@ -61,6 +61,7 @@ namespace SQLServer2MongoDb.Settings
                 // Oracle settings get the same upgrade, built from the flat Oracle fields.
                 if(SettingData.OracleServers == null || SettingData.OracleServers.Count == 0)
                 {
+                    SettingData.OracleServers = SettingData.OracleServers ?? new List<OracleServerSettingInfoModel>();
                     SettingData.OracleServers.Add(new OracleServerSettingInfoModel()
                     {
                         OracleServerConnectionName = "Default",

@@ -42,11 +42,12 @@ namespace SQLServer2MongoDb.Tests
         public void ANullServerListBecomesTheDefaultEntry()
         {
             Directory.CreateDirectory(_appData.SettingsFolder);
-            File.WriteAllText(SettingsFile, "{\"SQLServerName\":\"db1\",\"SqlServers\":null}");
+            File.WriteAllText(SettingsFile, "{\"SQLServerName\":\"db1\",\"SqlServers\":null,\"OracleServerAddress\":\"ora1\",\"OracleServers\":null}");
 
             var setting = new GeneralSetting();
 
             Assert.Equal("db1", Assert.Single(setting.SettingData.SqlServers).SQLServerName);
+            Assert.Equal("ora1", Assert.Single(setting.SettingData.OracleServers).OracleServerAddress);
         }
 
         [Fact]
