@@ -422,10 +422,10 @@ namespace SQLServer2MongoDb.Services
                 if (column.ConverterFunction.SubQueryId != Guid.Empty)
                 {
                     QueryViewModel st = Global.LayoutViewModel.FindQueryById(column.ConverterFunction.SubQueryId);
-                    // FindQueryById is not null-checked here, unlike in the reset path.
+                    // A sub-query id no longer in the layout is skipped, as in the reset path.
                     // Sub-queries of the main query type are not marked as syncing and are
                     // not descended into.
-                    if (st.Query.QueryType != QueryTypeEnum.Main)
+                    if (st != null && st.Query.QueryType != QueryTypeEnum.Main)
                     {
                         st.IsSyncing = isSyncing;
                         foreach (var item in st.MappingInfo.MappingColumnInfos)

@@ -307,7 +307,7 @@ namespace SQLServer2MongoDb.Services
                 if (column.ConverterFunction.SubQueryId != Guid.Empty)
                 {
                     var subQuery = Global.LayoutViewModel.FindQueryById(column.ConverterFunction.SubQueryId);
-                    if (subQuery.Query.QueryType == QueryTypeEnum.Sub && subQuery.SQLConnectionInfo.IsEqual(_query.SQLConnectionInfo))
+                    if (subQuery != null && subQuery.Query.QueryType == QueryTypeEnum.Sub && subQuery.SQLConnectionInfo.IsEqual(_query.SQLConnectionInfo))
                     {
                         //Add first sortby column
                         if (!subQuery.InsertAndUpdateInfo.IsNoneOrderColumn)
