@@ -562,7 +562,7 @@ namespace SQLServer2MongoDb.Services
                         // When the second foreign value is null, a row joins any group with the
                         // same first value, whatever that group's second value is.
                         if (haveColName2 && val2 != null)
-                            rowInfoBefore = mergeGroupRowInfos.Find(x => x.GroupValue.Equals(val) && x.GroupValue2.Equals(val2));
+                            rowInfoBefore = mergeGroupRowInfos.Find(x => x.GroupValue.Equals(val) && object.Equals(x.GroupValue2, val2));
                         else
                             rowInfoBefore = mergeGroupRowInfos.Find(x => x.GroupValue.Equals(val));
                         if (rowInfoBefore == null)
