@@ -466,11 +466,11 @@ namespace SQLServer2MongoDb.Database
         /// <param name="id">被更新文档的id</param>
         /// <param name="document">新文档</param>
         /// <returns>更新的结果</returns>
-        public UpdateResult UpdateOne(ObjectId id, T document)
+        public UpdateResult UpdateOne(BsonValue id, T document)
         {
             // Matches on _id, so at most one document is changed. A result with MatchedCount 0
             // means no document has this id.
-            var filter = Builders<T>.Filter.Eq<ObjectId>("_id", id);
+            var filter = Builders<T>.Filter.Eq<BsonValue>("_id", id);
             // Every update also sets updated_at to the current UTC time.
             var updateDefinition = Builders<T>.Update.Set<DateTime>("updated_at", DateTime.UtcNow);
             // Only BsonDocument input is applied field by field. Any other T returns null and the
@@ -501,11 +501,11 @@ namespace SQLServer2MongoDb.Database
         /// </summary>
         /// <param name="id">被删除文档的id</param>
         /// <returns>删除的结果</returns>
-        public DeleteResult DeleteOne(ObjectId id)
+        public DeleteResult DeleteOne(BsonValue id)
         {
             // Deletes at most the one document whose _id equals id. A result with DeletedCount 0
             // means it was not found.
-            var filter = Builders<T>.Filter.Eq<ObjectId>("_id", id);
+            var filter = Builders<T>.Filter.Eq<BsonValue>("_id", id);
             return collection.DeleteOne(filter);
         }
         #endregion

@@ -233,8 +233,9 @@ namespace SQLServer2MongoDb.Services
                     // are never deleted or flagged.
                     if (mongoData.MongoValues.Count > 0)
                     {
-                        // AsObjectId throws if the _id is not an ObjectId.
-                        mongoData.MongoId = mongoid.AsObjectId;
+                        // The _id is kept as it is, so an id mapped from a source column (a
+                        // number or a string) is matched as well as an ObjectId.
+                        mongoData.MongoId = mongoid;
                         mongoDatas.Add(mongoData);
                     }
                 }

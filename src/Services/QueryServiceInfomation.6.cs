@@ -34,7 +34,7 @@ namespace SQLServer2MongoDb.Services
 
             public List<ColumnDataObj> ColumnDatas { get; set; }
 
-            public ObjectId MongoId { get; set; }
+            public BsonValue MongoId { get; set; } = ObjectId.Empty;
 
             public bool HasColumnConverter { get; set; }
 

@@ -485,7 +485,7 @@ namespace SQLServer2MongoDb.Services
     public class MongoDataValueCls
     {
         public Dictionary<string, object> MongoValues { get; set; }
-        public ObjectId MongoId { get; set; }
+        public BsonValue MongoId { get; set; }
         public string FirstValueKey { get; set; }
 
         public MongoDataValueCls()

@@ -128,7 +128,7 @@ namespace SQLServer2MongoDb.Services
                 var dic = obj as IDictionary<string, Object>;
                 // _id and __saveStatus are added first, so a checked column mapped to either name
                 // is skipped by the ContainsKey test below.
-                dic.Add("_id", MongoId);
+                dic.Add("_id", BsonTypeMapper.MapToDotNetValue(MongoId));
                 dic.Add("__saveStatus", saveStatus);
                 foreach (ColumnDataObj col in ColumnDatas)
                 {
@@ -210,8 +210,8 @@ namespace SQLServer2MongoDb.Services
                 {
                     if(element.Name == "_id")
                     {
-                        // AsObjectId throws if the stored _id is not an ObjectId.
-                        this.MongoId = element.Value.AsObjectId;
+                        // Kept as it is, so an _id mapped from a source column is updated too.
+                        this.MongoId = element.Value;
                     }
                     // The row is flagged only when the deleted field is a real Boolean true; a
                     // string "true" or a number 1 does not count.
