@@ -226,9 +226,9 @@ namespace SQLServer2MongoDb.Util
                     var source = code.ToString();
                     var compiler = _iCodeCompiler.CompileAssemblyFromSource(_compilerParameters, new string[] { source });
 
-                    // Collects every compiler error into one message; nothing is cached when
-                    // compilation fails, so the next call compiles again.
-                    if (compiler.Errors.Count > 0)
+                    // Collects every compiler error into one message; warnings alone do not fail.
+                    // Nothing is cached when compilation fails, so the next call compiles again.
+                    if (compiler.Errors.HasErrors)
                     {
                         string errorMsg = string.Format("ExcuteQueryConverter field {0} ERROR: ", columnInfo.SelectedFieldItemText);
 
