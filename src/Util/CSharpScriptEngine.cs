@@ -302,7 +302,7 @@ namespace SQLServer2MongoDb.Util
                     var source = code.ToString();
                     var compiler = _iCodeCompiler.CompileAssemblyFromSource(_compilerParameters, new string[] { source });
 
-                    if (compiler.Errors.Count > 0)
+                    if (compiler.Errors.HasErrors)
                     {
                         if (columnInfo != null)
                         {
