@@ -40,7 +40,7 @@ namespace SQLServer2MongoDb.Services
                     {
                         if (col.IsChecked)
                         {
-                            object old = src.GetSQLColumnValueOrDefault(col.SelectedFieldItemText);
+                            object old = src.GetSQLColumnValueOrDefault(col.SQLColumnName);
                             if (old != null || col.SQLDataValue != null)
                             {
                                 if (!Util.Util.IsEqualObject(old, col.SQLDataValue))
