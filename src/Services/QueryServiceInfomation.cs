@@ -284,7 +284,11 @@ namespace SQLServer2MongoDb.Services
                         {
                             _query.UpdateQueryStatusText($"Start syncing 1/{syncData.Count} rows", true);
                             _query.AddLog(LogItem.Info("Start syncing {0} rows", syncData.Count));
-                            mongodb = MongoDbHelper.ConnectMongoDb(_query.MongoDBConnectionInfo);
+                            // A folder sync keeps the connection of its first pass; finally closes it.
+                            if (mongodb == null)
+                            {
+                                mongodb = MongoDbHelper.ConnectMongoDb(_query.MongoDBConnectionInfo);
+                            }
                             _mongoDbCollection = mongodb.GetCollection<BsonDocument>(_query.MongoDBConnectionInfo.CollectionName);
                             var mongoDbCollection = _mongoDbCollection;
 
