@@ -675,6 +675,7 @@ namespace SQLServer2MongoDb.Services
                         _lastRunSubQueryData = fistRowInfo;
                         _lastRunSubQueryDyData = columnInfo.SubQueryMongoData;
                     }
+                    mongoDb.Close();
                 }
                 else
                 {
