@@ -230,11 +230,15 @@ namespace SQLServer2MongoDb.Services
 
         public void Run(bool isRunByUser, bool isRunByApi = false)
         {
-            if (_isSyncing)
+            lock (_lockCS)
             {
-                // Prevents two runs on the same query at once. The check happens outside the lock,
-                // so two callers arriving together can both pass it.
-                throw new Exception("Query is running");
+                if (_isSyncing)
+                {
+                    // Prevents two runs on the same query at once. The check and the flag share
+                    // the lock, so of two callers arriving together only one passes.
+                    throw new Exception("Query is running");
+                }
+                _isSyncing = true;
             }
             MongoDb mongodb = null;
             List<Dictionary<string, object>> syncedData = null;
