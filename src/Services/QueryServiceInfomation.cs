@@ -38,7 +38,7 @@ namespace SQLServer2MongoDb.Services
         Thread _runThread = null;
         bool _isStartRunThread = false;
 
-        RowInfo _lastRunSubQueryData = null;
+        List<RowInfo> _lastRunSubQueryData = null;
         object _lastRunSubQueryDyData = null;
         SortedSet<string> selectColumnNames;
 
@@ -624,15 +624,15 @@ namespace SQLServer2MongoDb.Services
                     ExecuteRowBefore(rowInfo);
                 }
 
-                // With several sub rows, only the first one is compared against the cache, so two
-                // results that share a first row count as equal.
-                var fistRowInfo = rowInfo.SubRowInfos != null && rowInfo.SubRowInfos.Count > 0 ? rowInfo.SubRowInfos[0] : rowInfo;
+                // With several sub rows, every one is compared in order against the cache, so two
+                // results that share only a first row do not count as equal.
+                var subRowInfos = rowInfo.SubRowInfos != null && rowInfo.SubRowInfos.Count > 0 ? rowInfo.SubRowInfos : new List<RowInfo> { rowInfo };
 
-                // Skips the save when the first sub row equals the last one saved, and hands back
+                // Skips the save when the sub rows equal the last ones saved, and hands back
                 // the cached result with its status set to Update. The cache is only stored when
                 // every save in that run reached Insert or Update, so a failed row is always
                 // retried.
-                if (_query.Query.QueryType == QueryTypeEnum.Sub && _lastRunSubQueryData != null && fistRowInfo != null && _lastRunSubQueryDyData != null && fistRowInfo.EqualValues(_lastRunSubQueryData))
+                if (_query.Query.QueryType == QueryTypeEnum.Sub && _lastRunSubQueryData != null && _lastRunSubQueryDyData != null && subRowInfos.Count == _lastRunSubQueryData.Count && subRowInfos.Zip(_lastRunSubQueryData, (x, y) => x.EqualValues(y)).All(x => x))
                 {
                     var obj = _lastRunSubQueryDyData as IDictionary<string, object>;
                     if (obj != null)
@@ -676,7 +676,7 @@ namespace SQLServer2MongoDb.Services
                     }
                     if (!isSavedToMongoFailed)
                     {
-                        _lastRunSubQueryData = fistRowInfo;
+                        _lastRunSubQueryData = subRowInfos;
                         _lastRunSubQueryDyData = columnInfo.SubQueryMongoData;
                     }
                     mongoDb.Close();
