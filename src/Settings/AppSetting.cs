@@ -212,14 +212,14 @@ namespace SQLServer2MongoDb.Settings
         {
             lock (_lockCS)
             {
-                // A duplicate Id ends the whole method, so jobs after it are not added and nothing
-                // is saved, not even the ones added before it.
+                // A job whose Id is already there is skipped, as in AddNewQuery; the others are
+                // added and saved.
                 foreach(var query in queries)
                 {
                     var difQuery = QuerySetting.QueryList.Find(x => x.Query.Id == query.Query.Id);
                     if (difQuery != null)
                     {
-                        return;
+                        continue;
                     }
                     QuerySetting.QueryList.Add(query);
                 }
