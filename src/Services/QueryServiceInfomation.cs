@@ -277,7 +277,8 @@ namespace SQLServer2MongoDb.Services
 
                 // A SQL query runs a single pass and breaks at the bottom of the loop. A folder
                 // sync repeats, one file per pass, until GetDataNotYetSync returns null, there
-                // are no insert or update columns, or the query is stopped.
+                // are no insert or update columns, a file's rows are not synced (a Data query or
+                // no key column), or the query is stopped.
                 while (true)
                 {
                     var syncData = GetDataNotYetSync();
@@ -495,6 +496,9 @@ namespace SQLServer2MongoDb.Services
                             {
                                 _query.AddLog(LogItem.Info("Found {0} rows", syncDataCount));
                             }
+                            // Nothing is synced, so a folder sync's file is not recorded and the
+                            // next pass would read the same file again.
+                            break;
                         }
                     }
                     else
