@@ -38,7 +38,7 @@ namespace SQLServer2MongoDb.Services
         Thread _runThread = null;
         bool _isStartRunThread = false;
 
-        RowInfo _lastRunSubQueryData = null;
+        List<RowInfo> _lastRunSubQueryData = null;
         object _lastRunSubQueryDyData = null;
         SortedSet<string> selectColumnNames;
 
@@ -230,11 +230,15 @@ namespace SQLServer2MongoDb.Services
 
         public void Run(bool isRunByUser, bool isRunByApi = false)
         {
-            if (_isSyncing)
+            lock (_lockCS)
             {
-                // Prevents two runs on the same query at once. The check happens outside the lock,
-                // so two callers arriving together can both pass it.
-                throw new Exception("Query is running");
+                if (_isSyncing)
+                {
+                    // Prevents two runs on the same query at once. The check and the flag share
+                    // the lock, so of two callers arriving together only one passes.
+                    throw new Exception("Query is running");
+                }
+                _isSyncing = true;
             }
             MongoDb mongodb = null;
             List<Dictionary<string, object>> syncedData = null;
@@ -273,7 +277,8 @@ namespace SQLServer2MongoDb.Services
 
                 // A SQL query runs a single pass and breaks at the bottom of the loop. A folder
                 // sync repeats, one file per pass, until GetDataNotYetSync returns null, there
-                // are no insert or update columns, or the query is stopped.
+                // are no insert or update columns, a file's rows are not synced (a Data query or
+                // no key column), or the query is stopped.
                 while (true)
                 {
                     var syncData = GetDataNotYetSync();
@@ -284,7 +289,11 @@ namespace SQLServer2MongoDb.Services
                         {
                             _query.UpdateQueryStatusText($"Start syncing 1/{syncData.Count} rows", true);
                             _query.AddLog(LogItem.Info("Start syncing {0} rows", syncData.Count));
-                            mongodb = MongoDbHelper.ConnectMongoDb(_query.MongoDBConnectionInfo);
+                            // A folder sync keeps the connection of its first pass; finally closes it.
+                            if (mongodb == null)
+                            {
+                                mongodb = MongoDbHelper.ConnectMongoDb(_query.MongoDBConnectionInfo);
+                            }
                             _mongoDbCollection = mongodb.GetCollection<BsonDocument>(_query.MongoDBConnectionInfo.CollectionName);
                             var mongoDbCollection = _mongoDbCollection;
 
@@ -487,6 +496,9 @@ namespace SQLServer2MongoDb.Services
                             {
                                 _query.AddLog(LogItem.Info("Found {0} rows", syncDataCount));
                             }
+                            // Nothing is synced, so a folder sync's file is not recorded and the
+                            // next pass would read the same file again.
+                            break;
                         }
                     }
                     else
@@ -616,15 +628,15 @@ namespace SQLServer2MongoDb.Services
                     ExecuteRowBefore(rowInfo);
                 }
 
-                // With several sub rows, only the first one is compared against the cache, so two
-                // results that share a first row count as equal.
-                var fistRowInfo = rowInfo.SubRowInfos != null && rowInfo.SubRowInfos.Count > 0 ? rowInfo.SubRowInfos[0] : rowInfo;
+                // With several sub rows, every one is compared in order against the cache, so two
+                // results that share only a first row do not count as equal.
+                var subRowInfos = rowInfo.SubRowInfos != null && rowInfo.SubRowInfos.Count > 0 ? rowInfo.SubRowInfos : new List<RowInfo> { rowInfo };
 
-                // Skips the save when the first sub row equals the last one saved, and hands back
+                // Skips the save when the sub rows equal the last ones saved, and hands back
                 // the cached result with its status set to Update. The cache is only stored when
                 // every save in that run reached Insert or Update, so a failed row is always
                 // retried.
-                if (_query.Query.QueryType == QueryTypeEnum.Sub && _lastRunSubQueryData != null && fistRowInfo != null && _lastRunSubQueryDyData != null && fistRowInfo.EqualValues(_lastRunSubQueryData))
+                if (_query.Query.QueryType == QueryTypeEnum.Sub && _lastRunSubQueryData != null && _lastRunSubQueryDyData != null && subRowInfos.Count == _lastRunSubQueryData.Count && subRowInfos.Zip(_lastRunSubQueryData, (x, y) => x.EqualValues(y)).All(x => x))
                 {
                     var obj = _lastRunSubQueryDyData as IDictionary<string, object>;
                     if (obj != null)
@@ -668,9 +680,10 @@ namespace SQLServer2MongoDb.Services
                     }
                     if (!isSavedToMongoFailed)
                     {
-                        _lastRunSubQueryData = fistRowInfo;
+                        _lastRunSubQueryData = subRowInfos;
                         _lastRunSubQueryDyData = columnInfo.SubQueryMongoData;
                     }
+                    mongoDb.Close();
                 }
                 else
                 {
