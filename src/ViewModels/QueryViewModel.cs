@@ -375,12 +375,10 @@ namespace SQLServer2MongoDb.ViewModels
                     var existTab = _queryTabs.Find(x => x.Query.Id == column.ConverterFunction.SubQueryId);
                     if (existTab == null) return;
 
-                    // Duplicates are kept out of the tab list. The recursion itself has no visited
-                    // set, so it relies on the sub-query links having no cycles.
-                    if (!IsExistSubQueryTabs(existTab.Query.Id))
-                    {
-                        SubQueryTabs.Add(existTab);
-                    }
+                    // Duplicates are kept out of the tab list, and a tab already listed is not
+                    // walked again, so sub-query links that form a cycle end here.
+                    if (IsExistSubQueryTabs(existTab.Query.Id)) return;
+                    SubQueryTabs.Add(existTab);
 
                     foreach (var itemColumn in existTab.MappingInfo.MappingColumnInfos)
                     {

@@ -306,8 +306,7 @@ namespace SQLServer2MongoDb.Windows
         /// <summary>
         /// Follows subquery converters recursively through the mapped columns. Unchecked and custom
         /// columns are skipped, as are subquery ids that are empty or not found in the config. A
-        /// subquery is still walked when it already exists, so a cycle between subqueries would
-        /// recurse without end.
+        /// subquery that already exists is not walked again, so a cycle between subqueries ends.
         /// </summary>
         private void GetAllSubQuery(global::SQLServer2MongoDb.Models.MappingColumnInfo column, List<global::SQLServer2MongoDb.ViewModels.QueryViewModel> _queryTabs, List<global::SQLServer2MongoDb.ViewModels.QueryViewModel> allQuery, bool isOveride)
         {
@@ -324,10 +323,11 @@ namespace SQLServer2MongoDb.Windows
                     {
                         return;
                     }
-                    if (!IsExistSubQueryTabs(subQuery.Query.Id, _queryTabs, isOveride))
+                    if (IsExistSubQueryTabs(subQuery.Query.Id, _queryTabs, isOveride))
                     {
-                        _queryTabs.Add(subQuery);
+                        return;
                     }
+                    _queryTabs.Add(subQuery);
                     
                     foreach (global::SQLServer2MongoDb.Models.MappingColumnInfo mapCol in subQuery.MappingInfo.MappingColumnInfos)
                     {
