@@ -140,19 +140,30 @@ namespace SQLServer2MongoDb.Models
 
             IsLoading = true;
 
-            // Collection fields must load before source columns, since every MappingColumnInfo is
-            // built against MongoDbCollectionFields.
-            MongoDbCollectionFields = await LoadMongoDbCollectionFieldInfosAsync();
-            MappingColumnInfos = await LoadSQLTableColumnInfosAsync();
-            await SearchColumnAsync(_lastSearchColumnKey);
-            SetNumOfItemChecked();
+            try
+            {
+                // Collection fields must load before source columns, since every MappingColumnInfo is
+                // built against MongoDbCollectionFields.
+                MongoDbCollectionFields = await LoadMongoDbCollectionFieldInfosAsync();
+                MappingColumnInfos = await LoadSQLTableColumnInfosAsync();
+                await SearchColumnAsync(_lastSearchColumnKey);
+                SetNumOfItemChecked();
 
-            // Snapshots are taken only after a finished load, so a later call compares against
-            // what was actually loaded.
-            _lastSqlConnectionInfo = _sqlConnectionInfo.Clone();
-            _lastMongoConnectionInfo = _mongoConnectionInfo.Clone();
-
-            IsLoading = false;
+                // Snapshots are taken only after a finished load, so a later call compares against
+                // what was actually loaded.
+                _lastSqlConnectionInfo = _sqlConnectionInfo.Clone();
+                _lastMongoConnectionInfo = _mongoConnectionInfo.Clone();
+            }
+            catch (Exception ex)
+            {
+                // A failed read is shown and ends the load, so the next load can start again.
+                MessageBox.Show(ex.Message);
+                return;
+            }
+            finally
+            {
+                IsLoading = false;
+            }
             ErrorValueChanged(true);
         }
 
