@@ -566,13 +566,13 @@ namespace SQLServer2MongoDb.ViewModels
         public bool IsSyncing 
         {
             get => _isSyncing; 
-            // The new value is stored through BeginInvoke, so reading IsSyncing straight after
-            // setting it can still return the old value until the dispatcher runs.
+            // The new value is stored at once, so a check straight after setting it sees it; only
+            // the change notice goes through BeginInvoke.
             set
             {
+                _isSyncing = value;
                 Util.Util.DispatcherBeginInvoke(() =>
                 {
-                    _isSyncing = value;
                     OnPropertyChanged("IsSyncing");
                 });
             }
