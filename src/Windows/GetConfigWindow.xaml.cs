@@ -340,8 +340,7 @@ namespace SQLServer2MongoDb.Windows
         
         /// <summary>
         /// After a query gets a new id, references to the old id are redirected. This covers
-        /// run-after links and checked subquery converters, but only in the queries already
-        /// collected.
+        /// run-after links and checked subquery converters in the queries of the given list.
         /// </summary>
         private void UpdateOldIdByNewId(Guid oldId, Guid newId, List<global::SQLServer2MongoDb.ViewModels.QueryViewModel> queryList)
         {
@@ -390,7 +389,7 @@ namespace SQLServer2MongoDb.Windows
                         {
                             Guid oldId = copiedQuery.Query.Id;
                             copiedQuery.Query.Id = Guid.NewGuid();
-                            this.UpdateOldIdByNewId(oldId, copiedQuery.Query.Id, allCopyQueries);
+                            this.UpdateOldIdByNewId(oldId, copiedQuery.Query.Id, this._viewModel.ConfigChoose.QuerySetting.QueryList);
                             this.UpdateOldIdByNewId(oldId, copiedQuery.Query.Id, _queryTabs);
                         }
                         // When appending, a query whose new id is still found in the layout is
