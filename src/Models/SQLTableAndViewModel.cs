@@ -55,10 +55,13 @@ namespace SQLServer2MongoDb.Models
 
         public static SQLTableAndViewModel MakeTable(string schema, string name)
         {
+            // Excel lists its sheets with a trailing $ (or $' when quoted); such a name drops the
+            // sign and the quotes. Other table names keep both, as view names do.
+            bool isSheet = name.EndsWith("$") || name.EndsWith("$'");
             return new SQLTableAndViewModel
             {
                 IsChecked = false,
-                Name = string.IsNullOrEmpty(schema) ? name : $"[{schema}].[{name.Replace("$", "").Replace("'", "")}]",
+                Name = string.IsNullOrEmpty(schema) ? name : $"[{schema}].[{(isSheet ? name.Replace("$", "").Replace("'", "") : name)}]",
                 NaturalName = name,
                 VisibleCheckBox = true,
                 IsTable = true
