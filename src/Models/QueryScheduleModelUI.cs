@@ -270,11 +270,11 @@ namespace SQLServer2MongoDb.Models
                                     dateTime.Minute,
                                     dateTime.Second).AddMinutes(this.OccursEveryMinute.Value);
 
-                            // Only the end of the window is checked here. For example, with an end
-                            // of 18:00 and a 30-minute interval, a check at 17:45 gives 18:15.
-                            // That passes the end, so the next run becomes the starting time
-                            // FrequencyDailyEveryDays days after dateTime's date.
-                            if (NextProcessTime.Value.TimeOfDay > this.OccursEveryEndingTime.Value.TimeOfDay)
+                            // A step past the window's end or past midnight ends the day's runs.
+                            // For example, with an end of 18:00 and a 30-minute interval, a check
+                            // at 17:45 gives 18:15. That passes the end, so the next run becomes
+                            // the starting time FrequencyDailyEveryDays days after dateTime's date.
+                            if (NextProcessTime.Value.TimeOfDay > this.OccursEveryEndingTime.Value.TimeOfDay || NextProcessTime.Value.Date > dateTime.Date)
                             {
                                 NextProcessTime = new DateTime(
                                     dateTime.Year,

@@ -66,6 +66,11 @@ namespace SQLServer2MongoDb.Tests
             schedule.SetNextRunTime(null);
             schedule.CalcNextProcessTime(Sunday.Date.AddHours(19));
             Assert.Equal(Sunday.Date.AddDays(1).AddHours(8), schedule.NextProcessTime);
+
+            // A step past midnight waits for the next day's window.
+            schedule.OccursEveryMinute = 600;
+            schedule.CalcNextProcessTime(Sunday.Date.AddHours(17));
+            Assert.Equal(Sunday.Date.AddDays(1).AddHours(8), schedule.NextProcessTime);
         }
 
         [Fact]
