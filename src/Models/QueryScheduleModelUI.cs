@@ -375,7 +375,7 @@ namespace SQLServer2MongoDb.Models
                                     dateTime.Minute,
                                     dateTime.Second).AddMinutes(this.OccursEveryMinute.Value);
 
-                            if (NextProcessTime.Value.TimeOfDay > this.OccursEveryEndingTime.Value.TimeOfDay)
+                            if (NextProcessTime.Value.TimeOfDay > this.OccursEveryEndingTime.Value.TimeOfDay || NextProcessTime.Value.Date > dateTime.Date)
                             {
                                 DateTime newStartTime = new DateTime(
                                     dateTime.Year,
@@ -385,9 +385,9 @@ namespace SQLServer2MongoDb.Models
                                     this.OccursEveryStartingTime.Value.Minute,
                                     this.OccursEveryStartingTime.Value.Second);
 
-                                // When a step passes the window's end, the search begins tomorrow.
-                                // Each candidate day gets the starting time, and the first
-                                // selected day wins.
+                                // When a step passes the window's end or midnight, the search
+                                // begins tomorrow. Each candidate day gets the starting time, and
+                                // the first selected day wins.
                                 NextProcessTime = newStartTime.AddDays(1);
 
                                 while (true)
@@ -498,7 +498,7 @@ namespace SQLServer2MongoDb.Models
                                     dateTime.Minute,
                                     dateTime.Second).AddMinutes(this.OccursEveryMinute.Value);
 
-                            if (NextProcessTime.Value.TimeOfDay > this.OccursEveryEndingTime.Value.TimeOfDay)
+                            if (NextProcessTime.Value.TimeOfDay > this.OccursEveryEndingTime.Value.TimeOfDay || NextProcessTime.Value.Date > dateTime.Date)
                             {
                                 DateTime newStartTime = new DateTime(
                                     dateTime.Year,
@@ -508,9 +508,9 @@ namespace SQLServer2MongoDb.Models
                                     this.OccursEveryStartingTime.Value.Minute,
                                     this.OccursEveryStartingTime.Value.Second);
 
-                                // Past the window's end, the next run moves a whole month ahead at
-                                // the starting time. Then it skips further months until a selected
-                                // one is found.
+                                // Past the window's end or midnight, the next run moves a whole
+                                // month ahead at the starting time. Then it skips further months
+                                // until a selected one is found.
                                 NextProcessTime = newStartTime.AddMonths(1);
 
                                 while (true)

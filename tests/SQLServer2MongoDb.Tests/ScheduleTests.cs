@@ -74,6 +74,37 @@ namespace SQLServer2MongoDb.Tests
         }
 
         [Fact]
+        public void RepeatingWeeklyAndMonthlyRunsStayOnTheChosenDaysInsideTheWindow()
+        {
+            var weekly = new QueryScheduleModelUI(null)
+            {
+                FrequencyType = FrequencyTypeEnum.Weekly,
+                OccursFrequencyType = OccursFrequencyTypeEnum.OccursEvery,
+                OccursEveryMinute = 600,
+                OccursEveryStartingTime = new DateTime(2000, 1, 1, 8, 0, 0),
+                OccursEveryEndingTime = new DateTime(2000, 1, 1, 18, 0, 0),
+                FrequencyWeeklyDays = (int)(FrequencyWeeklyEnum.Monday | FrequencyWeeklyEnum.Wednesday)
+            };
+            var monday = Sunday.Date.AddDays(1);
+            weekly.NextProcessTime = monday.AddHours(8);
+            weekly.CalcNextProcessTime(monday.AddDays(7).AddHours(17));
+            Assert.Equal(monday.AddDays(9).AddHours(8), weekly.NextProcessTime);
+
+            var monthly = new QueryScheduleModelUI(null)
+            {
+                FrequencyType = FrequencyTypeEnum.Monthly,
+                OccursFrequencyType = OccursFrequencyTypeEnum.OccursEvery,
+                OccursEveryMinute = 600,
+                OccursEveryStartingTime = new DateTime(2000, 1, 1, 8, 0, 0),
+                OccursEveryEndingTime = new DateTime(2000, 1, 1, 18, 0, 0),
+                FrequencyMonthlyDays = (int)(FrequencyMonthlyEnum.March | FrequencyMonthlyEnum.August)
+            };
+            monthly.NextProcessTime = new DateTime(2027, 8, 1, 8, 0, 0);
+            monthly.CalcNextProcessTime(new DateTime(2027, 8, 10, 17, 0, 0));
+            Assert.Equal(new DateTime(2028, 3, 10, 8, 0, 0), monthly.NextProcessTime);
+        }
+
+        [Fact]
         public void WeeklyAndMonthlyRunsOnlyOnTheChosenDaysAndMonths()
         {
             var weekly = new QueryScheduleModelUI(null)
