@@ -337,9 +337,8 @@ namespace SQLServer2MongoDb.Models
                             else
                             {
                                 // Today is selected, so the time is clamped to the window the same
-                                // way as the daily case. After the end, the run moves to
-                                // tomorrow's starting time without checking whether tomorrow is a
-                                // selected day.
+                                // way as the daily case. After the end, the run moves to the
+                                // starting time of the next selected day.
                                 if (NextProcessTime.Value.TimeOfDay < this.OccursEveryStartingTime.Value.TimeOfDay)
                                 {
                                     NextProcessTime = new DateTime(
@@ -361,6 +360,11 @@ namespace SQLServer2MongoDb.Models
                                         this.OccursEveryStartingTime.Value.Second);
 
                                     NextProcessTime = newEveryStarting.AddDays(1);
+
+                                    while ((this.FrequencyWeeklyDays & (int)ConvertDayOfWeekToWeekly(NextProcessTime.Value.DayOfWeek)) != (int)ConvertDayOfWeekToWeekly(NextProcessTime.Value.DayOfWeek))
+                                    {
+                                        NextProcessTime = NextProcessTime.Value.AddDays(1);
+                                    }
                                 }
                             }
                         }
@@ -461,8 +465,8 @@ namespace SQLServer2MongoDb.Models
                             else
                             {
                                 // This month is selected, so the window is clamped the same way as
-                                // daily. After the end, the run moves one day, not one month, so
-                                // the next day may fall in an unselected month.
+                                // daily. After the end, the run moves one day, and on by whole
+                                // months while that day falls in an unselected month.
                                 if (NextProcessTime.Value.TimeOfDay < this.OccursEveryStartingTime.Value.TimeOfDay)
                                 {
                                     NextProcessTime = new DateTime(
@@ -484,6 +488,11 @@ namespace SQLServer2MongoDb.Models
                                         this.OccursEveryStartingTime.Value.Second);
 
                                     NextProcessTime = newEveryStarting.AddDays(1);
+
+                                    while ((this.FrequencyMonthlyDays & (int)ConvertMonthToMonthly(NextProcessTime.Value.Month)) != (int)ConvertMonthToMonthly(NextProcessTime.Value.Month))
+                                    {
+                                        NextProcessTime = NextProcessTime.Value.AddMonths(1);
+                                    }
                                 }
                             }
                         }

@@ -86,7 +86,8 @@ namespace SQLServer2MongoDb.Tests
                 FrequencyWeeklyDays = (int)(FrequencyWeeklyEnum.Monday | FrequencyWeeklyEnum.Wednesday)
             };
             var monday = Sunday.Date.AddDays(1);
-            weekly.NextProcessTime = monday.AddHours(8);
+            weekly.CalcNextProcessTime(monday.AddHours(19));
+            Assert.Equal(monday.AddDays(2).AddHours(8), weekly.NextProcessTime);
             weekly.CalcNextProcessTime(monday.AddDays(7).AddHours(17));
             Assert.Equal(monday.AddDays(9).AddHours(8), weekly.NextProcessTime);
 
@@ -99,7 +100,8 @@ namespace SQLServer2MongoDb.Tests
                 OccursEveryEndingTime = new DateTime(2000, 1, 1, 18, 0, 0),
                 FrequencyMonthlyDays = (int)(FrequencyMonthlyEnum.March | FrequencyMonthlyEnum.August)
             };
-            monthly.NextProcessTime = new DateTime(2027, 8, 1, 8, 0, 0);
+            monthly.CalcNextProcessTime(new DateTime(2027, 3, 31, 19, 0, 0));
+            Assert.Equal(new DateTime(2027, 8, 1, 8, 0, 0), monthly.NextProcessTime);
             monthly.CalcNextProcessTime(new DateTime(2027, 8, 10, 17, 0, 0));
             Assert.Equal(new DateTime(2028, 3, 10, 8, 0, 0), monthly.NextProcessTime);
         }
