@@ -442,8 +442,9 @@ namespace SQLServer2MongoDb.Windows
             }
             bool isOveride = res == MessageBoxResult.Yes;
 
-            // The worker thread only sets the wait cursor and pauses. CopyConfig itself is posted
-            // back to the UI thread, because it touches WPF objects and windows.
+            // The worker thread only shows the wait cursor for a pause, then restores the saved one.
+            // CopyConfig itself is posted back to the UI thread, because it touches WPF objects and
+            // windows.
             System.Threading.Thread thrd = new System.Threading.Thread(() =>
             {
                 System.Windows.Input.Cursor curCursor = null;
@@ -460,7 +461,7 @@ namespace SQLServer2MongoDb.Windows
                 this.Dispatcher.BeginInvoke(
                 new Action(() =>
                 {
-                    this.Cursor = System.Windows.Input.Cursors.Wait;
+                    this.Cursor = curCursor;
                 }));
 
                 this.Dispatcher.BeginInvoke(new Action(() =>
