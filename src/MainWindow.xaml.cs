@@ -292,7 +292,9 @@ namespace SQLServer2MongoDb
 
             try
             {
-                System.Diagnostics.Process.GetCurrentProcess().CloseMainWindow();
+                // Closed on the UI thread and waited for, so the Closing handler saves the settings
+                // before the process is killed.
+                this.Dispatcher.Invoke(() => this.Close());
                 System.Diagnostics.Process.GetCurrentProcess().Kill();
             }
             catch
