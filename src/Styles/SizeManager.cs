@@ -54,14 +54,13 @@ namespace SQLServer2MongoDb.Styles
     public class FontSizeManager : BindableBase
     {
         /// <summary>
-        /// This initial 14 is replaced with 13 by UpdateFontSize as the constructor runs.
+        /// The base size, 13 until Normal is set.
         /// </summary>
-        private double _normal = 14;
+        private double _normal = 13;
         public double Normal
         {
             get { return this._normal; }
-            // Setting Normal recalculates all derived sizes. UpdateFontSize also resets the field
-            // to 13, so the value just set does not last.
+            // Setting Normal recalculates all derived sizes from the value just set.
             set
             {
                 this._normal = value;
@@ -164,14 +163,11 @@ namespace SQLServer2MongoDb.Styles
         }
 
         /// <summary>
-        /// Sizes are derived from a base of 13. Large is 26, Small 7.8, H1 23.4, H2 20.8, H3 18.2,
-        /// H4 14.3, H5 11.7 and H6 9.1.
+        /// Sizes are derived from Normal. For the default 13, Large is 26, Small 7.8, H1 23.4, H2
+        /// 20.8, H3 18.2, H4 14.3, H5 11.7 and H6 9.1.
         /// </summary>
         private void UpdateFontSize()
         {
-            // The field is written directly to skip the Normal setter, which would call this
-            // method again without end.
-            this._normal = 13;
             this.Large = this.Normal * 2;
             this.Small = this.Normal * 0.6;
             this.H1 = this.Normal * 1.8;
