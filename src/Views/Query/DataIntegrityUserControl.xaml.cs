@@ -35,8 +35,8 @@ namespace SQLServer2MongoDb.Views.Query
 
         /// <summary>
         /// The result is built from the edited copy, and empty filters are dropped before it is
-        /// validated. On a validation error the dialog stays open, but DataIntegrity has already
-        /// been set to the unvalidated copy.
+        /// validated. On a validation error the dialog stays open and DataIntegrity is null again,
+        /// so closing it by the frame counts as cancel.
         /// </summary>
         private void SaveButton_Click(object sender, RoutedEventArgs e)
         {
@@ -53,6 +53,7 @@ namespace SQLServer2MongoDb.Views.Query
             }
             catch (Exception ex)
             {
+                DataIntegrity = null;
                 MessageBox.Show(ex.Message);
             }
         }
