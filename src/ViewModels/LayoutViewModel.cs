@@ -148,9 +148,8 @@ namespace SQLServer2MongoDb.ViewModels
                 DisplayQueryTabs.Add(item);
             }
 
-            // Checked against the full list, not the display list, so the restored index may still
-            // exceed the number of visible tabs.
-            if(selectedTabIndex < _queryTabs.Count)
+            // Checked against the display list, whose tabs the index selects.
+            if(selectedTabIndex < _displayQueryTabs.Count)
             {
                 SelectedQueryTabIndex = selectedTabIndex;
             }
