@@ -298,10 +298,10 @@ namespace SQLServer2MongoDb.ViewModels
 
             _queryTabs.Add(newQuery);
 
-            // The new query is added at the end, so the last index selects it.
-            SelectedQueryTabIndex = _queryTabs.Count - 1;
-            
             UpdateDisplayQueryTabs();
+
+            // The index selects in the display list, so the new query's tab is looked up there.
+            SelectedQueryTabIndex = FindDisplayQueryIndex(newQuery);
         }
 
         /// <summary>
