@@ -57,11 +57,15 @@ namespace SQLServer2MongoDb.Views.Query
         }
 
         /// <summary>
-        /// Only the exact single characters C, M/m, r, s, J and t open a popup; any other keystroke
-        /// closes an open one. Case matters: "c" or "R" do not trigger completion.
+        /// Only the exact single characters C, M/m, r, s, J and t open a popup; every keystroke
+        /// first closes an open one, so a trigger letter replaces it. Case matters: "c" or "R" do
+        /// not trigger completion.
         /// </summary>
         void TextArea_TextEntered(object sender, TextCompositionEventArgs e)
         {
+            if (completionWindow != null && completionWindow.IsVisible)
+                completionWindow.Close();
+
             if (e.Text == "C")
             {
                 completionWindow = new CompletionWindow(functionContentTxt.TextArea);
@@ -144,9 +148,6 @@ namespace SQLServer2MongoDb.Views.Query
                 };
                 return;
             }
-
-            if (completionWindow != null && completionWindow.IsVisible)
-                completionWindow.Close();
         }
 
         /// <summary>
