@@ -270,11 +270,11 @@ namespace SQLServer2MongoDb.Models
                                     dateTime.Minute,
                                     dateTime.Second).AddMinutes(this.OccursEveryMinute.Value);
 
-                            // Only the end of the window is checked here. For example, with an end
-                            // of 18:00 and a 30-minute interval, a check at 17:45 gives 18:15.
-                            // That passes the end, so the next run becomes the starting time
-                            // FrequencyDailyEveryDays days after dateTime's date.
-                            if (NextProcessTime.Value.TimeOfDay > this.OccursEveryEndingTime.Value.TimeOfDay)
+                            // A step past the window's end or past midnight ends the day's runs.
+                            // For example, with an end of 18:00 and a 30-minute interval, a check
+                            // at 17:45 gives 18:15. That passes the end, so the next run becomes
+                            // the starting time FrequencyDailyEveryDays days after dateTime's date.
+                            if (NextProcessTime.Value.TimeOfDay > this.OccursEveryEndingTime.Value.TimeOfDay || NextProcessTime.Value.Date > dateTime.Date)
                             {
                                 NextProcessTime = new DateTime(
                                     dateTime.Year,
@@ -337,9 +337,8 @@ namespace SQLServer2MongoDb.Models
                             else
                             {
                                 // Today is selected, so the time is clamped to the window the same
-                                // way as the daily case. After the end, the run moves to
-                                // tomorrow's starting time without checking whether tomorrow is a
-                                // selected day.
+                                // way as the daily case. After the end, the run moves to the
+                                // starting time of the next selected day.
                                 if (NextProcessTime.Value.TimeOfDay < this.OccursEveryStartingTime.Value.TimeOfDay)
                                 {
                                     NextProcessTime = new DateTime(
@@ -361,6 +360,11 @@ namespace SQLServer2MongoDb.Models
                                         this.OccursEveryStartingTime.Value.Second);
 
                                     NextProcessTime = newEveryStarting.AddDays(1);
+
+                                    while ((this.FrequencyWeeklyDays & (int)ConvertDayOfWeekToWeekly(NextProcessTime.Value.DayOfWeek)) != (int)ConvertDayOfWeekToWeekly(NextProcessTime.Value.DayOfWeek))
+                                    {
+                                        NextProcessTime = NextProcessTime.Value.AddDays(1);
+                                    }
                                 }
                             }
                         }
@@ -375,7 +379,7 @@ namespace SQLServer2MongoDb.Models
                                     dateTime.Minute,
                                     dateTime.Second).AddMinutes(this.OccursEveryMinute.Value);
 
-                            if (NextProcessTime.Value.TimeOfDay > this.OccursEveryEndingTime.Value.TimeOfDay)
+                            if (NextProcessTime.Value.TimeOfDay > this.OccursEveryEndingTime.Value.TimeOfDay || NextProcessTime.Value.Date > dateTime.Date)
                             {
                                 DateTime newStartTime = new DateTime(
                                     dateTime.Year,
@@ -385,9 +389,9 @@ namespace SQLServer2MongoDb.Models
                                     this.OccursEveryStartingTime.Value.Minute,
                                     this.OccursEveryStartingTime.Value.Second);
 
-                                // When a step passes the window's end, the search begins tomorrow.
-                                // Each candidate day gets the starting time, and the first
-                                // selected day wins.
+                                // When a step passes the window's end or midnight, the search
+                                // begins tomorrow. Each candidate day gets the starting time, and
+                                // the first selected day wins.
                                 NextProcessTime = newStartTime.AddDays(1);
 
                                 while (true)
@@ -461,8 +465,8 @@ namespace SQLServer2MongoDb.Models
                             else
                             {
                                 // This month is selected, so the window is clamped the same way as
-                                // daily. After the end, the run moves one day, not one month, so
-                                // the next day may fall in an unselected month.
+                                // daily. After the end, the run moves one day, and on by whole
+                                // months while that day falls in an unselected month.
                                 if (NextProcessTime.Value.TimeOfDay < this.OccursEveryStartingTime.Value.TimeOfDay)
                                 {
                                     NextProcessTime = new DateTime(
@@ -484,6 +488,11 @@ namespace SQLServer2MongoDb.Models
                                         this.OccursEveryStartingTime.Value.Second);
 
                                     NextProcessTime = newEveryStarting.AddDays(1);
+
+                                    while ((this.FrequencyMonthlyDays & (int)ConvertMonthToMonthly(NextProcessTime.Value.Month)) != (int)ConvertMonthToMonthly(NextProcessTime.Value.Month))
+                                    {
+                                        NextProcessTime = NextProcessTime.Value.AddMonths(1);
+                                    }
                                 }
                             }
                         }
@@ -498,7 +507,7 @@ namespace SQLServer2MongoDb.Models
                                     dateTime.Minute,
                                     dateTime.Second).AddMinutes(this.OccursEveryMinute.Value);
 
-                            if (NextProcessTime.Value.TimeOfDay > this.OccursEveryEndingTime.Value.TimeOfDay)
+                            if (NextProcessTime.Value.TimeOfDay > this.OccursEveryEndingTime.Value.TimeOfDay || NextProcessTime.Value.Date > dateTime.Date)
                             {
                                 DateTime newStartTime = new DateTime(
                                     dateTime.Year,
@@ -508,9 +517,9 @@ namespace SQLServer2MongoDb.Models
                                     this.OccursEveryStartingTime.Value.Minute,
                                     this.OccursEveryStartingTime.Value.Second);
 
-                                // Past the window's end, the next run moves a whole month ahead at
-                                // the starting time. Then it skips further months until a selected
-                                // one is found.
+                                // Past the window's end or midnight, the next run moves a whole
+                                // month ahead at the starting time. Then it skips further months
+                                // until a selected one is found.
                                 NextProcessTime = newStartTime.AddMonths(1);
 
                                 while (true)

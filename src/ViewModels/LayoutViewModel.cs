@@ -148,9 +148,8 @@ namespace SQLServer2MongoDb.ViewModels
                 DisplayQueryTabs.Add(item);
             }
 
-            // Checked against the full list, not the display list, so the restored index may still
-            // exceed the number of visible tabs.
-            if(selectedTabIndex < _queryTabs.Count)
+            // Checked against the display list, whose tabs the index selects.
+            if(selectedTabIndex < _displayQueryTabs.Count)
             {
                 SelectedQueryTabIndex = selectedTabIndex;
             }
@@ -299,10 +298,10 @@ namespace SQLServer2MongoDb.ViewModels
 
             _queryTabs.Add(newQuery);
 
-            // The new query is added at the end, so the last index selects it.
-            SelectedQueryTabIndex = _queryTabs.Count - 1;
-            
             UpdateDisplayQueryTabs();
+
+            // The index selects in the display list, so the new query's tab is looked up there.
+            SelectedQueryTabIndex = FindDisplayQueryIndex(newQuery);
         }
 
         /// <summary>

@@ -375,12 +375,10 @@ namespace SQLServer2MongoDb.ViewModels
                     var existTab = _queryTabs.Find(x => x.Query.Id == column.ConverterFunction.SubQueryId);
                     if (existTab == null) return;
 
-                    // Duplicates are kept out of the tab list. The recursion itself has no visited
-                    // set, so it relies on the sub-query links having no cycles.
-                    if (!IsExistSubQueryTabs(existTab.Query.Id))
-                    {
-                        SubQueryTabs.Add(existTab);
-                    }
+                    // Duplicates are kept out of the tab list, and a tab already listed is not
+                    // walked again, so sub-query links that form a cycle end here.
+                    if (IsExistSubQueryTabs(existTab.Query.Id)) return;
+                    SubQueryTabs.Add(existTab);
 
                     foreach (var itemColumn in existTab.MappingInfo.MappingColumnInfos)
                     {
@@ -568,13 +566,13 @@ namespace SQLServer2MongoDb.ViewModels
         public bool IsSyncing 
         {
             get => _isSyncing; 
-            // The new value is stored through BeginInvoke, so reading IsSyncing straight after
-            // setting it can still return the old value until the dispatcher runs.
+            // The new value is stored at once, so a check straight after setting it sees it; only
+            // the change notice goes through BeginInvoke.
             set
             {
+                _isSyncing = value;
                 Util.Util.DispatcherBeginInvoke(() =>
                 {
-                    _isSyncing = value;
                     OnPropertyChanged("IsSyncing");
                 });
             }

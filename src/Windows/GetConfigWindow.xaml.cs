@@ -306,8 +306,7 @@ namespace SQLServer2MongoDb.Windows
         /// <summary>
         /// Follows subquery converters recursively through the mapped columns. Unchecked and custom
         /// columns are skipped, as are subquery ids that are empty or not found in the config. A
-        /// subquery is still walked when it already exists, so a cycle between subqueries would
-        /// recurse without end.
+        /// subquery that already exists is not walked again, so a cycle between subqueries ends.
         /// </summary>
         private void GetAllSubQuery(global::SQLServer2MongoDb.Models.MappingColumnInfo column, List<global::SQLServer2MongoDb.ViewModels.QueryViewModel> _queryTabs, List<global::SQLServer2MongoDb.ViewModels.QueryViewModel> allQuery, bool isOveride)
         {
@@ -324,10 +323,11 @@ namespace SQLServer2MongoDb.Windows
                     {
                         return;
                     }
-                    if (!IsExistSubQueryTabs(subQuery.Query.Id, _queryTabs, isOveride))
+                    if (IsExistSubQueryTabs(subQuery.Query.Id, _queryTabs, isOveride))
                     {
-                        _queryTabs.Add(subQuery);
+                        return;
                     }
+                    _queryTabs.Add(subQuery);
                     
                     foreach (global::SQLServer2MongoDb.Models.MappingColumnInfo mapCol in subQuery.MappingInfo.MappingColumnInfos)
                     {
@@ -340,8 +340,7 @@ namespace SQLServer2MongoDb.Windows
         
         /// <summary>
         /// After a query gets a new id, references to the old id are redirected. This covers
-        /// run-after links and checked subquery converters, but only in the queries already
-        /// collected.
+        /// run-after links and checked subquery converters in the queries of the given list.
         /// </summary>
         private void UpdateOldIdByNewId(Guid oldId, Guid newId, List<global::SQLServer2MongoDb.ViewModels.QueryViewModel> queryList)
         {
@@ -390,7 +389,7 @@ namespace SQLServer2MongoDb.Windows
                         {
                             Guid oldId = copiedQuery.Query.Id;
                             copiedQuery.Query.Id = Guid.NewGuid();
-                            this.UpdateOldIdByNewId(oldId, copiedQuery.Query.Id, allCopyQueries);
+                            this.UpdateOldIdByNewId(oldId, copiedQuery.Query.Id, this._viewModel.ConfigChoose.QuerySetting.QueryList);
                             this.UpdateOldIdByNewId(oldId, copiedQuery.Query.Id, _queryTabs);
                         }
                         // When appending, a query whose new id is still found in the layout is
@@ -443,8 +442,9 @@ namespace SQLServer2MongoDb.Windows
             }
             bool isOveride = res == MessageBoxResult.Yes;
 
-            // The worker thread only sets the wait cursor and pauses. CopyConfig itself is posted
-            // back to the UI thread, because it touches WPF objects and windows.
+            // The worker thread only shows the wait cursor for a pause, then restores the saved one.
+            // CopyConfig itself is posted back to the UI thread, because it touches WPF objects and
+            // windows.
             System.Threading.Thread thrd = new System.Threading.Thread(() =>
             {
                 System.Windows.Input.Cursor curCursor = null;
@@ -461,7 +461,7 @@ namespace SQLServer2MongoDb.Windows
                 this.Dispatcher.BeginInvoke(
                 new Action(() =>
                 {
-                    this.Cursor = System.Windows.Input.Cursors.Wait;
+                    this.Cursor = curCursor;
                 }));
 
                 this.Dispatcher.BeginInvoke(new Action(() =>
