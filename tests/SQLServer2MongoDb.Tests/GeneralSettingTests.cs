@@ -36,16 +36,10 @@ namespace SQLServer2MongoDb.Tests
             Assert.Equal("Default", oracle.OracleServerConnectionName);
             Assert.Equal("ora1", oracle.OracleServerAddress);
             Assert.Equal("XE", oracle.OracleServiceName);
-        }
 
-        [Fact]
-        public void ANullServerListBecomesTheDefaultEntry()
-        {
-            Directory.CreateDirectory(_appData.SettingsFolder);
+            // Lists written as null get the same entries.
             File.WriteAllText(SettingsFile, "{\"SQLServerName\":\"db1\",\"SqlServers\":null,\"OracleServerAddress\":\"ora1\",\"OracleServers\":null}");
-
-            var setting = new GeneralSetting();
-
+            setting = new GeneralSetting();
             Assert.Equal("db1", Assert.Single(setting.SettingData.SqlServers).SQLServerName);
             Assert.Equal("ora1", Assert.Single(setting.SettingData.OracleServers).OracleServerAddress);
         }

@@ -1,3 +1,6 @@
+using System;
+using System.Runtime.Serialization;
+using SQLServer2MongoDb.Database;
 using SQLServer2MongoDb.Models;
 using Xunit;
 
@@ -5,7 +8,7 @@ namespace SQLServer2MongoDb.Tests
 {
     /// <summary>
     /// The names the source page lists for SQL Server tables and Excel sheets, which the sync reads
-    /// FROM.
+    /// FROM, and the times it reads.
     /// </summary>
     public class SqlSourceTests
     {
@@ -19,6 +22,19 @@ namespace SQLServer2MongoDb.Tests
             Assert.Equal("[Book].[Sheet1]", SQLTableAndViewModel.MakeTable("Book", "Sheet1$").Name);
             Assert.Equal("[Book].[My Sheet]", SQLTableAndViewModel.MakeTable("Book", "'My Sheet$'").Name);
             Assert.Equal("Sheet1$", SQLTableAndViewModel.MakeTable("Book", "Sheet1$").NaturalName);
+        }
+
+        [Fact]
+        public void ADatabaseTimeIsReadInTheServerZone()
+        {
+            // Built without its constructor, which reads the layout view model that does not load
+            // under Mono.
+            var connection = (SQLConnectionModelUI)FormatterServices.GetUninitializedObject(typeof(SQLConnectionModelUI));
+            connection.SQLServerTimeZone = TimeZoneInfo.CreateCustomTimeZone("Server", TimeSpan.FromHours(7), "Server", "Server");
+            var read = new DateTime(2020, 3, 5, 12, 0, 0, DateTimeKind.Unspecified);
+            var utc = new DateTime(2020, 3, 5, 5, 0, 0, DateTimeKind.Utc);
+            Assert.Equal(utc, SQLServerHelper.ConvertToUnitTime(read, connection));
+            Assert.Equal(utc, SQLServerHelper.ConvertToUnitTimeNull(read, connection));
         }
     }
 }
