@@ -390,7 +390,6 @@ namespace SQLServer2MongoDb.Windows
                             Guid oldId = copiedQuery.Query.Id;
                             copiedQuery.Query.Id = Guid.NewGuid();
                             this.UpdateOldIdByNewId(oldId, copiedQuery.Query.Id, this._viewModel.ConfigChoose.QuerySetting.QueryList);
-                            this.UpdateOldIdByNewId(oldId, copiedQuery.Query.Id, _queryTabs);
                         }
                         // When appending, a query whose new id is still found in the layout is
                         // dropped.
