@@ -40,7 +40,7 @@ namespace SQLServer2MongoDb.Tests
         }
 
         /// <summary>
-        /// Reads like the CSV sync (QueryServiceInfomation.4): the key columns are required, each
+        /// Reads like the CSV sync (QueryServiceInfomation.SqlAndFiles): the key columns are required, each
         /// mapped column is found by its name and keyed by its one-based INDEX; a row becomes its
         /// mapped values in key order, "Line:" first.
         /// </summary>
