@@ -1,5 +1,3 @@
-#define DEBUG
-#define TRACE
 using MongoDB.Bson;
 using MongoDB.Bson.IO;
 using MongoDB.Bson.Serialization;
