@@ -127,9 +127,9 @@ namespace SQLServer2MongoDb.Services
 
                 return rowInfos;
             }
-            catch (Exception exx)
+            catch (Exception ex)
             {
-                _query.AddLog(LogItem.Error(exx));
+                _query.AddLog(LogItem.Error(ex));
                 return new List<RowInfo>();
             }
 
@@ -389,12 +389,12 @@ namespace SQLServer2MongoDb.Services
         private RowInfo GetCFromAllSQLData(int conditionFilterIndex, QueryServiceInfomation parentQuery, MappingColumnInfo columnInfo, List<RowInfo> allSqlData, ref string queryText)
         {
             var conditionInfo = columnInfo.ConverterFunction.ConditionFilters[conditionFilterIndex];
-            var leftClName = parentQuery._query.MappingInfo.MappingColumnInfos.Find(x => x.Index == conditionInfo.ConditionLeftSelectedValue);
-            if (leftClName == null)
+            var leftColumn = parentQuery._query.MappingInfo.MappingColumnInfos.Find(x => x.Index == conditionInfo.ConditionLeftSelectedValue);
+            if (leftColumn == null)
             {
                 throw new Exception(string.Format("Condition Filter field {0} fail, left column null or empty", columnInfo.SelectedFieldItemText));
             }
-            var leftColInfo = parentQuery._parentSQLData.ColumnDatas.Find(x => x.IsChecked && x.SelectedFieldItemText == leftClName.SelectedFieldItemText);
+            var leftColInfo = parentQuery._parentSQLData.ColumnDatas.Find(x => x.IsChecked && x.SelectedFieldItemText == leftColumn.SelectedFieldItemText);
             if (!columnInfo.ConverterFunction.UseMongoValue)
             {
                 if (leftColInfo == null || leftColInfo.SQLDataValue == null || leftColInfo.SQLDataValue.ToString() == "")
@@ -410,18 +410,18 @@ namespace SQLServer2MongoDb.Services
                     throw new Exception(string.Format("Condition Filter field {0} fail, left column null or empty", columnInfo.SelectedFieldItemText));
                 }
             }
-            var rightClName = _query.MappingInfo.MappingColumnInfos.Find(x => x.Index == conditionInfo.ConditionRightSelectedValue);
-            if (rightClName == null)
+            var rightColumn = _query.MappingInfo.MappingColumnInfos.Find(x => x.Index == conditionInfo.ConditionRightSelectedValue);
+            if (rightColumn == null)
             {
                 throw new Exception(string.Format("Condition Filter field {0} fail, right column null", columnInfo.SelectedFieldItemText));
             }
 
             if (columnInfo.ConverterFunction.UseMongoValue)
             {
-                queryText += rightClName.SelectedFieldItemText + " = " + leftColInfo.OldMongoDataValue.ToString() + ", ";
+                queryText += rightColumn.SelectedFieldItemText + " = " + leftColInfo.OldMongoDataValue.ToString() + ", ";
                 foreach (var row in allSqlData)
                 {
-                    var val = row.GetSQLColumnValue(rightClName.SQLColumnName);
+                    var val = row.GetSQLColumnValue(rightColumn.SQLColumnName);
                     // Equals compares type as well as value, so an int 5 does not match a long 5.
                     // Both sides must come out of the same value conversion.
                     if (val != null && val.Equals(leftColInfo.OldMongoDataValue))
@@ -447,10 +447,10 @@ namespace SQLServer2MongoDb.Services
             }
             else
             {
-                queryText += rightClName.SQLColumnName + " = " + leftColInfo.SQLDataValue.ToString() + ", ";
+                queryText += rightColumn.SQLColumnName + " = " + leftColInfo.SQLDataValue.ToString() + ", ";
                 foreach (var row in allSqlData)
                 {
-                    var val = row.GetSQLColumnValue(rightClName.SQLColumnName);
+                    var val = row.GetSQLColumnValue(rightColumn.SQLColumnName);
                     if (val != null && val.Equals(leftColInfo.SQLDataValue))
                     {
                         if (columnInfo.ConverterFunction.ConditionFilters.Count == conditionFilterIndex + 1)

@@ -392,13 +392,13 @@ namespace SQLServer2MongoDb.Services
             {
                 if (column.ConverterFunction.SubQueryId != Guid.Empty)
                 {
-                    var ct = Global.LayoutViewModel.FindQueryById(column.ConverterFunction.SubQueryId);
-                    if (ct == null)
+                    var subQuery = Global.LayoutViewModel.FindQueryById(column.ConverterFunction.SubQueryId);
+                    if (subQuery == null)
                     {
                         return;
                     }
-                    QueryService.Instance.Reset(ct);
-                    foreach (var item in ct.MappingInfo.MappingColumnInfos)
+                    QueryService.Instance.Reset(subQuery);
+                    foreach (var item in subQuery.MappingInfo.MappingColumnInfos)
                     {
                         this.ResetAllSubQueryData(item);
                     }
@@ -422,14 +422,14 @@ namespace SQLServer2MongoDb.Services
             {
                 if (column.ConverterFunction.SubQueryId != Guid.Empty)
                 {
-                    QueryViewModel st = Global.LayoutViewModel.FindQueryById(column.ConverterFunction.SubQueryId);
+                    QueryViewModel subQuery = Global.LayoutViewModel.FindQueryById(column.ConverterFunction.SubQueryId);
                     // A sub-query id no longer in the layout is skipped, as in the reset path.
                     // Sub-queries of the main query type are not marked as syncing and are
                     // not descended into.
-                    if (st != null && st.Query.QueryType != QueryTypeEnum.Main)
+                    if (subQuery != null && subQuery.Query.QueryType != QueryTypeEnum.Main)
                     {
-                        st.IsSyncing = isSyncing;
-                        foreach (var item in st.MappingInfo.MappingColumnInfos)
+                        subQuery.IsSyncing = isSyncing;
+                        foreach (var item in subQuery.MappingInfo.MappingColumnInfos)
                         {
                             this.RunningAllSubQuery(item, isSyncing);
                         }

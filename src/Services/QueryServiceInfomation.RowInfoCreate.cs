@@ -110,8 +110,8 @@ namespace SQLServer2MongoDb.Services
             {
                 if (parentSQLData.SubRowInfos != null && parentSQLData.SubRowInfos.Count > 0 && multiParentQuerySubId == _query.Query.Id)
                 {
-                    var parentSQLData2 = new RowInfo();
-                    parentSQLData2.SubRowInfos = new List<RowInfo>();
+                    var newParentSQLData = new RowInfo();
+                    newParentSQLData.SubRowInfos = new List<RowInfo>();
                     foreach (var subParent in parentSQLData.SubRowInfos)
                     {
                         var newSQLData = new RowInfo();
@@ -174,11 +174,11 @@ namespace SQLServer2MongoDb.Services
                                 newSQLData.ColumnDatas.Add(colData);
                             }
                         }
-                        parentSQLData2.SubRowInfos.Add(newSQLData);
+                        newParentSQLData.SubRowInfos.Add(newSQLData);
                     }
                     // The returned parent has no ColumnDatas of its own; callers must read
                     // SubRowInfos.
-                    return parentSQLData2;
+                    return newParentSQLData;
                 }
                 else
                 {
@@ -250,7 +250,7 @@ namespace SQLServer2MongoDb.Services
             /// Callers must skip DBNull first, because the casts and parses below throw on it. Type
             /// names that are not listed fall through and return the raw value unchanged.
             /// </summary>
-            private static object GetSQLDataValue(SqlDataReader reader, MappingColumnInfo columnInfo, QueryViewModel __query)
+            private static object GetSQLDataValue(SqlDataReader reader, MappingColumnInfo columnInfo, QueryViewModel query)
             {
                 object value = reader[columnInfo.SQLColumnName];
                 switch (columnInfo.SQLColumnDataType)
@@ -351,7 +351,7 @@ namespace SQLServer2MongoDb.Services
             /// Oracle version of the same conversion. It adds Oracle type names: rowid and urowid
             /// as text, long as a 64-bit value, timestamp as DateTime, and number as a 32-bit int.
             /// </summary>
-            private static object GetOracleDataValue(OracleDataReader reader, MappingColumnInfo columnInfo, QueryViewModel __query)
+            private static object GetOracleDataValue(OracleDataReader reader, MappingColumnInfo columnInfo, QueryViewModel query)
             {
                 object value = reader[columnInfo.SQLColumnName];
                 switch (columnInfo.SQLColumnDataType)

@@ -81,9 +81,9 @@ namespace SQLServer2MongoDb.Services
                         {
                             // The null checks come before IsEqualObject so a change between null
                             // and a value counts as a difference without comparing against null.
-                            bool bl = columnData.MongoDataValue == null && columnData.OldMongoDataValue != null;
-                            bool bl2 = columnData.MongoDataValue != null && columnData.OldMongoDataValue == null;
-                            if (bl || bl2 || !Util.Util.IsEqualObject(columnData.MongoDataValue, columnData.OldMongoDataValue))
+                            bool isValueRemoved = columnData.MongoDataValue == null && columnData.OldMongoDataValue != null;
+                            bool isValueAdded = columnData.MongoDataValue != null && columnData.OldMongoDataValue == null;
+                            if (isValueRemoved || isValueAdded || !Util.Util.IsEqualObject(columnData.MongoDataValue, columnData.OldMongoDataValue))
                             {
                                 if (IsValidUpdate(columnData, sqlDataRow))
                                 {
@@ -114,10 +114,10 @@ namespace SQLServer2MongoDb.Services
                         return false;
                     }
                 }
-                var ur = dbCollection.UpdateOne(sqlDataRow.MongoId, updateBson);
+                var updateResult = dbCollection.UpdateOne(sqlDataRow.MongoId, updateBson);
                 // Success means a document matched the id, even if the server reported nothing
                 // modified.
-                return ur.MatchedCount > 0;
+                return updateResult.MatchedCount > 0;
             }
             return false;
         }

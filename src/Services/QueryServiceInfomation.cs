@@ -178,8 +178,8 @@ namespace SQLServer2MongoDb.Services
 
         bool Sleep()
         {
-            bool step1 = true;
-            int step2Count = 1;
+            bool checkSchedule = true;
+            int dotCount = 1;
             while (true)
             {
                 // While a run is active the loop only waits, so neither the schedule nor a stop
@@ -196,7 +196,7 @@ namespace SQLServer2MongoDb.Services
                     }
                     // Checks the schedule on every other 500 ms pass, roughly once a second, and
                     // returns _isStartRunThread so a stop request ends Proc.
-                    if (step1)
+                    if (checkSchedule)
                     {
                         var now = DateTime.Now;
                         if (now >= _query.Query.Schedule.NextProcessTime)
@@ -205,12 +205,12 @@ namespace SQLServer2MongoDb.Services
                         }
                         else
                         {
-                            step1 = false;
+                            checkSchedule = false;
                         }
                     }
                     else
                     {
-                        step1 = true;
+                        checkSchedule = true;
                     }
                     Thread.Sleep(500);
                     if (!_isStartRunThread)
@@ -219,10 +219,10 @@ namespace SQLServer2MongoDb.Services
                     }
                     // Advances the waiting indicator through the cycle 1, 2, 3, 0, 1, and so on;
                     // the value reaches 4 after the increment and is set back to 0.
-                    _query.UpdateQueryStatusText(step2Count++);
-                    if (step2Count == 4)
+                    _query.UpdateQueryStatusText(dotCount++);
+                    if (dotCount == 4)
                     {
-                        step2Count = 0;
+                        dotCount = 0;
                     }
                 }
             }
