@@ -368,7 +368,7 @@ namespace SQLServer2MongoDb.Services
             //is sub query
             var allColumnSQLData = LoadAllSubQuerySqlData(columnInfo, runSubQuerySessionId);
             string shortNote = "";
-            var rowInfo = GetCFromAllSQLData(0, parentQuery, columnInfo, allColumnSQLData, ref shortNote);
+            var rowInfo = GetRowByConditionFilter(0, parentQuery, columnInfo, allColumnSQLData, ref shortNote);
             // Drops the trailing ", " that each filter appends.
             if (shortNote.Length > 0)
                 shortNote = shortNote.Substring(0, shortNote.Length - 2);
@@ -386,7 +386,7 @@ namespace SQLServer2MongoDb.Services
         /// not only over the matching row. Each filter appends "field = value, " to queryText so it
         /// can go into the error message.
         /// </summary>
-        private RowInfo GetCFromAllSQLData(int conditionFilterIndex, QueryServiceInfomation parentQuery, MappingColumnInfo columnInfo, List<RowInfo> allSqlData, ref string queryText)
+        private RowInfo GetRowByConditionFilter(int conditionFilterIndex, QueryServiceInfomation parentQuery, MappingColumnInfo columnInfo, List<RowInfo> allSqlData, ref string queryText)
         {
             var conditionInfo = columnInfo.ConverterFunction.ConditionFilters[conditionFilterIndex];
             var leftColumn = parentQuery._query.MappingInfo.MappingColumnInfos.Find(x => x.Index == conditionInfo.ConditionLeftSelectedValue);
@@ -440,7 +440,7 @@ namespace SQLServer2MongoDb.Services
                         }
                         // The recursion's result is returned as it is, even when it is null. Later
                         // rows that match filter N are not tried.
-                        return GetCFromAllSQLData(conditionFilterIndex + 1, parentQuery, columnInfo, allSqlData, ref queryText);
+                        return GetRowByConditionFilter(conditionFilterIndex + 1, parentQuery, columnInfo, allSqlData, ref queryText);
 
                     }
                 }
@@ -463,7 +463,7 @@ namespace SQLServer2MongoDb.Services
                             //OR
                             return row;
                         }
-                        return GetCFromAllSQLData(conditionFilterIndex + 1, parentQuery, columnInfo, allSqlData, ref queryText);
+                        return GetRowByConditionFilter(conditionFilterIndex + 1, parentQuery, columnInfo, allSqlData, ref queryText);
 
                     }
                 }
