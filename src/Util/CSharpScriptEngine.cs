@@ -21,7 +21,7 @@ namespace SQLServer2MongoDb.Util
     public class CSharpScriptEngine
     {
         private static CompilerParameters _compilerParameters = null;
-        private static Microsoft.CSharp.CSharpCodeProvider _iCodeCompiler = null;
+        private static Microsoft.CSharp.CSharpCodeProvider _codeProvider = null;
 
         /// <summary>
         /// Key is the generated class name; the value holds the entry method, the instance it runs
@@ -224,7 +224,7 @@ namespace SQLServer2MongoDb.Util
                     code.Append("}\n");
 
                     var source = code.ToString();
-                    var compiler = _iCodeCompiler.CompileAssemblyFromSource(_compilerParameters, new string[] { source });
+                    var compiler = _codeProvider.CompileAssemblyFromSource(_compilerParameters, new string[] { source });
 
                     // Collects every compiler error into one message; warnings alone do not fail.
                     // Nothing is cached when compilation fails, so the next call compiles again.
@@ -245,12 +245,12 @@ namespace SQLServer2MongoDb.Util
                     // The snippet header must declare a public method named Convert, or GetMethod
                     // returns null and the invoke fails.
                     var method = type.GetMethod("Convert");
-                    var method2 = type.GetMethod("Set__Mongo__Db");
+                    var setMongoDbMethod = type.GetMethod("Set__Mongo__Db");
 
-                    _queryMethodInfoDict.Add(funNameKey, new Tuple<MethodInfo, object, MethodInfo>(method, obj, method2));
+                    _queryMethodInfoDict.Add(funNameKey, new Tuple<MethodInfo, object, MethodInfo>(method, obj, setMongoDbMethod));
                     if (mongoDbCollection != null)
                     {
-                        method2.Invoke(obj, new object[] { mongoDbCollection.collection, mongoDbCollection.db.db });
+                        setMongoDbMethod.Invoke(obj, new object[] { mongoDbCollection.collection, mongoDbCollection.db.db });
                     }
 
                     return method.Invoke(obj, par);
@@ -300,7 +300,7 @@ namespace SQLServer2MongoDb.Util
                     code.Append("}\n");
 
                     var source = code.ToString();
-                    var compiler = _iCodeCompiler.CompileAssemblyFromSource(_compilerParameters, new string[] { source });
+                    var compiler = _codeProvider.CompileAssemblyFromSource(_compilerParameters, new string[] { source });
 
                     if (compiler.Errors.HasErrors)
                     {
@@ -327,12 +327,12 @@ namespace SQLServer2MongoDb.Util
 
                     var type = obj.GetType();
                     var method = type.GetMethod(functionName);
-                    var method2 = type.GetMethod("Set__Mongo__Db");
+                    var setMongoDbMethod = type.GetMethod("Set__Mongo__Db");
 
-                    _queryMethodInfoDict.Add(funNameKey, new Tuple<MethodInfo, object, MethodInfo>(method, obj, method2));
+                    _queryMethodInfoDict.Add(funNameKey, new Tuple<MethodInfo, object, MethodInfo>(method, obj, setMongoDbMethod));
                     if (mongoDbCollection != null)
                     {
-                        method2.Invoke(obj, new object[] { mongoDbCollection.collection, mongoDbCollection.db.db });
+                        setMongoDbMethod.Invoke(obj, new object[] { mongoDbCollection.collection, mongoDbCollection.db.db });
                     }
 
                     return method.Invoke(obj, par);
@@ -391,7 +391,7 @@ namespace SQLServer2MongoDb.Util
         {
             // Selects the v4.0 C# compiler; snippets are limited to the language features it
             // accepts.
-            _iCodeCompiler = new Microsoft.CSharp.CSharpCodeProvider(new Dictionary<string, string>() {
+            _codeProvider = new Microsoft.CSharp.CSharpCodeProvider(new Dictionary<string, string>() {
                 { "CompilerVersion", "v4.0" }
               });
             _compilerParameters = new CompilerParameters();
