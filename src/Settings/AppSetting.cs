@@ -197,8 +197,8 @@ namespace SQLServer2MongoDb.Settings
             {
                 // Ids are unique within the list; adding a job whose Id is already there does
                 // nothing and does not save.
-                var difQuery = QuerySetting.QueryList.Find(x => x.Query.Id == query.Query.Id);
-                if(difQuery != null)
+                var storedQuery = QuerySetting.QueryList.Find(x => x.Query.Id == query.Query.Id);
+                if(storedQuery != null)
                 {
                     return;
                 }
@@ -216,8 +216,8 @@ namespace SQLServer2MongoDb.Settings
                 // added and saved.
                 foreach(var query in queries)
                 {
-                    var difQuery = QuerySetting.QueryList.Find(x => x.Query.Id == query.Query.Id);
-                    if (difQuery != null)
+                    var storedQuery = QuerySetting.QueryList.Find(x => x.Query.Id == query.Query.Id);
+                    if (storedQuery != null)
                     {
                         continue;
                     }
@@ -233,13 +233,13 @@ namespace SQLServer2MongoDb.Settings
             {
                 try
                 {
-                    var difQuery = QuerySetting.QueryList.Find(x => x.Query.Id == id);
-                    if (difQuery == null)
+                    var storedQuery = QuerySetting.QueryList.Find(x => x.Query.Id == id);
+                    if (storedQuery == null)
                     {
                         return false;
                     }
 
-                    QuerySetting.QueryList.Remove(difQuery);
+                    QuerySetting.QueryList.Remove(storedQuery);
 
                     this.Save();
                     return true;
@@ -267,12 +267,12 @@ namespace SQLServer2MongoDb.Settings
         {
             lock (_lockCS)
             {
-                var difQuery = QuerySetting.QueryList.Find(x => x.Query.Id == _query.Query.Id);
-                if(difQuery == null)
+                var storedQuery = QuerySetting.QueryList.Find(x => x.Query.Id == _query.Query.Id);
+                if(storedQuery == null)
                 {
                     return;
                 }
-                difQuery.LastOrderValue = _query.LastOrderValue;
+                storedQuery.LastOrderValue = _query.LastOrderValue;
                 this.Save();
             }
         }
@@ -281,12 +281,12 @@ namespace SQLServer2MongoDb.Settings
         {
             lock (_lockCS)
             {
-                var difQuery = QuerySetting.QueryList.Find(x => x.Query.Id == _query.Query.Id);
-                if(difQuery == null)
+                var storedQuery = QuerySetting.QueryList.Find(x => x.Query.Id == _query.Query.Id);
+                if(storedQuery == null)
                 {
                     return;
                 }
-                difQuery.SQLConnectionInfo.FilesSynced = _query.SQLConnectionInfo.FilesSynced;
+                storedQuery.SQLConnectionInfo.FilesSynced = _query.SQLConnectionInfo.FilesSynced;
                 this.Save();
             }
         }
@@ -295,16 +295,16 @@ namespace SQLServer2MongoDb.Settings
         {
             lock (_lockCS)
             {
-                var difQuery = QuerySetting.QueryList.Find(x => x.Query.Id == _query.Query.Id);
-                if (difQuery == null)
+                var storedQuery = QuerySetting.QueryList.Find(x => x.Query.Id == _query.Query.Id);
+                if (storedQuery == null)
                 {
                     return;
                 }
-                difQuery.LastOrderValue = _query.LastOrderValue;
+                storedQuery.LastOrderValue = _query.LastOrderValue;
                 // Storing NextProcessTime means a restart keeps the schedule going from where it
                 // was.
-                difQuery.Query.Schedule.NextProcessTime = _query.Query.Schedule.NextProcessTime;
-                difQuery.SQLConnectionInfo.FilesSynced = _query.SQLConnectionInfo.FilesSynced;
+                storedQuery.Query.Schedule.NextProcessTime = _query.Query.Schedule.NextProcessTime;
+                storedQuery.SQLConnectionInfo.FilesSynced = _query.SQLConnectionInfo.FilesSynced;
                 this.Save();
             }
         }
@@ -313,20 +313,20 @@ namespace SQLServer2MongoDb.Settings
         {
             lock (_lockCS)
             {
-                var difQuery = QuerySetting.QueryList.Find(x => x.Query.Id == _query.Query.Id);
-                if (difQuery == null)
+                var storedQuery = QuerySetting.QueryList.Find(x => x.Query.Id == _query.Query.Id);
+                if (storedQuery == null)
                 {
                     return;
                 }
                 // Cloning first means the stored job does not share objects with the editor's
                 // copy, so later edits are not saved until the next call.
                 _query = _query.DeepClone();
-                difQuery.MappingInfo = _query.MappingInfo;
-                difQuery.MongoDBConnectionInfo = _query.MongoDBConnectionInfo;
-                difQuery.SQLConnectionInfo = _query.SQLConnectionInfo;
-                difQuery.InsertAndUpdateInfo = _query.InsertAndUpdateInfo;
-                difQuery.Query = _query.Query;
-                difQuery.LastOrderValue = _query.LastOrderValue;
+                storedQuery.MappingInfo = _query.MappingInfo;
+                storedQuery.MongoDBConnectionInfo = _query.MongoDBConnectionInfo;
+                storedQuery.SQLConnectionInfo = _query.SQLConnectionInfo;
+                storedQuery.InsertAndUpdateInfo = _query.InsertAndUpdateInfo;
+                storedQuery.Query = _query.Query;
+                storedQuery.LastOrderValue = _query.LastOrderValue;
                 this.Save();
             }
         }
