@@ -43,7 +43,7 @@ namespace SQLServer2MongoDb.Services
 
             var parameters = new Dictionary<string, object>();
 
-            var sql = (string)null;
+            string sql = null;
             var customOrderColumn = GetCustomOrderColumn();
             var standardizedQuery = GetSelectColumn();
             // -1 means no row limit. The value goes to the database helpers, which apply it,
@@ -319,7 +319,7 @@ namespace SQLServer2MongoDb.Services
         /// </summary>
         private List<RowInfo> ReadExcelFileData(bool isNeedGetAll = false)
         {
-            var standardizedQuery = GetSelectColumn();
+            GetSelectColumn();
             // Keyed by DataIndex, so when several checked mappings point at the same source
             // column, the first one wins.
             var filterColumns = new Dictionary<int, ColumnImportInfo>();
@@ -335,8 +335,7 @@ namespace SQLServer2MongoDb.Services
             var filterColumnsByColumnName = new Dictionary<string, string>();
             foreach (var current in _query.InsertAndUpdateInfo.KeyColumnSelecteds)
             {
-                var keyCurrent = current;
-                var keyCol = _query.MappingInfo.MappingColumnInfos.Find(x => x.IsChecked && x.SelectedFieldItemText == keyCurrent.Text);
+                var keyCol = _query.MappingInfo.MappingColumnInfos.Find(x => x.IsChecked && x.SelectedFieldItemText == current.Text);
                 if (keyCol == null || keyCol.IsCustomColumn)
                 {
                     continue;
@@ -553,7 +552,7 @@ namespace SQLServer2MongoDb.Services
         /// </summary>
         private List<RowInfo> ReadCSVFileData(bool isNeedGetAll = false)
         {
-            var standardizedQuery = GetSelectColumn();
+            GetSelectColumn();
             var filterColumns = new Dictionary<int, ColumnImportInfo>();
             foreach (var current in _query.MappingInfo.MappingColumnInfos)
             {
@@ -568,9 +567,8 @@ namespace SQLServer2MongoDb.Services
             var filterColumnsByColumnName = new Dictionary<string, string>();
             foreach (var current in _query.InsertAndUpdateInfo.KeyColumnSelecteds)
             {
-                var keyCurrent = current;
                 var keyCol = _query.MappingInfo.MappingColumnInfos.Find(x =>
-                    x.IsChecked && x.SelectedFieldItemText == keyCurrent.Text);
+                    x.IsChecked && x.SelectedFieldItemText == current.Text);
                 if (keyCol == null || keyCol.IsCustomColumn)
                 {
                     continue;
