@@ -433,7 +433,7 @@ namespace SQLServer2MongoDb.Services
                         }
                         // ConditionOperatorSelectedIndex 1 is treated as OR, so one match is
                         // enough.
-                        if (columnInfo.ConverterFunction.ConditionFilters[conditionFilterIndex + 1].ConditionOperatorSelectedIndex == 1)
+                        if (columnInfo.ConverterFunction.ConditionFilters[conditionFilterIndex + 1].ConditionOperatorSelectedIndex == (int)SQLOperatorEnum.OR)
                         {
                             //OR
                             return row;
@@ -458,7 +458,7 @@ namespace SQLServer2MongoDb.Services
 
                             return row;
                         }
-                        if (columnInfo.ConverterFunction.ConditionFilters[conditionFilterIndex + 1].ConditionOperatorSelectedIndex == 1)
+                        if (columnInfo.ConverterFunction.ConditionFilters[conditionFilterIndex + 1].ConditionOperatorSelectedIndex == (int)SQLOperatorEnum.OR)
                         {
                             //OR
                             return row;

@@ -722,7 +722,7 @@ namespace SQLServer2MongoDb.Services
                 {
                     // A null optional key is simply left out of the filter. A null mandatory key
                     // aborts the search or throws.
-                    if (findType == 0)
+                    if (findType == (int)SQLOperatorEnum.AND)
                     {
                         if (_query.InsertAndUpdateInfo.AllowKeyValueNull == true && sqlDataRow.IsInsertLastSubQuery() == true)
                         {
@@ -733,7 +733,7 @@ namespace SQLServer2MongoDb.Services
                 }
                 else
                 {
-                    if (findType == 0)
+                    if (findType == (int)SQLOperatorEnum.AND)
                     {
                         if (mongoColumn != null && mongoColumn.CompareValueType > 0)
                         {
