@@ -231,14 +231,14 @@ namespace SQLServer2MongoDb.WebServer
 
         private static string GenerateToken()
         {
-            var str1 = "ey" + (Convert.ToBase64String(Guid.NewGuid().ToByteArray()).Replace("=", "").Replace("/", "").Replace("+", ""));
-            var str2 = "ey" + (Convert.ToBase64String(Guid.NewGuid().ToByteArray()).Replace("=", "").Replace("/", "").Replace("+", ""))
+            var header = "ey" + (Convert.ToBase64String(Guid.NewGuid().ToByteArray()).Replace("=", "").Replace("/", "").Replace("+", ""));
+            var payload = "ey" + (Convert.ToBase64String(Guid.NewGuid().ToByteArray()).Replace("=", "").Replace("/", "").Replace("+", ""))
                 + (Convert.ToBase64String(Guid.NewGuid().ToByteArray()).Replace("=", "").Replace("/", "").Replace("+", ""))
                 + (Convert.ToBase64String(Guid.NewGuid().ToByteArray()).Replace("=", "").Replace("/", "").Replace("+", ""));
 
-            var str3 = (Convert.ToBase64String(Guid.NewGuid().ToByteArray()).Replace("=", "").Replace("/", "").Replace("+", ""))
+            var signature = (Convert.ToBase64String(Guid.NewGuid().ToByteArray()).Replace("=", "").Replace("/", "").Replace("+", ""))
                 + (Convert.ToBase64String(Guid.NewGuid().ToByteArray()).Replace("=", "").Replace("/", "").Replace("+", ""));
-            return str1 + "." + str2 + "." + str3;
+            return header + "." + payload + "." + signature;
         }
         #endregion
 
