@@ -349,9 +349,9 @@ namespace SQLServer2MongoDb.Database
             {
                 
             }
-            var now2 = DateTime.Now;
-            now2 = now2.ToLocalTime();
-            return now2.ToString("%K");
+            var now = DateTime.Now;
+            now = now.ToLocalTime();
+            return now.ToString("%K");
         }
 
         /// <summary>
