@@ -316,8 +316,8 @@ namespace SQLServer2MongoDb.Database
                     {
                         // Substring(1) throws on an empty key and assumes every key has exactly
                         // one prefix character.
-                        var mysqlKey = ":" + item.Key.Substring(1);
-                        query = query.Replace(item.Key, mysqlKey);
+                        var oracleKey = ":" + item.Key.Substring(1);
+                        query = query.Replace(item.Key, oracleKey);
                         parameters.Add(item.Key.Substring(1), item.Value);
                     }
                     data = parameters;
