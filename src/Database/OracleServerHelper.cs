@@ -471,8 +471,7 @@ namespace SQLServer2MongoDb.Database
                 var dataTable = GetDataTable(sqlServerConnectionInfo, "select DBTIMEZONE from dual");
                 if (dataTable.Rows.Count > 0)
                 {
-                    var timeZone = dataTable.Rows[0][0].ToString();
-                    return timeZone;
+                    return dataTable.Rows[0][0].ToString();
                 }
             }
             catch
