@@ -963,7 +963,7 @@ namespace SQLServer2MongoDb.Database
                 {
                     result = string.Format("'{0}'", ((DateTime)var).ToString("dd-MM-yyyy HH:mm:ss"));
                 }
-                else if (var.GetType() == typeof(string) || var.GetType() == typeof(string))
+                else if (var.GetType() == typeof(string))
                 {
                     result = string.Format("'{0}'", ((string)var).Replace("'", "''"));
                 }
