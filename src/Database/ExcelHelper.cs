@@ -11,6 +11,7 @@ using System.Data;
 using System.Data.OleDb;
 using System.Windows;
 using Shell32;
+using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Models;
 
 namespace SQLServer2MongoDb.Database
@@ -1075,8 +1076,8 @@ namespace SQLServer2MongoDb.Database
                                .Where(s => s.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase) || s.EndsWith(".xls", StringComparison.OrdinalIgnoreCase)).OrderBy(x => x).ToArray();
             }
             if (allFile == null) return new string[] { };
-            if (sortFileBy == 0) return allFile;
-            if (sortFileBy == 1)
+            if (sortFileBy == (int)SortFileByEnum.NAME) return allFile;
+            if (sortFileBy == (int)SortFileByEnum.CREATE_TIME)
             {
                 var aFileInfore = new List<FileInfo>();
                 foreach (var s in allFile)
@@ -1089,7 +1090,7 @@ namespace SQLServer2MongoDb.Database
                 }
                 return aFileInfore.OrderBy(x => x.CreationTime).Select(x => x.FullName).ToArray();
             }
-            else if (sortFileBy == 2)
+            else if (sortFileBy == (int)SortFileByEnum.UPDATE_TIME)
             {
                 var aFileInfore = new List<FileInfo>();
                 foreach (var s in allFile)
