@@ -471,15 +471,15 @@ namespace SQLServer2MongoDb.Database
         {
             if (columnImportInfo as DateColumnImportInfo != null)
             {
-                var indexOfDateFormat = obj.ToString();
-                var startFormatDateIndex = indexOfDateFormat.IndexOf('(');
+                var headerText = obj.ToString();
+                var startFormatDateIndex = headerText.IndexOf('(');
                 if (startFormatDateIndex == -1) return;
                 // The closing parenthesis is searched from at least four characters past the
                 // opening one, or from the end of a shorter header, so a very short text in
                 // parentheses is not taken as a format.
-                var endFormatDateIndex = indexOfDateFormat.IndexOf(')', Math.Min(startFormatDateIndex + 4, indexOfDateFormat.Length));
+                var endFormatDateIndex = headerText.IndexOf(')', Math.Min(startFormatDateIndex + 4, headerText.Length));
                 if (endFormatDateIndex == -1) return;
-                var dateFomart = indexOfDateFormat.Substring(startFormatDateIndex + 1, endFormatDateIndex - startFormatDateIndex - 1).Trim();
+                var dateFomart = headerText.Substring(startFormatDateIndex + 1, endFormatDateIndex - startFormatDateIndex - 1).Trim();
 
                 if ("dd/MM/yyyy".Length == dateFomart.Length)
                 {
