@@ -11,6 +11,7 @@ using System.Data;
 using System.Data.OleDb;
 using System.Windows;
 using Shell32;
+using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Models;
 
 namespace SQLServer2MongoDb.Database
@@ -470,15 +471,15 @@ namespace SQLServer2MongoDb.Database
         {
             if (columnImportInfo as DateColumnImportInfo != null)
             {
-                var indexOfDateFormat = obj.ToString();
-                var startFormatDateIndex = indexOfDateFormat.IndexOf('(');
+                var headerText = obj.ToString();
+                var startFormatDateIndex = headerText.IndexOf('(');
                 if (startFormatDateIndex == -1) return;
                 // The closing parenthesis is searched from at least four characters past the
                 // opening one, or from the end of a shorter header, so a very short text in
                 // parentheses is not taken as a format.
-                var endFormatDateIndex = indexOfDateFormat.IndexOf(')', Math.Min(startFormatDateIndex + 4, indexOfDateFormat.Length));
+                var endFormatDateIndex = headerText.IndexOf(')', Math.Min(startFormatDateIndex + 4, headerText.Length));
                 if (endFormatDateIndex == -1) return;
-                var dateFomart = indexOfDateFormat.Substring(startFormatDateIndex + 1, endFormatDateIndex - startFormatDateIndex - 1).Trim();
+                var dateFomart = headerText.Substring(startFormatDateIndex + 1, endFormatDateIndex - startFormatDateIndex - 1).Trim();
 
                 if ("dd/MM/yyyy".Length == dateFomart.Length)
                 {
@@ -963,7 +964,7 @@ namespace SQLServer2MongoDb.Database
                 {
                     result = string.Format("'{0}'", ((DateTime)var).ToString("dd-MM-yyyy HH:mm:ss"));
                 }
-                else if (var.GetType() == typeof(string) || var.GetType() == typeof(string))
+                else if (var.GetType() == typeof(string))
                 {
                     result = string.Format("'{0}'", ((string)var).Replace("'", "''"));
                 }
@@ -1075,8 +1076,8 @@ namespace SQLServer2MongoDb.Database
                                .Where(s => s.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase) || s.EndsWith(".xls", StringComparison.OrdinalIgnoreCase)).OrderBy(x => x).ToArray();
             }
             if (allFile == null) return new string[] { };
-            if (sortFileBy == 0) return allFile;
-            if (sortFileBy == 1)
+            if (sortFileBy == (int)SortFileByEnum.NAME) return allFile;
+            if (sortFileBy == (int)SortFileByEnum.CREATE_TIME)
             {
                 var aFileInfore = new List<FileInfo>();
                 foreach (var s in allFile)
@@ -1089,7 +1090,7 @@ namespace SQLServer2MongoDb.Database
                 }
                 return aFileInfore.OrderBy(x => x.CreationTime).Select(x => x.FullName).ToArray();
             }
-            else if (sortFileBy == 2)
+            else if (sortFileBy == (int)SortFileByEnum.UPDATE_TIME)
             {
                 var aFileInfore = new List<FileInfo>();
                 foreach (var s in allFile)

@@ -316,8 +316,8 @@ namespace SQLServer2MongoDb.Database
                     {
                         // Substring(1) throws on an empty key and assumes every key has exactly
                         // one prefix character.
-                        var mysqlKey = ":" + item.Key.Substring(1);
-                        query = query.Replace(item.Key, mysqlKey);
+                        var oracleKey = ":" + item.Key.Substring(1);
+                        query = query.Replace(item.Key, oracleKey);
                         parameters.Add(item.Key.Substring(1), item.Value);
                     }
                     data = parameters;
@@ -471,8 +471,7 @@ namespace SQLServer2MongoDb.Database
                 var dataTable = GetDataTable(sqlServerConnectionInfo, "select DBTIMEZONE from dual");
                 if (dataTable.Rows.Count > 0)
                 {
-                    var timeZone = dataTable.Rows[0][0].ToString();
-                    return timeZone;
+                    return dataTable.Rows[0][0].ToString();
                 }
             }
             catch
