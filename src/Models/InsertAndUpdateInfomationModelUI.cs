@@ -709,9 +709,9 @@ namespace SQLServer2MongoDb.Models
                 else
                     OrderColumnSelected = null;
 
-                // For server types 2 and 3, the "[NONE]" order entry is always chosen, whatever
+                // For Excel and CSV sources, the "[NONE]" order entry is always chosen, whatever
                 // was saved before.
-                if (_mappingModel.SQLConnectionInfo.ServerType == 2 || _mappingModel.SQLConnectionInfo.ServerType == 3)
+                if (_mappingModel.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Excel || _mappingModel.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.CSV)
                 {
                     OrderColumnSelected = OrderColumns.Where(x => x.Index == -1 && x.SQLColumnName == "[NONE]").FirstOrDefault();
                 }

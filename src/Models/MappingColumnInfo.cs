@@ -680,23 +680,23 @@ namespace SQLServer2MongoDb.Models
         /// </summary>
         public bool Parse(int serverType, DataRow row, ref int index)
         {
-            if (serverType == 0)
+            if (serverType == (int)ServerTypeEnum.SQLServer)
             {
                 return ParseSQL(row, ref index);
             }
-            if (serverType == 1)
+            if (serverType == (int)ServerTypeEnum.Oracle)
             {
                 return ParseOracle(row, ref index);
             }
-            if (serverType == 2)
+            if (serverType == (int)ServerTypeEnum.Excel)
             {
                 return ParseExcel(row, ref index);
             }
-            if (serverType == 3)
+            if (serverType == (int)ServerTypeEnum.CSV)
             {
                 return ParseCSV(row, ref index);
             }
-            if (serverType == 4)
+            if (serverType == (int)ServerTypeEnum.API)
             {
                 return ParseApi(row, ref index);
             }
