@@ -261,8 +261,8 @@ namespace SQLServer2MongoDb.Models
                 }
 
                 // The notice is shown only when new source columns were found and the query type
-                // is not 0; it is queued to the UI thread because this runs on a worker task.
-                if (newColumnCount > 0 && _query.Query.QueryType != 0)
+                // is not Main; it is queued to the UI thread because this runs on a worker task.
+                if (newColumnCount > 0 && _query.Query.QueryType != QueryTypeEnum.Main)
                 {
                     Util.Util.DispatcherBeginInvoke(new Action(() =>
                     {
