@@ -227,7 +227,7 @@ namespace SQLServer2MongoDb.ViewModels
         public async void Finish()
         {
             //check step 2
-            if (SQLConnectionInfo.ServerType == 0 || SQLConnectionInfo.ServerType == 1)
+            if (SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer || SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle)
             {
                 if (string.IsNullOrEmpty(SQLConnectionInfo.ServerName))
                 {
@@ -250,7 +250,7 @@ namespace SQLServer2MongoDb.ViewModels
                     SQLConnectionInfo.CustomApiHeaderList = null;
                 }
             }
-            else if (SQLConnectionInfo.ServerType != 4)
+            else if (SQLConnectionInfo.ServerType != (int)ServerTypeEnum.API)
             {
                 if (string.IsNullOrEmpty(SQLConnectionInfo.DatabaseName)) //entity is file location
                 {
