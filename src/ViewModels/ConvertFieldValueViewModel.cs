@@ -304,12 +304,12 @@ namespace SQLServer2MongoDb.ViewModels
             // Setting the type runs UpdateEnableCodeTextBox before ConditionFilterComboboxs
             // exists. This is safe only because SubQuerySelected is still null, so the loop over
             // rows is not reached.
-            ConvertFieldValueType = (ConvertFieldValueTypeEnum)(columnInfo.ConverterFunction != null
+            ConvertFieldValueType = columnInfo.ConverterFunction != null
                 ? columnInfo.ConverterFunction.Type
-                : ConvertFieldValueTypeEnum.Function);
-            ReferencesType = (ReferencesTypeEnum)(columnInfo.ConverterFunction != null
+                : ConvertFieldValueTypeEnum.Function;
+            ReferencesType = columnInfo.ConverterFunction != null
                 ? columnInfo.ConverterFunction.ReferencesType
-                : ReferencesTypeEnum.OneToOne);
+                : ReferencesTypeEnum.OneToOne;
             ReferencesTypeColumnIndex = columnInfo.ConverterFunction != null
                 ? columnInfo.ConverterFunction.ReferencesColumnIndex
                 : -1;
