@@ -392,14 +392,14 @@ namespace SQLServer2MongoDb.ViewModels
         /// <summary>
         /// Edits a row-level update check that has no column. _columnInfo stays null, so
         /// UpdateFunctionHeader does nothing. Only the HasUpdate signature from
-        /// UpdateFunctionHeader2 is shown.
+        /// UpdateHasUpdateFunctionHeader is shown.
         /// </summary>
         public ConvertFieldValueViewModel(SimpleConvertInfo converterFunction, bool isInsertChecker)
         {
             _isInsertChecker = isInsertChecker;
             IsChecker = true;
 
-            UpdateFunctionHeader2();
+            UpdateHasUpdateFunctionHeader();
 
 
             FunctionContent = converterFunction != null ? converterFunction.Content : "";
@@ -683,7 +683,7 @@ namespace SQLServer2MongoDb.ViewModels
             }
         }
 
-        private void UpdateFunctionHeader2()
+        private void UpdateHasUpdateFunctionHeader()
         {
             FunctionHeader = $"public bool HasUpdate(SQLServerRowData sqlData, Dictionary<string, object> mongoData)";
             IsEnableSelectType = false;
