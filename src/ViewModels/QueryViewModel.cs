@@ -509,7 +509,7 @@ namespace SQLServer2MongoDb.ViewModels
             OnShowSubQuery = new MyICommand<QueryViewModel>(HandleShowSubQuery);
             OnExecuteScript = new MyICommand(HandleExecuteScript);
             OnDataIntegrity = new MyICommand(HandleDataIntegrity);
-            OnShowSyncedFiles = new MyICommand(HandleShowOnShowSyncedFiles);
+            OnShowSyncedFiles = new MyICommand(HandleShowSyncedFiles);
             OnDuplicateQuery = new MyICommand(HandleDuplicateQuery);
         }
 
@@ -876,7 +876,7 @@ namespace SQLServer2MongoDb.ViewModels
             }
         }
 
-        private void HandleShowOnShowSyncedFiles()
+        private void HandleShowSyncedFiles()
         {
             SyncedFilesWindow syncedFilesWindow = new SyncedFilesWindow(SQLConnectionInfo.FilesSynced);
            
