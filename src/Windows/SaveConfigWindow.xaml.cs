@@ -25,7 +25,7 @@ namespace SQLServer2MongoDb.Windows
             {
                 _isNeedClose = true;
             }
-            this.Loaded += EnterNameWindow_Loaded;
+            this.Loaded += SaveConfigWindow_Loaded;
             this.txtName.KeyDown += TxtName_KeyDown;
         }
 
@@ -41,7 +41,7 @@ namespace SQLServer2MongoDb.Windows
         /// Closing here rather than in the constructor, because a window that has not yet been
         /// shown cannot be closed cleanly.
         /// </summary>
-        private void EnterNameWindow_Loaded(object sender, RoutedEventArgs e)
+        private void SaveConfigWindow_Loaded(object sender, RoutedEventArgs e)
         {
             if (this._isNeedClose)
             {
