@@ -25,9 +25,9 @@ namespace SQLServer2MongoDb.Views.Query.Components
             if (e.Key == Key.Return)
             {
                 TextBox textBox = sender as TextBox;
-                MongoDBConnectionModelUI mappingModel = this.DataContext as MongoDBConnectionModelUI;
-                mappingModel.IsVisibleFilter = false;
-                CustomTreeViewNode node = mappingModel.SearchCollection(textBox.Text);
+                MongoDBConnectionModelUI connectionModel = this.DataContext as MongoDBConnectionModelUI;
+                connectionModel.IsVisibleFilter = false;
+                CustomTreeViewNode node = connectionModel.SearchCollection(textBox.Text);
                 if (node == null)
                     return;
 

@@ -29,9 +29,9 @@ namespace SQLServer2MongoDb.Views.Query.Components
             if (e.Key == Key.Return)
             {
                 TextBox textBox = sender as TextBox;
-                SQLConnectionModelUI mappingModel = this.DataContext as SQLConnectionModelUI;
-                mappingModel.IsVisibleFilter = false;
-                KeyValuePair<SQLTableAndViewModel, SQLTableAndViewModel> table = mappingModel.SearchTableOrView(textBox.Text);
+                SQLConnectionModelUI connectionModel = this.DataContext as SQLConnectionModelUI;
+                connectionModel.IsVisibleFilter = false;
+                KeyValuePair<SQLTableAndViewModel, SQLTableAndViewModel> table = connectionModel.SearchTableOrView(textBox.Text);
                 if (table.Key == null)
                     return;
 
@@ -90,23 +90,23 @@ namespace SQLServer2MongoDb.Views.Query.Components
             TextBox textBox = sender as TextBox;
             if (textBox != null && textBox.Visibility == Visibility.Visible)
             {
-                SQLConnectionModelUI mappingModel = this.DataContext as SQLConnectionModelUI;
-                int orgVal = mappingModel.TotalColumn;
+                SQLConnectionModelUI connectionModel = this.DataContext as SQLConnectionModelUI;
+                int orgVal = connectionModel.TotalColumn;
                 if (orgVal > 0)
                     return;
                 // Same-priority dispatcher items run in the order they are queued, so this order
                 // is kept.
                 this.Dispatcher.BeginInvoke((System.Action)(() =>
                 {
-                    mappingModel.TotalColumn = 1;
+                    connectionModel.TotalColumn = 1;
                 }), DispatcherPriority.Render);
                 this.Dispatcher.BeginInvoke((System.Action)(() =>
                 {
-                    mappingModel.TotalColumn = -456;
+                    connectionModel.TotalColumn = -456;
                 }), DispatcherPriority.Render);
                 this.Dispatcher.BeginInvoke((System.Action)(() =>
                 {
-                    mappingModel.TotalColumn = orgVal;
+                    connectionModel.TotalColumn = orgVal;
                 }), DispatcherPriority.Render);
             }
         }
