@@ -437,7 +437,7 @@ namespace SQLServer2MongoDb.ViewModels
             // Saving has no effect when there are no queries.
             if (_queryTabs.Count == 0) return;
 
-            var window = new SQLServer2MongoDb.Windows.SaveConfigWindow();
+            var window = new SaveConfigWindow();
 
             window.ShowDialog();
         }

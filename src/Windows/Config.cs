@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using SQLServer2MongoDb.Settings;
 
 namespace SQLServer2MongoDb.Windows
 {
@@ -15,6 +16,6 @@ namespace SQLServer2MongoDb.Windows
         public bool is_get_full_config { get; set; }
 
         [JsonIgnore]
-        public global::SQLServer2MongoDb.Settings.QuerySettingInfo QuerySetting { get; set; }
+        public QuerySettingInfo QuerySetting { get; set; }
     }
 }

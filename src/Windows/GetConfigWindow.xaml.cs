@@ -1,5 +1,9 @@
 using System;
 using SQLServer2MongoDb.Base.Models;
+using SQLServer2MongoDb.Base;
+using SQLServer2MongoDb.Models;
+using SQLServer2MongoDb.Settings;
+using SQLServer2MongoDb.ViewModels;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -91,7 +95,7 @@ namespace SQLServer2MongoDb.Windows
                         {
                             // The config string is HTML-decoded before parsing, so entity-escaped
                             // JSON from the server still deserialises.
-                            config.QuerySetting = Newtonsoft.Json.JsonConvert.DeserializeObject<global::SQLServer2MongoDb.Settings.QuerySettingInfo>(System.Net.WebUtility.HtmlDecode(config.config));
+                            config.QuerySetting = Newtonsoft.Json.JsonConvert.DeserializeObject<QuerySettingInfo>(System.Net.WebUtility.HtmlDecode(config.config));
                             config.config = null;
                         }
                     }
@@ -120,7 +124,7 @@ namespace SQLServer2MongoDb.Windows
         {
             return Task.Factory.StartNew<object>(() =>
             {
-                var res = global::SQLServer2MongoDb.Base.HttpController.SendGetRequest("/app/sync/sconfig", null, LoginApiWindow.GetToken());
+                var res = HttpController.SendGetRequest("/app/sync/sconfig", null, LoginApiWindow.GetToken());
                 return res.Data;
             });
         }
@@ -205,7 +209,7 @@ namespace SQLServer2MongoDb.Windows
         /// agreement. The old table name is kept in ForceTableName before the server info is
         /// replaced.
         /// </summary>
-        public void UpdateSourceServerConfig(global::SQLServer2MongoDb.ViewModels.QueryViewModel query, int serverType, string serverName, string dbName)
+        public void UpdateSourceServerConfig(QueryViewModel query, int serverType, string serverName, string dbName)
         {
             foreach (ConfigQuery item in this._viewModel.ConfigQueryList)
             {
@@ -217,7 +221,7 @@ namespace SQLServer2MongoDb.Windows
                 }
             }
 
-            foreach (global::SQLServer2MongoDb.ViewModels.QueryViewModel item in this._viewModel.ConfigChoose.QuerySetting.QueryList)
+            foreach (QueryViewModel item in this._viewModel.ConfigChoose.QuerySetting.QueryList)
             {
                 if (item.SQLConnectionInfo.ServerType == serverType && item.SQLConnectionInfo.ServerName == serverName && item.SQLConnectionInfo.DatabaseName == dbName)
                 {
@@ -232,7 +236,7 @@ namespace SQLServer2MongoDb.Windows
         /// Destination repair matches on connection string, database, user and password together. A
         /// query that differs in any one of these is left unchanged.
         /// </summary>
-        public void UpdateDestServerConfig(global::SQLServer2MongoDb.ViewModels.QueryViewModel query, string connectionString, string dbName, string username, string password)
+        public void UpdateDestServerConfig(QueryViewModel query, string connectionString, string dbName, string username, string password)
         {
             foreach (ConfigQuery item in this._viewModel.ConfigQueryList)
             {
@@ -247,7 +251,7 @@ namespace SQLServer2MongoDb.Windows
                     item.IsErrorDest = false;
                 }
             }
-            foreach (global::SQLServer2MongoDb.ViewModels.QueryViewModel item in this._viewModel.ConfigChoose.QuerySetting.QueryList)
+            foreach (QueryViewModel item in this._viewModel.ConfigChoose.QuerySetting.QueryList)
             {
                 if (item.MongoDBConnectionInfo.ConnectionString == connectionString && item.MongoDBConnectionInfo.DatabaseName == dbName && item.MongoDBConnectionInfo.UserName == username && item.MongoDBConnectionInfo.PassWord == password)
                 {
@@ -278,16 +282,16 @@ namespace SQLServer2MongoDb.Windows
         /// Any query already collected counts as existing. When appending, a query whose id is
         /// already open in the main layout counts as existing too, so it is not added twice.
         /// </summary>
-        private bool IsExistSubQueryTabs(Guid id, List<global::SQLServer2MongoDb.ViewModels.QueryViewModel> allQuery, bool isOveride)
+        private bool IsExistSubQueryTabs(Guid id, List<QueryViewModel> allQuery, bool isOveride)
         {
-            foreach (global::SQLServer2MongoDb.ViewModels.QueryViewModel item in allQuery)
+            foreach (QueryViewModel item in allQuery)
             {
                 if (item.Query.Id == id)
                 {
                     return true;
                 }
             }
-            if (!isOveride && global::SQLServer2MongoDb.Base.Global.LayoutViewModel.FindQueryById(id) != null)
+            if (!isOveride && Global.LayoutViewModel.FindQueryById(id) != null)
             {
                 return true;
             }
@@ -295,9 +299,9 @@ namespace SQLServer2MongoDb.Windows
         }
 
         //Nếu tồn tại sub query nào được check thì add đệ quy vào tabs, nếu không ghi đè thì không add những sub query đã tồn tại đối với các Sub query của sub query
-        private void GetAllSubQuery(global::SQLServer2MongoDb.ViewModels.QueryViewModel mainQuery, List<global::SQLServer2MongoDb.ViewModels.QueryViewModel> _queryTabs, List<global::SQLServer2MongoDb.ViewModels.QueryViewModel> allQuery, bool isOveride)
+        private void GetAllSubQuery(QueryViewModel mainQuery, List<QueryViewModel> _queryTabs, List<QueryViewModel> allQuery, bool isOveride)
         {
-            foreach (global::SQLServer2MongoDb.Models.MappingColumnInfo mapCol in mainQuery.MappingInfo.MappingColumnInfos)
+            foreach (MappingColumnInfo mapCol in mainQuery.MappingInfo.MappingColumnInfos)
             {
                 GetAllSubQuery(mapCol, _queryTabs, allQuery, isOveride);
             }
@@ -308,7 +312,7 @@ namespace SQLServer2MongoDb.Windows
         /// columns are skipped, as are subquery ids that are empty or not found in the config. A
         /// subquery that already exists is not walked again, so a cycle between subqueries ends.
         /// </summary>
-        private void GetAllSubQuery(global::SQLServer2MongoDb.Models.MappingColumnInfo column, List<global::SQLServer2MongoDb.ViewModels.QueryViewModel> _queryTabs, List<global::SQLServer2MongoDb.ViewModels.QueryViewModel> allQuery, bool isOveride)
+        private void GetAllSubQuery(MappingColumnInfo column, List<QueryViewModel> _queryTabs, List<QueryViewModel> allQuery, bool isOveride)
         {
             if (!column.IsChecked || column.IsCustomColumn)
             {
@@ -318,7 +322,7 @@ namespace SQLServer2MongoDb.Windows
             {
                 if (column.ConverterFunction.SubQueryId != Guid.Empty)
                 {
-                    global::SQLServer2MongoDb.ViewModels.QueryViewModel subQuery = allQuery.Find(x => x.Query.Id == column.ConverterFunction.SubQueryId);
+                    QueryViewModel subQuery = allQuery.Find(x => x.Query.Id == column.ConverterFunction.SubQueryId);
                     if (subQuery == null)
                     {
                         return;
@@ -329,7 +333,7 @@ namespace SQLServer2MongoDb.Windows
                     }
                     _queryTabs.Add(subQuery);
                     
-                    foreach (global::SQLServer2MongoDb.Models.MappingColumnInfo mapCol in subQuery.MappingInfo.MappingColumnInfos)
+                    foreach (MappingColumnInfo mapCol in subQuery.MappingInfo.MappingColumnInfos)
                     {
                         GetAllSubQuery(mapCol, _queryTabs, allQuery, isOveride);
                     }
@@ -342,9 +346,9 @@ namespace SQLServer2MongoDb.Windows
         /// After a query gets a new id, references to the old id are redirected. This covers
         /// run-after links and checked subquery converters in the queries of the given list.
         /// </summary>
-        private void UpdateOldIdByNewId(Guid oldId, Guid newId, List<global::SQLServer2MongoDb.ViewModels.QueryViewModel> queryList)
+        private void UpdateOldIdByNewId(Guid oldId, Guid newId, List<QueryViewModel> queryList)
         {
-            foreach (global::SQLServer2MongoDb.ViewModels.QueryViewModel query in queryList)
+            foreach (QueryViewModel query in queryList)
             {
                 if (query.Query.RunAfterQueryId == oldId)
                 {
@@ -352,7 +356,7 @@ namespace SQLServer2MongoDb.Windows
                 }
                 if (query.MappingInfo != null && query.MappingInfo.MappingColumnInfos != null)
                 {
-                    foreach (global::SQLServer2MongoDb.Models.MappingColumnInfo mappingColumnInfo in query.MappingInfo.MappingColumnInfos)
+                    foreach (MappingColumnInfo mappingColumnInfo in query.MappingInfo.MappingColumnInfos)
                     {
                         if (mappingColumnInfo.IsChecked && !mappingColumnInfo.IsCustomColumn && mappingColumnInfo.EnableConverter && mappingColumnInfo.ConverterFunction != null && mappingColumnInfo.ConverterFunction.SubQueryId == oldId)
                         {
@@ -375,15 +379,15 @@ namespace SQLServer2MongoDb.Windows
             try
             {
                 this._viewModel.ConfigChoose.QuerySetting.ConfigName = this._viewModel.ConfigChoose.name;
-                List<global::SQLServer2MongoDb.ViewModels.QueryViewModel> allCopyQueries = new List<global::SQLServer2MongoDb.ViewModels.QueryViewModel>();
-                List<global::SQLServer2MongoDb.ViewModels.QueryViewModel> _queryTabs = new List<global::SQLServer2MongoDb.ViewModels.QueryViewModel>();
+                List<QueryViewModel> allCopyQueries = new List<QueryViewModel>();
+                List<QueryViewModel> _queryTabs = new List<QueryViewModel>();
                 foreach (ConfigQuery configQuery in this._viewModel.ConfigQueryList)
                 {
                     if (configQuery.IsChecked)
                     {
                         // Index is 1-based in the grid, hence the -1 when reading the config's
                         // query list.
-                        global::SQLServer2MongoDb.ViewModels.QueryViewModel copiedQuery = this._viewModel.ConfigChoose.QuerySetting.QueryList[configQuery.Index - 1];
+                        QueryViewModel copiedQuery = this._viewModel.ConfigChoose.QuerySetting.QueryList[configQuery.Index - 1];
                         copiedQuery.Query.Name = configQuery.QueryName;
                         if (!isOveride)
                         {
@@ -393,7 +397,7 @@ namespace SQLServer2MongoDb.Windows
                         }
                         // When appending, a query whose new id is still found in the layout is
                         // dropped.
-                        if (isOveride || global::SQLServer2MongoDb.Base.Global.LayoutViewModel.FindQueryById(copiedQuery.Query.Id) == null)
+                        if (isOveride || Global.LayoutViewModel.FindQueryById(copiedQuery.Query.Id) == null)
                         {
                             allCopyQueries.Add(copiedQuery);
                             _queryTabs.Add(copiedQuery);
@@ -403,15 +407,15 @@ namespace SQLServer2MongoDb.Windows
 
                 // Subqueries are collected only after all checked queries are in place. That way a
                 // subquery that is also checked is found as existing and not added again.
-                foreach (global::SQLServer2MongoDb.ViewModels.QueryViewModel item in _queryTabs)
+                foreach (QueryViewModel item in _queryTabs)
                 {
                     this.GetAllSubQuery(item, allCopyQueries, this._viewModel.ConfigChoose.QuerySetting.QueryList, isOveride);
                 }
                 if (!isOveride)
                 {
-                    foreach (global::SQLServer2MongoDb.ViewModels.QueryViewModel query in global::SQLServer2MongoDb.Base.Global.LayoutViewModel.QueryTabs)
+                    foreach (QueryViewModel query in Global.LayoutViewModel.QueryTabs)
                     {
-                        global::SQLServer2MongoDb.ViewModels.QueryViewModel existedQeury = allCopyQueries.Find(x => x.Query.Id == query.Query.Id);
+                        QueryViewModel existedQeury = allCopyQueries.Find(x => x.Query.Id == query.Query.Id);
                         if (existedQeury == null)
                         {
                             allCopyQueries.Add(query);
@@ -419,7 +423,7 @@ namespace SQLServer2MongoDb.Windows
                     }
                 }
                 this._viewModel.ConfigChoose.QuerySetting.QueryList = allCopyQueries;
-                global::SQLServer2MongoDb.Settings.AppSetting.Instance.Save(this._viewModel.ConfigChoose.QuerySetting);
+                AppSetting.Instance.Save(this._viewModel.ConfigChoose.QuerySetting);
                 // Set before Close so the closing handler does not ask for confirmation.
                 this._isForceClose = true;
                 MessageBox.Show("Apply configuration successful. Restart the app to apply the new configuration!");
@@ -492,7 +496,7 @@ namespace SQLServer2MongoDb.Windows
                     if (apiRes.statusCode == (int)ApiResponse.StatusCode.OK)
                     {
                         Config apiConfig = Newtonsoft.Json.JsonConvert.DeserializeObject<Config>(apiRes.data.ToString());
-                        config.QuerySetting = Newtonsoft.Json.JsonConvert.DeserializeObject<global::SQLServer2MongoDb.Settings.QuerySettingInfo>(System.Net.WebUtility.HtmlDecode(apiConfig.config));
+                        config.QuerySetting = Newtonsoft.Json.JsonConvert.DeserializeObject<QuerySettingInfo>(System.Net.WebUtility.HtmlDecode(apiConfig.config));
                         config.num_config = apiConfig.num_config;
                         config.is_get_full_config = true;
                         this._viewModel.UpdateDisplayConfig(config);
@@ -528,7 +532,7 @@ namespace SQLServer2MongoDb.Windows
         {
             return Task.Factory.StartNew<object>(() =>
             {
-                var res = global::SQLServer2MongoDb.Base.HttpController.SendGetRequest("/app/sync/getConfigById?id=" + configId, null, LoginApiWindow.GetToken());
+                var res = HttpController.SendGetRequest("/app/sync/getConfigById?id=" + configId, null, LoginApiWindow.GetToken());
                 return res.Data;
             });
         }

@@ -1,4 +1,5 @@
 using SQLServer2MongoDb.Base.Models;
+using SQLServer2MongoDb.Base;
 using System.Threading.Tasks;
 using System.Windows;
 
@@ -54,7 +55,7 @@ namespace SQLServer2MongoDb.Windows
             var body = new { username = this.txtUserName.Text.Trim(), password = this.txtPassword.Password };
             this.txtMessage.Text = string.Empty;
             this.loginBtn.IsEnabled = false;
-            object res = await Task.Run(() => global::SQLServer2MongoDb.Base.HttpController.SendPostRequest("/app/auth/login", body, null).Data);
+            object res = await Task.Run(() => HttpController.SendPostRequest("/app/auth/login", body, null).Data);
             this.loginBtn.IsEnabled = true;
             // Cancelled while the request was running.
             if (!this.IsVisible)

@@ -1,5 +1,8 @@
 using System;
 using SQLServer2MongoDb.Base.Models;
+using SQLServer2MongoDb.Base;
+using SQLServer2MongoDb.Settings;
+using SQLServer2MongoDb.ViewModels;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -110,14 +113,14 @@ namespace SQLServer2MongoDb.Windows
         {
             return Task.Factory.StartNew<object>(() =>
             {
-                global::SQLServer2MongoDb.Settings.QuerySettingInfo queryInfoClone = SQLServer2MongoDb.Util.Util.DeepClone<global::SQLServer2MongoDb.Settings.QuerySettingInfo>(global::SQLServer2MongoDb.Settings.AppSetting.Instance.QuerySetting);
+                QuerySettingInfo queryInfoClone = Util.Util.DeepClone(AppSetting.Instance.QuerySetting);
                 // The saved setup always opens on its first tab, or on -1 when there are no
                 // queries.
                 queryInfoClone.SelectedQueryTabIndex = queryInfoClone.QueryList.Count > 0 ? 0 : -1;
                 queryInfoClone.ConfigName = string.Empty;
 
                 int totalQueryAutoStart = 0;
-                foreach (global::SQLServer2MongoDb.ViewModels.QueryViewModel queryVm in queryInfoClone.QueryList)
+                foreach (QueryViewModel queryVm in queryInfoClone.QueryList)
                 {
                     // Keeps the original server name and connection string in the Bk fields.
                     // Connections get repaired after loading, and those edits overwrite the live
@@ -131,7 +134,7 @@ namespace SQLServer2MongoDb.Windows
                     queryVm.LastOrderValue = null;
                     queryVm.Query.Schedule.NextProcessTime = null;
 
-                    if (queryVm.Query.QueryType == global::SQLServer2MongoDb.Base.Enum.QueryTypeEnum.Main && queryVm.Query.Schedule.Enable)
+                    if (queryVm.Query.QueryType == Base.Enum.QueryTypeEnum.Main && queryVm.Query.Schedule.Enable)
                     {
                         totalQueryAutoStart++;
                     }
@@ -147,7 +150,7 @@ namespace SQLServer2MongoDb.Windows
                     num_config = totalQueryAutoStart,
                 };
 
-                var res = global::SQLServer2MongoDb.Base.HttpController.SendPostRequest("/app/sync/config", configInfo, LoginApiWindow.GetToken());
+                var res = HttpController.SendPostRequest("/app/sync/config", configInfo, LoginApiWindow.GetToken());
                 return res.Data;
             });
         }
