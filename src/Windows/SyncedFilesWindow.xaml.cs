@@ -18,7 +18,7 @@ namespace SQLServer2MongoDb.Windows
     {
         public class SyncedFilesWindowViewModel : BaseViewModel
         {
-            private ObservableCollection<SyncedFilesWindow.SyncedFileModel> _syncedFiles = new ObservableCollection<SyncedFilesWindow.SyncedFileModel>();
+            private ObservableCollection<SyncedFileModel> _syncedFiles = new ObservableCollection<SyncedFileModel>();
             public ObservableCollection<SyncedFileModel> SyncedFiles
             {
                 get
@@ -32,7 +32,7 @@ namespace SQLServer2MongoDb.Windows
                 }
             }
 
-            private ObservableCollection<SyncedFilesWindow.SyncedFileModel> _displaySyncedFiles = new ObservableCollection<SyncedFilesWindow.SyncedFileModel>();
+            private ObservableCollection<SyncedFileModel> _displaySyncedFiles = new ObservableCollection<SyncedFileModel>();
             public ObservableCollection<SyncedFileModel> DisplaySyncedFiles
             {
                 get
@@ -64,8 +64,8 @@ namespace SQLServer2MongoDb.Windows
             }
         }
 
-        private SyncedFilesWindow.SyncedFilesWindowViewModel _viewModel;
-        public SyncedFilesWindow.SyncedFilesWindowViewModel ViewModel
+        private SyncedFilesWindowViewModel _viewModel;
+        public SyncedFilesWindowViewModel ViewModel
         {
             get
             {
@@ -77,17 +77,17 @@ namespace SQLServer2MongoDb.Windows
         {
             InitializeComponent();
 
-            _viewModel = new SyncedFilesWindow.SyncedFilesWindowViewModel();
+            _viewModel = new SyncedFilesWindowViewModel();
             if (fileSynceds != null)
             {
                 foreach (var item in fileSynceds)
                 {
-                    _viewModel.SyncedFiles.Add(new SyncedFilesWindow.SyncedFileModel
+                    _viewModel.SyncedFiles.Add(new SyncedFileModel
                     {
                         FilePath = item
                     });
 
-                    _viewModel.DisplaySyncedFiles.Add(new SyncedFilesWindow.SyncedFileModel
+                    _viewModel.DisplaySyncedFiles.Add(new SyncedFileModel
                     {
                         FilePath = item
                     });
@@ -100,7 +100,7 @@ namespace SQLServer2MongoDb.Windows
         {
             var btn = sender as Button;
             if (btn == null) return;
-            var model = btn.Tag as SyncedFilesWindow.SyncedFileModel;
+            var model = btn.Tag as SyncedFileModel;
             if (model == null) return;
             var tmp = _viewModel.SyncedFiles.Where(x => x.FilePath == model.FilePath).ToList();
             if (tmp.Count > 0)
