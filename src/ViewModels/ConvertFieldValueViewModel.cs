@@ -304,12 +304,12 @@ namespace SQLServer2MongoDb.ViewModels
             // Setting the type runs UpdateEnableCodeTextBox before ConditionFilterComboboxs
             // exists. This is safe only because SubQuerySelected is still null, so the loop over
             // rows is not reached.
-            ConvertFieldValueType = (ConvertFieldValueTypeEnum)(columnInfo.ConverterFunction != null
+            ConvertFieldValueType = columnInfo.ConverterFunction != null
                 ? columnInfo.ConverterFunction.Type
-                : ConvertFieldValueTypeEnum.Function);
-            ReferencesType = (ReferencesTypeEnum)(columnInfo.ConverterFunction != null
+                : ConvertFieldValueTypeEnum.Function;
+            ReferencesType = columnInfo.ConverterFunction != null
                 ? columnInfo.ConverterFunction.ReferencesType
-                : ReferencesTypeEnum.OneToOne);
+                : ReferencesTypeEnum.OneToOne;
             ReferencesTypeColumnIndex = columnInfo.ConverterFunction != null
                 ? columnInfo.ConverterFunction.ReferencesColumnIndex
                 : -1;
@@ -392,14 +392,14 @@ namespace SQLServer2MongoDb.ViewModels
         /// <summary>
         /// Edits a row-level update check that has no column. _columnInfo stays null, so
         /// UpdateFunctionHeader does nothing. Only the HasUpdate signature from
-        /// UpdateFunctionHeader2 is shown.
+        /// UpdateHasUpdateFunctionHeader is shown.
         /// </summary>
         public ConvertFieldValueViewModel(SimpleConvertInfo converterFunction, bool isInsertChecker)
         {
             _isInsertChecker = isInsertChecker;
             IsChecker = true;
 
-            UpdateFunctionHeader2();
+            UpdateHasUpdateFunctionHeader();
 
 
             FunctionContent = converterFunction != null ? converterFunction.Content : "";
@@ -683,7 +683,7 @@ namespace SQLServer2MongoDb.ViewModels
             }
         }
 
-        private void UpdateFunctionHeader2()
+        private void UpdateHasUpdateFunctionHeader()
         {
             FunctionHeader = $"public bool HasUpdate(SQLServerRowData sqlData, Dictionary<string, object> mongoData)";
             IsEnableSelectType = false;

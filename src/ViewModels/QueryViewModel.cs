@@ -227,7 +227,7 @@ namespace SQLServer2MongoDb.ViewModels
         public async void Finish()
         {
             //check step 2
-            if (SQLConnectionInfo.ServerType == 0 || SQLConnectionInfo.ServerType == 1)
+            if (SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer || SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle)
             {
                 if (string.IsNullOrEmpty(SQLConnectionInfo.ServerName))
                 {
@@ -250,7 +250,7 @@ namespace SQLServer2MongoDb.ViewModels
                     SQLConnectionInfo.CustomApiHeaderList = null;
                 }
             }
-            else if (SQLConnectionInfo.ServerType != 4)
+            else if (SQLConnectionInfo.ServerType != (int)ServerTypeEnum.API)
             {
                 if (string.IsNullOrEmpty(SQLConnectionInfo.DatabaseName)) //entity is file location
                 {
@@ -509,7 +509,7 @@ namespace SQLServer2MongoDb.ViewModels
             OnShowSubQuery = new MyICommand<QueryViewModel>(HandleShowSubQuery);
             OnExecuteScript = new MyICommand(HandleExecuteScript);
             OnDataIntegrity = new MyICommand(HandleDataIntegrity);
-            OnShowSyncedFiles = new MyICommand(HandleShowOnShowSyncedFiles);
+            OnShowSyncedFiles = new MyICommand(HandleShowSyncedFiles);
             OnDuplicateQuery = new MyICommand(HandleDuplicateQuery);
         }
 
@@ -876,7 +876,7 @@ namespace SQLServer2MongoDb.ViewModels
             }
         }
 
-        private void HandleShowOnShowSyncedFiles()
+        private void HandleShowSyncedFiles()
         {
             SyncedFilesWindow syncedFilesWindow = new SyncedFilesWindow(SQLConnectionInfo.FilesSynced);
            
