@@ -594,42 +594,6 @@ namespace SQLServer2MongoDb.Models
                && this.SyncFolderLevel == src.SyncFolderLevel
                && this.EqualsFileName == src.EqualsFileName;
         }
-        /// <summary>
-        /// Compares the same fields as IsEqual.
-        /// </summary>
-        public bool IsEqual2(SQLConnectionModelUI src)
-        {
-            if (this.ServerType == (int)ServerTypeEnum.Oracle)
-            {
-                return this.TableName == src.TableName && this.ServiceName == src.ServiceName
-                   && this.ServerName == src.ServerName && this.ServerType == src.ServerType;
-            }
-            else if (this.ServerType == (int)ServerTypeEnum.API)
-            {
-                if (this.ApiGetTokenAddress != src.ApiGetTokenAddress || this.ServiceName != src.ServiceName)
-                {
-                    return false;
-                }
-            }
-            if (this.ServerType != (int)ServerTypeEnum.API && this.TableName != src.TableName)
-            {
-                return false;
-            }
-
-            return this.DatabaseName == src.DatabaseName
-               && this.ServerName == src.ServerName
-               && this.IsTable == src.IsTable
-               && this.ServerType == src.ServerType
-               && this.IsFolderSync == src.IsFolderSync
-               && this.SortFileBy == src.SortFileBy
-               && this.FileEncoding == src.FileEncoding
-               && this.Delimiter == src.Delimiter
-               && this.StartRowIndex == src.StartRowIndex
-               && this.TotalColumn == src.TotalColumn
-               && this.NoFileHeader == src.NoFileHeader
-               && this.SyncFolderLevel == src.SyncFolderLevel
-               && this.EqualsFileName == src.EqualsFileName;
-        }
 
         /// <summary>
         /// Clone passes no error callback. ServerType is set first, so its setter resets fields

@@ -352,13 +352,13 @@ namespace SQLServer2MongoDb.Services
         }
 
         /// <summary>
-        /// If both queries use the same connection (IsEqual2), the sub-row is built straight from
+        /// If both queries use the same connection (IsEqual), the sub-row is built straight from
         /// the parent's current row, with no lookup. A main query on a different connection gets
         /// null. Any other case loads and searches all of the sub-query's rows.
         /// </summary>
         private RowInfo GetSQLDataByConditionFilter(QueryServiceInfomation parentQuery, MappingColumnInfo columnInfo, Guid runSubQuerySessionId, SortedSet<string> selectColumnNames)
         {
-            if (parentQuery._query.SQLConnectionInfo.IsEqual2(this._query.SQLConnectionInfo))
+            if (parentQuery._query.SQLConnectionInfo.IsEqual(this._query.SQLConnectionInfo))
             {
                 return RowInfo.Create(parentQuery._parentSQLData, this._query, parentQuery._oneToManySubQueryId, selectColumnNames);
             }

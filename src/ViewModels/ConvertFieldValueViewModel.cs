@@ -472,7 +472,7 @@ namespace SQLServer2MongoDb.ViewModels
                 // from a different connection than the mapped table. A Sub query on the same
                 // connection needs none.
                 if (query.Query.QueryType == QueryTypeEnum.Data ||
-                    !_mappingModel.SQLConnectionInfo.IsEqual2(query.SQLConnectionInfo))
+                    !_mappingModel.SQLConnectionInfo.IsEqual(query.SQLConnectionInfo))
                 {
                     IsVisibileConditionFilter = true;
                 }
