@@ -727,7 +727,7 @@ namespace SQLServer2MongoDb.ViewModels
             {
                 if (item.Query.QueryType == QueryTypeEnum.Sub || item.Query.QueryType == QueryTypeEnum.Data)
                 {
-                    // Connections of server type Other show the raw TableName; all others show
+                    // API connections show the raw TableName; all others show
                     // NaturalTableName.
                     this.SubQueries.Add(ComboboxItem<Guid>.Make(item.Query.Id,
                         $"{item.Query.Name} [{(item.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.API ? item.SQLConnectionInfo.TableName : item.SQLConnectionInfo.NaturalTableName)}]"));
