@@ -127,20 +127,24 @@ namespace SQLServer2MongoDb.Database
         /// </summary>
         private static void ShowMessage(bool isShowMsgBox, string fileName, string msg, params object[] list)
         {
+            // The text is formatted only when arguments are given, so a message holding braces
+            // and no arguments is shown as it is.
+            var text = FormatFileName(fileName) + ": " + (list.Length == 0 ? msg : string.Format(msg, list));
             if (!isShowMsgBox)
             {
-                throw new Exception(FormatFileName(fileName) + ": " + (list.Length == 0 ? msg : string.Format(msg, list)));
+                throw new Exception(text);
             }
-            MessageBox.Show(FormatFileName(fileName) + ": " + (list.Length == 0 ? msg : string.Format(msg, list)));
+            MessageBox.Show(text);
         }
 
         private static void ShowErrorMessage(bool isShowMsgBox, string fileName, string msg, params object[] list)
         {
+            var text = FormatFileName(fileName) + ": " + (list.Length == 0 ? msg : string.Format(msg, list));
             if (!isShowMsgBox)
             {
-                throw new Exception(FormatFileName(fileName) + ": " + (list.Length == 0 ? msg : string.Format(msg, list)));
+                throw new Exception(text);
             }
-            MessageBox.Show(FormatFileName(fileName) + ": " + (list.Length == 0 ? msg : string.Format(msg, list)), "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+            MessageBox.Show(text, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
         }
 
         /// <summary>
